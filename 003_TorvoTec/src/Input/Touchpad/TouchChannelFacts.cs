@@ -1,0 +1,8 @@
+namespace TorvoTec.Input.Touchpad;
+
+using TorvoTec.RecorderCore.Rows;
+
+/// <summary>
+/// Facts for one touch channel: the touchpad snapshot with the gamepad packet count.
+/// </summary>
+internal sealed record TouchChannelFacts(TouchpadFactsSnapshot Touchpad, long GamepadPackets);
