@@ -49,32 +49,11 @@ public enum Endpoint { Auth, Api, Updates, Storage }
 public enum ErrorKind { Network, Timeout, Http4xx, Http5xx, Tls, Disk, Auth, Blocked, UpdateRequired, Cancelled, PresignRejected, DigestMismatch, UploadGone, IntegrityHeal, Unknown }
 public enum UploadPhase { Request, Put, MultipartPart, MultipartComplete, Complete, Local }
 public enum UploadFailReason { Network, Http4xx, Http5xx, Disk, PresignRejected, DigestMismatch, UploadGone, IntegrityHeal, Other }
-public enum SendStatus { Accepted, Retry, Throttled, Rejected }
 
 public enum FateOrigin { Seal, LaunchRecovery, Discovery, Upload }
 public enum DiskAction { BlockedStart }
-public enum Kind { Wide, Signal, Counters }
 public enum ClockJumpSource { Detector, WakeRelatch }
 public enum ParkEnd { Resumed, SessionEnded }
-
-/// <summary>
-/// Explicit values are part of the wire vocabulary and must not be renumbered.
-/// </summary>
-public enum Severity { Debug = 5, Info = 9, Warn = 13, Error = 17, Fatal = 21 }
-
-/// <summary>
-/// Member order matters: Records compares gates numerically, so any new gate must be placed by how
-/// verbose it is.
-/// </summary>
-public enum Gate
-{
-    /// <summary>Lifecycle, uploads, crashes, schema violations.</summary>
-    Required,
-    /// <summary>Everything useful on the dashboard.</summary>
-    Standard,
-    /// <summary>Expanded diagnostics; bounded.</summary>
-    Verbose
-}
 
 /// <summary>
 /// Members mirror Gate in name and order.

@@ -56,3 +56,25 @@ internal sealed class ClockJumpDetector
         return jump;
     }
 }
+
+public sealed partial class Attributes
+{
+    /// <summary>
+    /// Normalises a machine identifier (ids, exception types, HRESULTs, file names, hashes): every
+    /// character outside letters, digits and <c>. _ - : / @ +</c> becomes '_', so no whitespace,
+    /// control character or prose leaves the device under an identifier's name. A value past 256
+    /// chars keeps its first 247 and ends in '~' and 8 hex digits of its SHA-256, so two long ids
+    /// that share a prefix stay distinct in the dedupe key.
+    /// </summary>
+    private static string Identifier(string value)
+    {
+        var chars = value.ToCharArray();
+        for (var i = 0; i < chars.Length; i++)
+            if (!(char.IsAsciiLetterOrDigit(chars[i]) || chars[i] is '.' or '_' or '-' or ':' or '/' or '@' or '+'))
+                chars[i] = '_';
+        var clean = new string(chars);
+        if (clean.Length <= MaxIdentifierChars) return clean;
+        var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value));
+        return string.Concat(clean.AsSpan(0, MaxIdentifierChars - 9), "~", Convert.ToHexString(hash, 0, 4).ToLowerInvariant());
+    }
+}

@@ -73,6 +73,7 @@ internal sealed class SendScheduler
     /// </summary>
     public long NextOpportunityMono(long nowMono)
     {
+        Refill(nowMono);
         var due = GateMono();
         if (_tokens < 1)
             due = Math.Max(due, nowMono + (long)((1 - _tokens) / _refillPerMs)); // ms of refill to reach one token; clock-error slack is on the caller's side
