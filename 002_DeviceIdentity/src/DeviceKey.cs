@@ -234,7 +234,7 @@ internal static partial class DeviceKey
                 {
                     recovered = OpenExistingOrCreate(SoftwareRungOnly);
                     if (recovered != null)
-                        outcome = DeviceKeyRecoveryOutcome.StandInOpened;
+                        outcome = DeviceKeyRecoveryOutcome.StandIn;
                 }
                 catch (Exception ex)
                 {
@@ -251,7 +251,7 @@ internal static partial class DeviceKey
                         recovered.Dispose();
                         recovered = current;
                         outcome = current.Rung == Rung.SoftwareEcdsaP256 && failed.Rung != Rung.SoftwareEcdsaP256
-                            ? DeviceKeyRecoveryOutcome.StandInOpened
+                            ? DeviceKeyRecoveryOutcome.StandIn
                             : DeviceKeyRecoveryOutcome.Reopened;
                     }
                     else
@@ -292,7 +292,7 @@ internal static partial class DeviceKey
     private static string Wire(DeviceKeyRecoveryOutcome outcome) => outcome switch
     {
         DeviceKeyRecoveryOutcome.Reopened => "reopened",
-        DeviceKeyRecoveryOutcome.StandInOpened => "stand_in",
+        DeviceKeyRecoveryOutcome.StandIn => "stand_in",
         _ => "failed",
     };
 

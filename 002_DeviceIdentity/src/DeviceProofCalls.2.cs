@@ -312,8 +312,8 @@ internal sealed class DeviceProofCalls
             operation,
             _reopen,
             _recover,
-            acquireOnKeylessDemand: call == ProofCall.Registration,
-            reacquireTimeOnDeadKey: call != ProofCall.Remint
+            bodyNamesKey: call == ProofCall.Registration,
+            holdable: call != ProofCall.Remint
         );
         return proof.Prepare() ? proof : null;
     }

@@ -6,6 +6,6 @@ namespace DeviceIdentity;
 internal enum ProofCall { Registration, Upload, Remint }
 
 /// <summary>
-/// Sends an unsigned body together with its proof context.
+/// Sends an unsigned body together with its proof context; a null proof sends the body unsigned.
 /// </summary>
-internal delegate Task<ProofSent> ProofTransport(byte[] unsignedBody, ProofContext proof, CancellationToken cancellationToken);
+internal delegate Task<ProofSent> ProofTransport(byte[] unsignedBody, ProofContext? proof, CancellationToken cancellationToken);

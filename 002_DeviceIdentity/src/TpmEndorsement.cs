@@ -210,8 +210,8 @@ internal static class TpmEndorsement
             int exponentSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(blob[8..12]);
             int modulusSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(blob[12..16]);
             // Sizes are cast from uint, so a value at or above 2^31 turns negative and is rejected
-            // by the <= 0 checks before the sum is formed.
-            if (exponentSize <= 0 || modulusSize <= 0 || 24 + exponentSize + modulusSize > blob.Length)
+            // by the <= 0 checks; the sum is formed in 64 bits so two large sizes cannot wrap.
+            if (exponentSize <= 0 || modulusSize <= 0 || 24L + exponentSize + modulusSize > blob.Length)
                 return null;
 
             byte[] exponent = StripLeadingZeros(blob.Slice(24, exponentSize).ToArray());
@@ -315,7 +315,7 @@ internal static class TpmEndorsement
             return new DeviceChipClaim
             {
                 EkSha256 = key.Sha256Hex,
-                EkCertificate = encoded,
+                EkCertificate = encoded ?? "",
                 Source = source,
             };
         }
