@@ -41,7 +41,7 @@ public enum AuthFailureReason { Expired, Revoked, Network, Invalid, Unknown }
 public enum SignoutTrigger { Upload401, Api401, RefreshRejected, Unknown }
 public enum TelemetryLevel { Required, Standard, Verbose, Unknown }
 public enum UpdateStage { Download, Apply, Check, InstallLocation, Permission, Unknown }
-public enum UpdateTrigger { Heartbeat, Required, User, Launch, Quit, Unknown }
+public enum UpdateTrigger { Heartbeat, Required, User, Launch, Quit, Staged, Unknown }
 public enum CrashKind { UnhandledException, NativeSignal, WerDump, Metrickit, Hang, Unknown }
 public enum CrashStackSource { Ips, Handler, Metrickit, Unknown }
 public enum ClockJumpSource { Detector, WakeRelatch, Unknown }          // wire vocab: detector | wake_relatch
@@ -341,6 +341,7 @@ public static class WireEnums
         UpdateTrigger.User => "user",
         UpdateTrigger.Launch => "launch",
         UpdateTrigger.Quit => "quit",
+        UpdateTrigger.Staged => "staged",
         _ => "unknown",
     };
     /// <summary>

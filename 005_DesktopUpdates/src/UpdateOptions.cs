@@ -5,11 +5,6 @@ using System.Threading.Tasks;
 namespace DesktopUpdates;
 
 /// <summary>
-/// The callback shape hosts pass for logging.
-/// </summary>
-public delegate void UpdateLogSink(string msg, string memberName, string filePath, int lineNumber);
-
-/// <summary>
 /// Everything the update flow needs from its host.
 /// </summary>
 /// <remarks>
@@ -35,7 +30,7 @@ public sealed class UpdateOptions
     public required string LocalDataFolder { get; init; }
 
     /// <summary>App-API version probe.</summary>
-    public required Func<Task<(UpdateCheckStatus Status, string Url)>> CheckVersionAsync { get; init; }
+    public required Func<Task<(UpdateCheckStatus Status, string? Error)>> CheckVersionAsync { get; init; }
 
     /// <summary>
     /// Makes a fresh handler per use.
@@ -56,18 +51,4 @@ public sealed class UpdateOptions
     /// </summary>
     /// <remarks>The update flow routes exceptions through this before they are logged.</remarks>
     public required Func<Exception, string> ExceptionSummary { get; init; }
-}
-
-/// <summary>
-/// Result of probing the server's app API for a newer release.
-/// </summary>
-public enum UpdateCheckStatus
-{
-    /// <summary>
-    /// The order of these members sets their numeric values, so adding or reordering members
-    /// changes those values.
-    /// </summary>
-    Empty,
-    UpToDate,
-    Available,
 }

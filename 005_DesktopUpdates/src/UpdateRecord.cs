@@ -51,18 +51,18 @@ internal sealed class UpdateRecord
     }
 
     /// <summary>
-    /// Notes that a package for <paramref name="version"/> is being staged. The stage time is only
-    /// set once, when the package has actually landed.
+    /// Notes that a package for <paramref name="version"/> has landed. A version found already
+    /// staged only fills a missing stage time; a fresh download (<paramref name="replaceable"/>)
+    /// replaces the recorded one, since it landed now.
     /// </summary>
-    public void NoteStaged(string version, UpdateTrigger trigger, bool landedNow)
+    public void NoteStaged(string version, UpdateTrigger trigger, bool replaceable)
     {
         Change(entry =>
         {
-            // Restaging the same version keeps the existing handoff counts; only a record still
-            // missing its stage time takes one, and only once the package has landed.
+            // Restaging the same version keeps the existing handoff counts.
             if (entry != null && entry.ToVersion == version)
             {
-                if (entry.StagedAt.HasValue || !landedNow)
+                if (entry.StagedAt.HasValue && !replaceable)
                 {
                     return null;
                 }
@@ -76,7 +76,7 @@ internal sealed class UpdateRecord
             {
                 ToVersion = version,
                 FromVersion = _appVersion,
-                StagedAt = landedNow ? DateTimeOffset.UtcNow : null,
+                StagedAt = DateTimeOffset.UtcNow,
                 StagedTrigger = WireEnums.ToWire(trigger),
             };
         });
@@ -144,7 +144,7 @@ internal sealed class UpdateRecord
                     ? (long)(handedAt - stagedAt).TotalSeconds
                     : null;
 
-                Count.Upgrade(UpdateOutcome.Applied, 1);
+                Count.Upgrade(UpdateOutcome.Ok, 1);
                 Telemetry.Emit(Ev.UpdateApplied(running, priorVersion, ours ? TriggerOf(entry!.ApplyTrigger) : null, waitedSeconds));
                 _log.Update($"update applied from={priorVersion} to={running} trigger={(ours ? entry!.ApplyTrigger ?? "-" : "-")} waited_s={waitedSeconds?.ToString() ?? "-"}");
                 Delete();
@@ -182,7 +182,7 @@ internal sealed class UpdateRecord
                 return;
             }
 
-            Count.Upgrade(UpdateOutcome.NotApplied, 1);
+            Count.Upgrade(UpdateOutcome.Fail, 1);
             var message = $"update not applied version={entry.ToVersion} running={running} trigger={entry.ApplyTrigger ?? "-"} handoffs={entry.Handoffs}";
             // Every not-applied attempt is counted, but only attempts ReportsAttempt selects go to
             // telemetry; the rest are logged locally.
@@ -313,6 +313,7 @@ internal sealed class UpdateRecord
             "user" => UpdateTrigger.User,
             "launch" => UpdateTrigger.Launch,
             "quit" => UpdateTrigger.Quit,
+            "staged" => UpdateTrigger.Staged,
             _ => null,
         };
     }

@@ -33,7 +33,7 @@ public sealed partial class UpdateService
         }
         catch (Exception e) when (!ct.IsCancellationRequested)
         {
-            ReportFailure(UpdateStage.Stage, trigger, version, e);
+            ReportFailure(UpdateStage.Download, trigger, version, e);
             return false;
         }
 

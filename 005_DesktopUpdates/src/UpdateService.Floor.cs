@@ -16,7 +16,7 @@ public sealed partial class UpdateService
         }
         // Runs for every floor report, not only when falling below, so a repeat report while
         // already below still makes a pass happen.
-        EnsureLatestAsync(ClientTelemetry.UpdateTrigger.BelowFloor, true);
+        EnsureLatestAsync(ClientTelemetry.UpdateTrigger.Required, true);
     }
 
     private async Task EnterBelowFloorAsync()

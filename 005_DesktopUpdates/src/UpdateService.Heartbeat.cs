@@ -19,8 +19,8 @@ public sealed partial class UpdateService
         if (Interlocked.Exchange(ref _beating, 1) != 0)
         {
             // A user check must not be dropped: its pass starts without waiting for the next beat.
-            if (trigger == ClientTelemetry.UpdateTrigger.UserInitiated)
-                EnsureLatestAsync(ClientTelemetry.UpdateTrigger.UserInitiated, false);
+            if (trigger == ClientTelemetry.UpdateTrigger.User)
+                EnsureLatestAsync(ClientTelemetry.UpdateTrigger.User, false);
             return;
         }
         Interlocked.Exchange(ref _lastBeatTimestamp, Stopwatch.GetTimestamp() | 1);
@@ -51,6 +51,7 @@ public sealed partial class UpdateService
             catch (Exception e)
             {
                 _log.Update("version check failed why=" + why + ": " + _log.ExceptionSummary(e));
+                SetUserCheckFrom("checking", "error"); // no pass follows: the user's check must not stay spinning
             }
         }
         finally
@@ -188,7 +189,7 @@ public sealed partial class UpdateService
             // Marks the exit as aborted before it reports, so the record shows the failed apply
             // even if the process dies later.
             _host.MarkExitAborted("update_apply_failed", e);
-            ReportFailure(UpdateStage.Install, trigger, version, e);
+            ReportFailure(UpdateStage.Apply, trigger, version, e);
             _host.ResumeRecordingAfterAbortedInstall();
             return Step.Retry;
         }

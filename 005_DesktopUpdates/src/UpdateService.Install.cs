@@ -47,7 +47,7 @@ public sealed partial class UpdateService
         catch (Exception e)
         {
             _host.MarkExitAborted("update_apply_failed", e);
-            ReportFailure(UpdateStage.Install, ClientTelemetry.UpdateTrigger.Staged, version, e);
+            ReportFailure(UpdateStage.Apply, ClientTelemetry.UpdateTrigger.Staged, version, e);
             return false;
         }
         finally
@@ -87,7 +87,7 @@ public sealed partial class UpdateService
         }
         catch (Exception e)
         {
-            ReportFailure(UpdateStage.Install, ClientTelemetry.UpdateTrigger.Quit, staged, e);
+            ReportFailure(UpdateStage.Apply, ClientTelemetry.UpdateTrigger.Quit, staged, e);
         }
         finally
         {

@@ -27,13 +27,13 @@ public sealed partial class UpdateService
                 _trigger = _passRunning ? Stronger(_trigger, trigger) : trigger;
             }
             // An urgent request other than the below-floor one marks the pass urgent.
-            if (urgent && trigger != ClientTelemetry.UpdateTrigger.BelowFloor && !_userUrgent)
+            if (urgent && trigger != ClientTelemetry.UpdateTrigger.Required && !_userUrgent)
             {
                 _userUrgent = true;
                 beat = true;
             }
             // A user check shows checking at once unless a version is already on offer.
-            if (trigger == ClientTelemetry.UpdateTrigger.UserInitiated)
+            if (trigger == ClientTelemetry.UpdateTrigger.User)
             {
                 beat = true;
                 if (!urgent && _target == null) _userCheck = "checking";
@@ -97,14 +97,14 @@ public sealed partial class UpdateService
         }
         // BeatAsync runs _checkVersion before it requests the pass, so the floor state is fresh
         // when the pass runs.
-        BeatAsync(ClientTelemetry.UpdateTrigger.UserInitiated, "user"); // NOT EnsureLatestAsync: the version check runs first
+        BeatAsync(ClientTelemetry.UpdateTrigger.User, "user"); // NOT EnsureLatestAsync: the version check runs first
     }
 
     /// <summary>
     /// Restart Now: folds into the pass as an urgent request (its queued moment wait ends now),
     /// installing a version at once when one is already downloaded.
     /// </summary>
-    public void InstallNow() => EnsureLatestAsync(ClientTelemetry.UpdateTrigger.UserInitiated, true);
+    public void InstallNow() => EnsureLatestAsync(ClientTelemetry.UpdateTrigger.User, true);
 
     /// <summary>Network restoration: one folded contact — an awake pass's backoff ends.</summary>
     public void NotifyWake() => Nudge("wake");
@@ -245,7 +245,7 @@ public sealed partial class UpdateService
             }
             catch (Exception e) when (!ct.IsCancellationRequested)
             {
-                ReportFailure(UpdateStage.Feed, trigger, null, e);
+                ReportFailure(UpdateStage.Check, trigger, null, e);
                 SetUserCheckFrom("checking", "error");
                 return Step.Retry;
             }
@@ -321,8 +321,8 @@ public sealed partial class UpdateService
     /// <summary>How strongly a trigger claims the pass: the below-floor request first, then the user, the staged launch, the background.</summary>
     private static int Rank(ClientTelemetry.UpdateTrigger trigger) => trigger switch
     {
-        ClientTelemetry.UpdateTrigger.BelowFloor => 4,
-        ClientTelemetry.UpdateTrigger.UserInitiated => 3,
+        ClientTelemetry.UpdateTrigger.Required => 4,
+        ClientTelemetry.UpdateTrigger.User => 3,
         ClientTelemetry.UpdateTrigger.Staged => 2,
         ClientTelemetry.UpdateTrigger.Launch => 1,
         _ => 0,

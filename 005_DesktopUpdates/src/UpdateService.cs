@@ -244,10 +244,10 @@ public sealed partial class UpdateService : IDisposable
         LogOutcome(key, $"update check: below the floor min_version={Floor.MinVersion ?? "-"} and the feed has nothing above version={_appVersion}; retrying");
         if (first)
         {
-            Count.Upgrade(UpdateOutcome.Failure);
-            Telemetry.Emit(Ev.UpdateFailed(UpdateStage.Feed, "no_update_on_feed",
+            Count.Upgrade(UpdateOutcome.Fail);
+            Telemetry.Emit(Ev.UpdateFailed(UpdateStage.Check, "no_update_on_feed",
                 "below the minimum " + (Floor.MinVersion ?? "-") + " and the feed has nothing above " + _appVersion,
-                trigger, NextAttempt(UpdateStage.Feed, null)));
+                trigger, NextAttempt(UpdateStage.Check, null)));
         }
     }
 
@@ -260,7 +260,7 @@ public sealed partial class UpdateService : IDisposable
     {
         var attempt = NextAttempt(stage, version);
         var line = $"update failed stage={stage.ToWire()} version={version ?? "-"} trigger={trigger.ToWire()} attempt={attempt}: {_log.ExceptionSummary(ex)}";
-        Count.Upgrade(UpdateOutcome.Failure);
+        Count.Upgrade(UpdateOutcome.Fail);
         if (!ReportsAttempt(attempt))
         {
             _log.LocalOnly(line);

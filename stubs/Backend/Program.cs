@@ -22,4 +22,14 @@ app.MapPost("/v1/batches", async (HttpRequest req) =>
     return Results.Accepted();
 });
 
+// Update feed: {feed}/releases.{channel}.json and the packages it names, served from the data folder's
+// feed/ as the tests lay them out; ranges are honoured so a cut-off download can resume.
+app.MapGet("/win/{file}", (string file) =>
+{
+    var path = Path.Combine(data, "feed", Path.GetFileName(file));
+    return File.Exists(path)
+        ? Results.File(path, file.EndsWith(".json") ? "application/json" : "application/octet-stream", enableRangeProcessing: true)
+        : Results.NotFound();
+});
+
 app.Run();
