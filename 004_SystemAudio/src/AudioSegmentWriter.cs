@@ -550,7 +550,7 @@ internal sealed class AudioSegmentWriter
         // This is the same profile level value set on the media type above.
         blob[2] = 0x29;
         audioSpecificConfig.CopyTo(blob, 12);
-        t.SetBlob(MediaTypeAttributeKeys.UserData, blob);
+        t.Set(MediaTypeAttributeKeys.UserData, blob);
         return t;
     }
 

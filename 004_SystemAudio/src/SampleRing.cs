@@ -343,12 +343,14 @@ internal sealed class SampleRing
         return peak;
     }
 
+    // A position before the clock's zero (a packet stamped before the session began) is negative;
+    // the floored modulo still gives its slot in [0, RingFrames).
+    static int Slot(long position) => (int)(((position % RingFrames) + RingFrames) % RingFrames) * ChannelCount;
+
     // Slot-level copies: a packet may wrap the window end, so move it in up to two runs.
     void CopyIn(long position, ReadOnlySpan<short> samples)
     {
-        // Positions are non-negative here, so the modulo gives a valid slot index. A negative
-        // position would give a negative slot.
-        int slot = (int)(position % RingFrames) * ChannelCount;
+        int slot = Slot(position);
         int first = Math.Min(samples.Length, _pcm.Length - slot);
         samples[..first].CopyTo(_pcm.AsSpan(slot, first));
         if (first < samples.Length) samples[first..].CopyTo(_pcm.AsSpan(0, samples.Length - first));
@@ -356,7 +358,7 @@ internal sealed class SampleRing
 
     void CopyOut(long position, Span<short> dst)
     {
-        int slot = (int)(position % RingFrames) * ChannelCount;
+        int slot = Slot(position);
         int first = Math.Min(dst.Length, _pcm.Length - slot);
         _pcm.AsSpan(slot, first).CopyTo(dst[..first]);
         if (first < dst.Length) _pcm.AsSpan(0, dst.Length - first).CopyTo(dst[first..]);
@@ -364,7 +366,7 @@ internal sealed class SampleRing
 
     void ClearSlots(long position, int count)
     {
-        int slot = (int)(position % RingFrames) * ChannelCount;
+        int slot = Slot(position);
         int total = count * ChannelCount;
         int first = Math.Min(total, _pcm.Length - slot);
         _pcm.AsSpan(slot, first).Clear();

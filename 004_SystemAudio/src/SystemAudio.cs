@@ -13,7 +13,7 @@ public interface ISystemAudio : IDisposable
     /// finalisation.
     /// </summary>
     SystemAudioSealHandle PostSeal(int segmentIndex, long endWallMs, long endQpc);
-    SystemAudioFacts LiveFacts(int segmentIndex);
+    SystemAudioFacts? LiveFacts(int segmentIndex);
     string PolicyDescription { get; }
 }
 

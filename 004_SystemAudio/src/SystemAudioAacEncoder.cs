@@ -169,3 +169,18 @@ internal unsafe struct LibInfo
     public const int ModuleLast = 39;
     public const int ModuleAacEnc = 4;
 }
+
+sealed partial class AacEncoder
+{
+    /// <summary>The library's AAC-encoder module version, e.g. "4.0.0"; "unknown" when it lists none.</summary>
+    static unsafe string ReadVersion()
+    {
+        LibInfo* modules = stackalloc LibInfo[LibInfo.ModuleLast];
+        new Span<byte>(modules, sizeof(LibInfo) * LibInfo.ModuleLast).Clear();
+        if (FdkAacInterop.aacEncGetLibInfo(modules) != AacEncOk) return "unknown";
+        for (var i = 0; i < LibInfo.ModuleLast; i++)
+            if (modules[i].ModuleId == LibInfo.ModuleAacEnc)
+                return ReadAscii(modules[i].VersionStr, 32);
+        return "unknown";
+    }
+}

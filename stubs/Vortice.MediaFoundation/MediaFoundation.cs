@@ -1,0 +1,148 @@
+// Stand-in for the Vortice.MediaFoundation package (not served by the registry here): only the members
+// this project calls. MFStartup/MFShutdown have nothing to start here. The sink writer does plain work
+// on the file it is given: it creates it, appends each written sample's bytes, and closes it on
+// Finalize. It is not a muxer. On Windows the real package replaces this project (README).
+using System.Runtime.InteropServices;
+using SharpGen.Runtime;
+
+namespace Vortice.MediaFoundation;
+
+public static class MediaFactory
+{
+    public static Result MFStartup(bool useLightVersion = false) => Result.Ok;
+
+    public static Result MFShutdown() => Result.Ok;
+
+    public static IMFSinkWriter MFCreateSinkWriterFromURL(string url, object? byteStream, IMFAttributes? attributes) => new(url);
+    public static IMFMediaType MFCreateMediaType() => new();
+    public static IMFSample MFCreateSample() => new();
+    public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new(maxLength);
+}
+
+public class IMFAttributes : IDisposable
+{
+    private readonly Dictionary<Guid, object?> _values = new();
+
+    public void Set<T>(Guid key, T value) => _values[key] = value;
+    public virtual void Dispose() { }
+}
+
+public sealed class IMFMediaType : IMFAttributes { }
+
+public sealed class IMFMediaBuffer : IDisposable
+{
+    private nint _data;
+
+    internal IMFMediaBuffer(int maxLength)
+    {
+        MaxLength = maxLength;
+        _data = Marshal.AllocHGlobal(Math.Max(maxLength, 1));
+    }
+
+    public int MaxLength { get; }
+    public int CurrentLength { get; set; }
+
+    public void Lock(out nint buffer, out int maxLength, out int currentLength)
+    {
+        buffer = _data;
+        maxLength = MaxLength;
+        currentLength = CurrentLength;
+    }
+
+    public void Unlock() { }
+
+    internal byte[] ToArray()
+    {
+        var bytes = new byte[CurrentLength];
+        Marshal.Copy(_data, bytes, 0, bytes.Length);
+        return bytes;
+    }
+
+    public void Dispose()
+    {
+        if (_data == 0) return;
+        Marshal.FreeHGlobal(_data);
+        _data = 0;
+    }
+}
+
+public sealed class IMFSample : IMFAttributes
+{
+    internal List<IMFMediaBuffer> Buffers { get; } = new();
+
+    public long SampleTime { get; set; }
+    public long SampleDuration { get; set; }
+    public void AddBuffer(IMFMediaBuffer buffer) => Buffers.Add(buffer);
+}
+
+public sealed class IMFSinkWriter : IDisposable
+{
+    private FileStream? _file;
+    private readonly List<IMFMediaType> _streams = new();
+    private bool _writing;
+
+    internal IMFSinkWriter(string url) => _file = new FileStream(url, FileMode.Create, FileAccess.Write, FileShare.Read);
+
+    public int AddStream(IMFMediaType targetMediaType)
+    {
+        _streams.Add(targetMediaType);
+        return _streams.Count - 1;
+    }
+
+    public void SetInputMediaType(int streamIndex, IMFMediaType inputMediaType, IMFAttributes? encodingParameters) => Stream(streamIndex);
+
+    public void BeginWriting() => _writing = true;
+
+    public void WriteSample(int streamIndex, IMFSample sample)
+    {
+        Stream(streamIndex);
+        if (!_writing || _file is null) throw new InvalidOperationException("the sink writer is not writing");
+        foreach (var buffer in sample.Buffers) _file.Write(buffer.ToArray());
+    }
+
+    public void NotifyEndOfSegment(int streamIndex) => Stream(streamIndex);
+
+    public void Finalize()
+    {
+        if (_file is null) throw new InvalidOperationException("the sink writer is closed");
+        _file.Flush();
+        Dispose();
+    }
+
+    public void Dispose()
+    {
+        _file?.Dispose();
+        _file = null;
+        _writing = false;
+    }
+
+    private void Stream(int streamIndex)
+    {
+        if (streamIndex < 0 || streamIndex >= _streams.Count) throw new ArgumentOutOfRangeException(nameof(streamIndex));
+    }
+}
+
+public static class MediaTypeGuids
+{
+    public static readonly Guid Audio = new("73647561-0000-0010-8000-00aa00389b71");
+}
+
+public static class AudioFormatGuids
+{
+    public static readonly Guid Aac = new("00001610-0000-0010-8000-00aa00389b71");
+}
+
+public static class MediaTypeAttributeKeys
+{
+    public static readonly Guid MajorType = new("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
+    public static readonly Guid Subtype = new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
+    public static readonly Guid AudioSamplesPerSecond = new("5faeeae7-0290-4c31-9e8a-c534f68d9dba");
+    public static readonly Guid AudioNumChannels = new("37e48bf5-645e-4c5b-89de-ada9e29b696a");
+    public static readonly Guid AudioBitsPerSample = new("f2deb57f-40fa-4764-aa33-ed4f2d1ff669");
+    public static readonly Guid AudioAvgBytesPerSecond = new("1aab75c8-cfef-451c-ab95-ac034b8e1731");
+    public static readonly Guid AudioBlockAlignment = new("322de230-9eeb-43bd-ab7a-ff412251541d");
+    public static readonly Guid AacPayloadType = new("bfbabe79-7434-4d1c-94f0-72a3b9e17188");
+    public static readonly Guid AacAudioProfileLevelIndication = new("7632f0e6-9538-4d61-acda-ea29c8c14456");
+    public static readonly Guid AllSamplesIndependent = new("c9173739-5e56-461c-b713-46fb995cb95f");
+    public static readonly Guid UserData = new("b6bc765f-4c3b-40a4-bd51-2535b66fe09d");
+}
