@@ -5,7 +5,7 @@ namespace ClientTelemetry;
 //  the ToWire() mappings give each enum's exact wire string, with
 //  "unknown" for anything unmapped.
 // ─────────────────────────────────────────────────────────────────────
-public enum ErrorKind { Network, Timeout, Http4xx, Http5xx, Tls, Disk, Auth, Blocked, UpdateRequired, Cancelled, PresignRejected, DigestMismatch, UploadGone, IntegrityHeal, Unknown }
+public enum ErrorKind { Network, Timeout, Http4xx, Http5xx, Tls, Disk, Auth, Blocked, UpdateRequired, Cancelled, PresignRejected, DigestMismatch, UploadGone, IntegrityHeal, DnsFailure, BatchDeferred, AuthDenied, RlsDenied, TokenMissing, Forbidden, HttpRejected, Malformed, RateLimited, PayloadTooLarge, Unknown }
 public enum UploadPhase { Request, Put, MultipartPart, MultipartComplete, Complete, Local, Unknown }
 public enum CaptureBackend { CpuV1, Screencapturekit, Unknown }
 /// <summary>
@@ -15,7 +15,7 @@ public enum CaptureBackend { CpuV1, Screencapturekit, Unknown }
 public enum RecordingCore { CpuV1, GpuV2, Mixed, Unknown }               // wire vocab: cpu_v1 | gpu_v2 | mixed | unknown
 public enum CaptureSource { Dxgi, Wgc, Screencapturekit, Mixed, Unknown }
 public enum EncoderKind { Software, Hardware, Mixed, Unknown }
-public enum CaptureDenialClass { LockScreen, SecureDesktop, Other, Unknown }
+public enum CaptureDenialClass { LockScreen, SecureDesktop, Other, AccessDenied, SecondaryWindowAppCaptureDenied, Unknown }
 public enum SessionEndReason { User, Idle, Privacy, LowDisk, Update, Shutdown, Policy, Error, Topology, CaptureLost, Other, Unknown }
 public enum SessionStartFailure { CaptureFailed, TopologyUnsupported, Unknown }
 public enum SegmentDisposition { Complete, Suspect, Unknown }
@@ -36,8 +36,8 @@ public enum DeleteCause
 }
 public enum AuthState { SignedOut, Restoring, SigningIn, SignedIn, Blocked, Unknown }
 public enum BanScope { Account, Device, Unknown }
-public enum BanNoticeSource { Launch, Sync, Upload, Unknown }            // wire vocab: launch | sync | upload
-public enum AuthFailureReason { Expired, Revoked, Network, Invalid, Unknown }
+public enum BanNoticeSource { Launch, Sync, Upload, SignIn, Unknown }            // wire vocab: launch | sync | upload | sign_in
+public enum AuthFailureReason { Expired, Revoked, Network, Invalid, ServerError, Unknown }
 public enum SignoutTrigger { Upload401, Api401, RefreshRejected, Unknown }
 public enum TelemetryLevel { Required, Standard, Verbose, Unknown }
 public enum UpdateStage { Download, Apply, Check, InstallLocation, Permission, Unknown }
@@ -49,7 +49,7 @@ public enum ShutdownEvidence { OsShutdown, UnexpectedPower, None, Unknown }
 public enum AvailabilityState { Unavailable, Abandoned, Unknown }
 public enum DiskAction { BlockedStart, Unknown }                         // wire vocab: blocked_start
 public enum RepairOutcome { Succeeded, Failed, Unknown }
-public enum Endpoint { Auth, Api, Updates, Storage, Unknown }
+public enum Endpoint { Auth, Api, Updates, Storage, Ingest, Unknown }
 public enum BlockReason { UpdateRequired, ServerBlocked, DeviceBanned, Auth, Unknown }
 public enum SeatStatus
 {
@@ -61,7 +61,7 @@ public enum SeatStatus
 /// others) but adds Other, which ErrorKind lacks. Its list also leaves out Timeout, Tls, Auth,
 /// Blocked, UpdateRequired and Cancelled, so those only reach the wire through ErrorKind.
 /// </summary>
-public enum UploadFailReason { Network, Http4xx, Http5xx, Disk, PresignRejected, DigestMismatch, UploadGone, IntegrityHeal, Other, Unknown }
+public enum UploadFailReason { Network, Http4xx, Http5xx, Disk, PresignRejected, DigestMismatch, UploadGone, IntegrityHeal, Other, Auth, Timeout, Server, Protocol, RateLimit, PayloadTooLarge, Tls, Unknown }
 public enum UploadReaction
 {
     PresignRefresh, DigestRehash, ObjectExists, UploadGone,
@@ -73,7 +73,7 @@ public enum UpdateOutcome { Attempt, Ok, Fail, Unknown }
 public enum RelocationSource { DiskImage, Translocated, OtherFolder, Unknown }
 public enum RelocationTarget { Applications, UserApplications, Unknown }
 public enum RelocationOutcome { Moved, OpenedInstalled, Failed, Unknown }
-public enum DnsEvent { Degraded, Recovered, Exhausted, Unknown }
+public enum DnsEvent { Degraded, Recovered, Exhausted, Rescued, Unknown }
 public enum ContainedExceptionSource { Dispatcher, Winforms, UnobservedTask, Unknown }
 public enum UiaProbeEvent { Ready, Lost, SpawnFailed, StoodDown, AppSuppressed, CrashDetected, Unknown }
 public enum AxRecordKind { Header, Key, Walk, Note, Act, Focus, Health, Dark, Seal, Gap, Census, Px, Unknown }
@@ -142,6 +142,16 @@ public static class WireEnums
         ErrorKind.UploadGone => "upload_gone",
         ErrorKind.IntegrityHeal => "integrity_heal",
         ErrorKind.Unknown => "unknown",
+        ErrorKind.DnsFailure => "dns_failure",
+        ErrorKind.BatchDeferred => "batch_deferred",
+        ErrorKind.AuthDenied => "auth_denied",
+        ErrorKind.RlsDenied => "rls_denied",
+        ErrorKind.TokenMissing => "token_missing",
+        ErrorKind.Forbidden => "forbidden",
+        ErrorKind.HttpRejected => "http_rejected",
+        ErrorKind.Malformed => "malformed",
+        ErrorKind.RateLimited => "rate_limited",
+        ErrorKind.PayloadTooLarge => "payload_too_large",
         _ => "unknown",
     };
     public static string ToWire(this UploadPhase v) => v switch
@@ -199,6 +209,8 @@ public static class WireEnums
         CaptureDenialClass.LockScreen => "lock_screen",
         CaptureDenialClass.SecureDesktop => "secure_desktop",
         CaptureDenialClass.Other => "other",
+        CaptureDenialClass.AccessDenied => "access_denied",
+        CaptureDenialClass.SecondaryWindowAppCaptureDenied => "secondary_window_app_capture_denied",
         _ => "unknown",
     };
     public static string ToWire(this SessionEndReason v) => v switch
@@ -292,6 +304,7 @@ public static class WireEnums
         BanNoticeSource.Launch => "launch",
         BanNoticeSource.Sync => "sync",
         BanNoticeSource.Upload => "upload",
+        BanNoticeSource.SignIn => "sign_in",
         _ => "unknown",
     };
     /// <summary>
@@ -305,6 +318,7 @@ public static class WireEnums
         AuthFailureReason.Network => "network",
         AuthFailureReason.Invalid => "invalid",
         AuthFailureReason.Unknown => "unknown",
+        AuthFailureReason.ServerError => "server_error",
         _ => "unknown",
     };
     /// <summary>
@@ -409,6 +423,7 @@ public static class WireEnums
         Endpoint.Api => "api",
         Endpoint.Updates => "updates",
         Endpoint.Storage => "storage",
+        Endpoint.Ingest => "ingest",
         _ => "unknown",
     };
     public static string ToWire(this BlockReason v) => v switch
@@ -445,6 +460,13 @@ public static class WireEnums
         UploadFailReason.UploadGone => "upload_gone",
         UploadFailReason.IntegrityHeal => "integrity_heal",
         UploadFailReason.Other => "other",
+        UploadFailReason.Auth => "auth",
+        UploadFailReason.Timeout => "timeout",
+        UploadFailReason.Server => "server",
+        UploadFailReason.Protocol => "protocol",
+        UploadFailReason.RateLimit => "rate_limit",
+        UploadFailReason.PayloadTooLarge => "payload_too_large",
+        UploadFailReason.Tls => "tls",
         _ => "unknown",
     };
     /// <summary>
@@ -522,6 +544,7 @@ public static class WireEnums
         DnsEvent.Degraded => "degraded",
         DnsEvent.Recovered => "recovered",
         DnsEvent.Exhausted => "exhausted",
+        DnsEvent.Rescued => "rescued",
         _ => "unknown",
     };
     /// <summary>

@@ -65,6 +65,7 @@ public static class AppConfig
     public static string DesktopSyncUrl => $"{SupabaseUrl}/functions/v1/desktop-v2-sync";
     public static string CompleteSignInUrl => $"{SupabaseUrl}/functions/v1/desktop-v2-complete-signin";
     public static string RegisterDeviceUrl => $"{SupabaseUrl}/functions/v1/desktop-v2-register-device";
+    public static string ConsentUrl => $"{SupabaseUrl}/functions/v1/desktop-v2-consent";
 
     public static string CredentialVaultResource => "com.ixveto.app.auth";
     public static string CredentialVaultKey => "ixveto.auth.session";

@@ -151,7 +151,7 @@ internal static class IxvetoLog
         WriteLocal(category, msg, memberName, filePath, lineNumber);
 
         // Local write comes first, so the file still gets the line even when telemetry is off.
-        if (Telemetry.Level >= Telemetry.BreadcrumbLevel.ErrorOnly)
+        if (Telemetry.Level >= Gate.Verbose)
         {
             Telemetry.Verbose(category, msg, SourceFor(filePath, lineNumber));
         }

@@ -36,12 +36,12 @@ internal static class IxvetoTelemetry
         // through the resilient DNS handler.
         ResilientDns.RegisterEndpointHost(AppConfig.TelemetryIngestUrl.Host);
         TelemetryRunner.Start(new TelemetryHost(
-            product: "ixveto",
-            appVersion: AppConfig.AppVersion,
-            platform: "windows",
-            stateDirectory: StateDirectory,
-            endpoint: AppConfig.TelemetryIngestUrl,
-            token: ct => new ValueTask<string?>(TokenAsync(ct)))
+            AppName: "ixveto",
+            AppVersion: AppConfig.AppVersion,
+            Platform: "windows",
+            StateDirectory: StateDirectory,
+            IngestUrl: AppConfig.TelemetryIngestUrl,
+            AccessToken: ct => new ValueTask<string?>(TokenAsync(ct)))
         {
             // ToString(3) gives major.minor.build, for example "10.0.22631". The build is also
             // reported on its own.
@@ -65,7 +65,7 @@ internal static class IxvetoTelemetry
     {
         // While a ban drain runs, events keep reporting under the user the notice is about.
         var userId = _banDrain?.UserId ?? AuthManager.Instance.Session?.UserId;
-        TelemetryRunner.SetIdentity(userId, AuthManager.Instance.DeviceId, grant: null);
+        TelemetryRunner.SetIdentity(userId, AuthManager.Instance.DeviceId, organizationId: null);
     }
 
     /// <summary>

@@ -107,7 +107,7 @@ internal sealed class SessionParks
                 if (minutes >= (long)ReportThreshold.TotalMilliseconds)
                 {
                     outcome = Ev.SessionParked(_recordingId, _reason, minutes, _atStart, endedBy,
-                        handedTo: _heldBy == _reason ? null : _heldBy,
+                        heldBy: _heldBy == _reason ? null : _heldBy,
                         refusals: _refusals > 0 ? _refusals : null, refused: _refused);
                 }
                 // The park closes whether or not it was reported, so a later Paused starts a fresh

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using ClientTelemetry;
-using TorvoTec.RecorderCore.Segments;
 
 namespace TorvoTec;
 
@@ -10,7 +9,7 @@ namespace TorvoTec;
 /// There is one mapping per enum and no raw casts, so the app's own numbers never
 /// leak into a vocabulary it does not share.
 /// </summary>
-internal static class TelemetryMap
+internal static partial class TelemetryMap
 {
     /// <summary>The <c>failure_reason</c> an <c>upload_failed</c> was bucketed under.</summary>
     public static UploadFailReason UploadFailReasonFor(ErrorKind kind) => kind switch
@@ -22,7 +21,7 @@ internal static class TelemetryMap
         ErrorKind.Malformed => UploadFailReason.Protocol,
         ErrorKind.RateLimited => UploadFailReason.RateLimit,
         ErrorKind.PayloadTooLarge => UploadFailReason.PayloadTooLarge,
-        ErrorKind.TlsFailure => UploadFailReason.Tls,
+        ErrorKind.Tls => UploadFailReason.Tls,
         ErrorKind.Unknown => UploadFailReason.Unknown,
         _ => UploadFailReason.Unknown,
     };
@@ -36,8 +35,8 @@ internal static class TelemetryMap
             // match. UpdateRequired wins over SessionExpired, and SessionExpired wins over
             // DeviceBlocked.
             if (api.IsUpdateRequired) return BlockReason.UpdateRequired;
-            if (api.IsSessionExpired) return BlockReason.SessionExpired;
-            if (api.IsDeviceOrProfileBlocked) return BlockReason.DeviceBlocked;
+            if (api.IsSessionExpired) return BlockReason.Auth;
+            if (api.IsDeviceOrProfileBlocked) return BlockReason.DeviceBanned;
         }
         return BlockReason.Unknown;
     }
@@ -62,9 +61,9 @@ internal static class TelemetryMap
             // ones. 429 is grouped with server errors.
             return api.StatusCode switch
             {
-                401 => AuthFailureReason.AuthRejected,
+                401 => AuthFailureReason.Revoked,
                 // A 400 or 403 on the auth endpoints is a malformed or refused code or grant.
-                400 or 403 => AuthFailureReason.InvalidGrant,
+                400 or 403 => AuthFailureReason.Invalid,
                 408 => AuthFailureReason.Network,
                 429 or >= 500 => AuthFailureReason.ServerError,
                 _ => AuthFailureReason.Unknown,
@@ -86,24 +85,24 @@ internal static class TelemetryMap
         // Every automatic stop (idle, sleep, lock, logoff, RDP) is one decision
         // the client makes: the machine is no longer in a recordable state.
         "idle" or "system_sleep" or "screen_lock" or "session_logoff"
-            or "session_disconnect" => SessionEndReason.AutoPause,
-        "privacy_mask" => SessionEndReason.PrivacyMask,
+            or "session_disconnect" => SessionEndReason.Idle,
+        "privacy_mask" => SessionEndReason.Privacy,
         "low_disk" => SessionEndReason.LowDisk,
-        "force_update" => SessionEndReason.ForceUpdate,
-        "app_quit" => SessionEndReason.AppShutdown,
+        "force_update" => SessionEndReason.Update,
+        "app_quit" => SessionEndReason.Shutdown,
         // Recording stopped because credentials or the synced config were not
         // trusted. "auth" is a prefix family (see below), so an unforeseen
         // auth code lands there rather than in Unknown.
         "desktop_sync_access_denied" or "recording_paused"
-            => SessionEndReason.AuthLost,
-        "capture_access_denied" => SessionEndReason.CaptureDenied,
-        "capture_failure" => SessionEndReason.CaptureStartFailed,
+            => SessionEndReason.Policy,
+        "capture_access_denied" => SessionEndReason.CaptureLost,
+        "capture_failure" => SessionEndReason.CaptureLost,
         // A topology change and an unsupported topology are one condition
         // viewed from its two sides: display geometry the capture could not use.
         "topology_change" or "unsupported_display_topology"
-            => SessionEndReason.DisplayLost,
+            => SessionEndReason.Topology,
         _ when endReason?.StartsWith("auth", StringComparison.Ordinal) == true
-            => SessionEndReason.AuthLost,
+            => SessionEndReason.Policy,
         // null or a code this build does not know yet.
         _ => SessionEndReason.Unknown,
     };
@@ -120,7 +119,7 @@ internal static class TelemetryMap
             unchecked((int)0x80070005) => CaptureDenialClass.AccessDenied,
             // DXGI_ERROR_ACCESS_DENIED
             unchecked((int)0x887A002B) => CaptureDenialClass.SecondaryWindowAppCaptureDenied,
-            _ => CaptureDenialClass.OtherDenial,
+            _ => CaptureDenialClass.Other,
         };
     }
 
@@ -142,7 +141,7 @@ internal static class TelemetryMap
         }
         if (host.Contains("updates", StringComparison.OrdinalIgnoreCase))
         {
-            return Endpoint.Update;
+            return Endpoint.Updates;
         }
         // "s3" matches anywhere in the host, so any host containing those two letters counts as
         // Storage.
@@ -170,9 +169,9 @@ internal static class TelemetryMap
     /// <summary>The coarse bucket for a recovery attempt number.</summary>
     public static CaptureRecoveryLabel RecoveryAttemptBucket(int attempt) => attempt switch
     {
-        <= 1 => CaptureRecoveryLabel.FirstAttempt,
-        <= 3 => CaptureRecoveryLabel.RetryEarly,
-        _ => CaptureRecoveryLabel.RetrySustained,
+        <= 1 => CaptureRecoveryLabel.Attempt1,
+        <= 3 => CaptureRecoveryLabel.Attempt23,
+        _ => CaptureRecoveryLabel.Attempt4Plus,
     };
 
     /// <summary>
@@ -187,7 +186,7 @@ internal static class TelemetryMap
         Auth.AuthState.SigningIn => AuthState.SigningIn,
         Auth.AuthState.SignedIn => AuthState.SignedIn,
         Auth.AuthState.DeviceBanned or Auth.AuthState.UserBanned
-            or Auth.AuthState.DeviceLinkedToOtherUser => AuthState.DeviceBanned,
+            or Auth.AuthState.DeviceLinkedToOtherUser => AuthState.Blocked,
         _ => throw new System.Diagnostics.UnreachableException(),
     };
 
@@ -199,62 +198,4 @@ internal static class TelemetryMap
         "interrupted" => AudioState.Interrupted,
         _ => AudioState.Off, // Off, Disabled and anything unforeseen
     };
-
-    /// <summary>Which recording core produced this recording, or null when no manifest says.</summary>
-    public static RecordingCore? RecordingCoreFor(IReadOnlyList<SegmentDisplayManifest> displays) =>
-        Agreed(displays, static d => EncoderFactsOf(d.EncoderBackend)?.Core, RecordingCore.Mixed);
-
-    /// <summary>Which encoder implementation produced this recording, or null when no manifest says.</summary>
-    public static EncoderKind? EncoderKindFor(IReadOnlyList<SegmentDisplayManifest> displays) =>
-        Agreed(displays, static d => EncoderFactsOf(d.EncoderBackend)?.Encoder, EncoderKind.Mixed);
-
-    /// <summary>The backend that captured this recording, or null when no manifest says.</summary>
-    public static CaptureSource? CaptureSourceFor(IReadOnlyList<SegmentDisplayManifest> displays) =>
-        Agreed(displays, static d => d.Backend switch
-        {
-            RecorderCore.Capture.CaptureBackendKind.WindowsGraphicsCapture => CaptureSource.WindowsGraphicsCapture,
-            RecorderCore.Capture.CaptureBackendKind.DesktopDuplication => CaptureSource.DesktopDuplication,
-            _ => (CaptureSource?)null,
-        }, CaptureSource.Mixed);
-
-    // Core and encoder are one claim about one implementation, read together
-    // from the manifest's encoder backend. An unlisted value gives null.
-    private static (RecordingCore Core, EncoderKind Encoder)? EncoderFactsOf(string encoderBackend) => encoderBackend switch
-    {
-        "mf_h264_software_cpu_memory" => (RecordingCore.SoftwareMemory, EncoderKind.SoftwareMemory),
-        "mf_h264_hardware_d3d11_texture" => (RecordingCore.HardwareTexture, EncoderKind.HardwareTexture),
-        _ => null,
-    };
-
-    // Combines one fact across a recording's manifests. One agreed value is
-    // returned as is, no value gives null, and a disagreement gives Mixed.
-    private static T? Agreed<T>(
-        IReadOnlyList<SegmentDisplayManifest> displays,
-        Func<SegmentDisplayManifest, T?> fact,
-        T mixed)
-        where T : struct, Enum
-    {
-        T? chosen = null;
-        foreach (var display in displays)
-        {
-            // A manifest with no known value is skipped and does not count as a disagreement. For
-            // example, [Hw, unknown, Hw] gives Hw.
-            if (fact(display) is not { } v)
-            {
-                continue;
-            }
-            // A repeat of the chosen value changes nothing. The first different value after one
-            // has been chosen ends the scan with mixed, for example [Sw, Hw] gives Mixed.
-            if (!Nullable.Equals(chosen, v))
-            {
-                if (chosen is not null)
-                {
-                    return mixed;
-                }
-                chosen = v;
-            }
-        }
-        // This is null when the list is empty or no manifest yields a value.
-        return chosen;
-    }
 }

@@ -12,6 +12,18 @@ public sealed class APIClientException : Exception
     public TimeSpan? RetryAfter { get; }
     internal bool ProofSigned { get; set; }
 
+    public APIClientException(string operation, int statusCode, string responseBody, string? code = null,
+        string? serverMessage = null, TimeSpan? retryAfter = null)
+        : base($"{operation} failed: HTTP {statusCode}{(code is null ? "" : " " + code)}{(serverMessage is null ? "" : ": " + serverMessage)}")
+    {
+        Operation = operation;
+        StatusCode = statusCode;
+        ResponseBody = responseBody;
+        Code = code;
+        ServerMessage = serverMessage;
+        RetryAfter = retryAfter;
+    }
+
     public bool IsSessionExpired
     {
         get

@@ -522,7 +522,7 @@ public sealed class AuthManager
             {
                 Log($"token refresh rejected status={rejected.StatusCode} code={rejected.Code ?? "-"}; signing out");
                 ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.AuthForcedSignout(
-                    ClientTelemetry.SignoutTrigger.DeviceCheckRejected,
+                    ClientTelemetry.SignoutTrigger.RefreshRejected,
                     rejected.StatusCode));
                 // Not awaited. SignOutAsync completes synchronously, and the rethrown refresh
                 // error still reaches this caller.
@@ -677,7 +677,7 @@ public sealed class AuthManager
                 case "linked_to_other_user":
                     // Not an authentication failure: the attempt produced a
                     // definitive answer, held in _lastLinkedEmail.
-                    SetState(AuthState.LinkedToOtherUser, linkedEmail: result.LinkedEmail, operationId: operationId);
+                    SetState(AuthState.DeviceLinkedToOtherUser, linkedEmail: result.LinkedEmail, operationId: operationId);
                     throw new DeviceCheckException(DeviceCheckErrorKind.AlreadyLinked, result.LinkedEmail);
 
                 case "profile_banned":
@@ -1041,7 +1041,7 @@ public sealed class AuthManager
         {
             ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.AuthBanNoticeShown(
                 state == AuthState.UserBanned
-                    ? ClientTelemetry.BanScope.User
+                    ? ClientTelemetry.BanScope.Account
                     : ClientTelemetry.BanScope.Device,
                 banSource.GetValueOrDefault(),
                 noticeKind));
@@ -1055,7 +1055,7 @@ public sealed class AuthManager
         var handlers = StateChanged;
         if (handlers == null) return;
 
-        var args = new AuthStateChangedEventArgs(state, session, notice, linkedEmail, isBanTransition: state != previous && IsBannedState(state));
+        var args = new AuthStateChangedEventArgs(state, session, notice, linkedEmail, EnteredBan: state != previous && IsBannedState(state));
         // Each handler is called separately, so one throwing does not stop the others or the auth
         // flow.
         foreach (var handler in handlers.GetInvocationList().Cast<EventHandler<AuthStateChangedEventArgs>>())

@@ -47,7 +47,7 @@ internal static class CrashDiagnostics
         // routes UI thread faults to ThreadException.
         System.Windows.Forms.Application.SetUnhandledExceptionMode(
             System.Windows.Forms.UnhandledExceptionMode.CatchException);
-        System.Windows.Forms.Application.ThreadException += (_, ex) => Contained(ContainedExceptionSource.WinFormsThread,
+        System.Windows.Forms.Application.ThreadException += (_, ex) => Contained(ContainedExceptionSource.Winforms,
             "winforms_thread_exception", "WINFORMS_THREAD", ex.Exception, ex.Exception);
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {

@@ -230,7 +230,7 @@ internal static class WebView2Health
             {
                 IxvetoLog.App("WebView2 repair failed: bootstrapper process did not start");
                 ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.WebviewRepair(
-                    kind, ClientTelemetry.RepairOutcome.Failure, null, "bootstrapper process did not start"));
+                    kind, ClientTelemetry.RepairOutcome.Failed, null, "bootstrapper process did not start"));
                 return false;
             }
             await Process.WaitForExitAsync(Deadline.Token).ConfigureAwait(false);
@@ -256,7 +256,7 @@ internal static class WebView2Health
                 {
                     IxvetoLog.App($"WebView2 repair succeeded kind={kind} runtime_version={After.LoaderVersion}");
                     ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.WebviewRepair(
-                        kind, ClientTelemetry.RepairOutcome.Success, After.LoaderVersion, BootstrapperNote));
+                        kind, ClientTelemetry.RepairOutcome.Succeeded, After.LoaderVersion, BootstrapperNote));
                     return true;
                 }
 
@@ -265,7 +265,7 @@ internal static class WebView2Health
             }
             IxvetoLog.App($"WebView2 repair failed: runtime still unhealthy after install wait ({WebView2Health.Describe(WebView2Health.Probe())})");
             ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.WebviewRepair(
-                kind, ClientTelemetry.RepairOutcome.Failure, null,
+                kind, ClientTelemetry.RepairOutcome.Failed, null,
                 BootstrapperNote is null
                     ? "runtime still unhealthy after install wait"
                     : $"runtime still unhealthy after install wait; {BootstrapperNote}"));
@@ -275,21 +275,21 @@ internal static class WebView2Health
         {
             IxvetoLog.App("WebView2 repair failed: elevation declined by user");
             ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.WebviewRepair(
-                kind, ClientTelemetry.RepairOutcome.Failure, null, "elevation declined"));
+                kind, ClientTelemetry.RepairOutcome.Failed, null, "elevation declined"));
             return false;
         }
         catch (OperationCanceledException)
         {
             IxvetoLog.App($"WebView2 repair failed: timed out ({WebView2Health.Describe(WebView2Health.Probe())})");
             ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.WebviewRepair(
-                kind, ClientTelemetry.RepairOutcome.Failure, null, "timed out"));
+                kind, ClientTelemetry.RepairOutcome.Failed, null, "timed out"));
             return false;
         }
         catch (Exception Ex)
         {
             IxvetoLog.App($"WebView2 repair failed: {ExceptionDescriber.Describe(Ex)}");
             ClientTelemetry.Telemetry.Emit(ClientTelemetry.Ev.WebviewRepair(
-                kind, ClientTelemetry.RepairOutcome.Failure, null, ExceptionDescriber.Describe(Ex)));
+                kind, ClientTelemetry.RepairOutcome.Failed, null, ExceptionDescriber.Describe(Ex)));
             return false;
         }
         finally

@@ -1,12 +1,4 @@
 namespace TorvoTec.RecorderCore;
 
-/// <summary>
-/// Identifies which recorder core implementation is selected.
-/// </summary>
-public enum RecorderCoreKind
-{
-    Rust,
-    Dotnet
-}
-
+// RecorderCoreKind stands in RecorderCoreKind.cs ({ CpuV1, GpuV2 }, what every caller uses).
 public sealed record RecorderCoreResolution(RecorderCoreKind Kind, string Source);
