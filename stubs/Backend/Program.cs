@@ -1,6 +1,9 @@
 // Stand-in for the product's backend (PROJECT.md, "Stand-ins"): one minimal-API program serving only
 // what the client calls, doing the real work on what it receives. Files live under --data (default: a
 // fresh temp folder). Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -32,4 +35,200 @@ app.MapGet("/win/{file}", (string file) =>
         : Results.NotFound();
 });
 
+// --- Sign-in (a plain stand-in), the desktop functions, and the test's own controls -------------------
+// State lives in memory for the process: users by email, codes bound to their PKCE challenge, the tokens
+// handed out, devices, consents. Bans, the version floor and the recording pause change only through
+// /test/* calls.
+var state = new BackendState();
+
+app.MapGet("/auth/v1/authorize", (string redirect_to, string code_challenge, string? code_challenge_method) =>
+{
+    if (code_challenge_method != "S256") return Results.BadRequest(new { error = "invalid_request" });
+    var code = state.IssueCode(state.BrowserUser, code_challenge);
+    return Results.Redirect(redirect_to + (redirect_to.Contains('?') ? "&" : "?") + "code=" + Uri.EscapeDataString(code));
+});
+
+app.MapPost("/auth/v1/token", async (HttpRequest req, string grant_type) =>
+{
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    var root = body.RootElement;
+    var user = grant_type switch
+    {
+        "pkce" => state.RedeemCode(Str(root, "auth_code"), Str(root, "code_verifier")),
+        "refresh_token" => state.RedeemRefresh(Str(root, "refresh_token")),
+        _ => null,
+    };
+    if (user is null) return Results.Json(new { error = "invalid_grant", error_description = "the grant is not valid" }, statusCode: 400);
+    var (access, refresh) = state.IssueTokens(user);
+    return Results.Json(new { access_token = access, refresh_token = refresh, expires_in = 3600, token_type = "bearer", user = new { id = user.Id, email = user.Email } });
+});
+
+app.MapPost("/functions/v1/desktop-v2-check-version", async (HttpRequest req) =>
+{
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    var floor = state.MinVersion;
+    if (floor is not null && Version.TryParse(Str(body.RootElement, "app_version"), out var v) && v < Version.Parse(floor))
+        return Results.Json(new { error = new { code = "update_required", message = "this version is below the minimum", min_version = floor } }, statusCode: 426);
+    return Results.Json(new { status = "ok" });
+});
+
+app.MapPost("/functions/v1/desktop-v2-complete-signin", (HttpRequest req) => state.Authorized(req, user =>
+    state.ProfileBans.Contains(user.Email)
+        ? Results.Json(new { status = "profile_banned", notice = new { kind = "profile_ban" } })
+        : Results.Json(new { status = "ok" })));
+
+app.MapPost("/functions/v1/desktop-v2-register-device", (HttpRequest req) => state.Authorized(req, async user =>
+{
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    var root = body.RootElement;
+    var hardware = Str(root, "hardware_uuid") ?? Str(root, "machine_guid");
+    if (hardware is null) return Results.Json(new { error = new { code = "invalid_request", message = "hardware_uuid or machine_guid is required" } }, statusCode: 400);
+    var device = state.Devices.GetOrAdd(hardware, _ => new Device(Guid.NewGuid().ToString(), user.Email));
+    if (state.DeviceBans.Contains(hardware)) return Results.Json(new { status = "device_banned", device_id = device.Id, notice = new { kind = "device_ban" } });
+    if (device.OwnerEmail != user.Email) return Results.Json(new { status = "linked_to_other_user", linked_email = device.OwnerEmail });
+    var keyStatus = Str(root, "public_key") is null ? "absent" : req.Headers.ContainsKey("x-device-signature") ? "enrolled" : "absent";
+    return Results.Json(new { status = "ok", device_id = device.Id, key_status = keyStatus });
+}));
+
+app.MapPost("/functions/v1/desktop-v2-consent", (HttpRequest req) => state.Authorized(req, async user =>
+{
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    var type = Str(body.RootElement, "document_type");
+    if (type is null || Str(body.RootElement, "document_version") is not { } version) return Results.BadRequest(new { error = new { code = "invalid_request" } });
+    state.Consents.Add((user.Email, type, version));
+    return Results.Json(new { recorded = true });
+}));
+
+app.MapPost("/functions/v1/desktop-v2-sync", (HttpRequest req) => state.Authorized(req, user =>
+{
+    var pause = state.Pause;
+    return Results.Json(new
+    {
+        has_config = true,
+        config_version = state.ConfigVersion,
+        config = state.Config,
+        synced_at = DateTimeOffset.UtcNow,
+        next_sync_after_seconds = 90,
+        status = "synced",
+        recording = new { paused = pause is not null, pause_id = pause?.PauseId, since = pause?.Since },
+    });
+}));
+
+app.MapPost("/functions/v1/desktop-dashboard", (HttpRequest req) => state.Authorized(req, async user =>
+{
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    return Str(body.RootElement, "action") switch
+    {
+        "get_dashboard" => Results.Json(new
+        {
+            user = new { id = user.Id, email = user.Email },
+            devices = state.Devices.Values.Count(d => d.OwnerEmail == user.Email),
+            consents = state.Consents.Count(c => c.Email == user.Email),
+            recording_paused = state.Pause is not null,
+        }),
+        "get_referral" => Results.Json(new { code = user.Id[..8], referrals = 0 }),
+        var other => Results.Json(new { error = new { code = "unknown_action", message = other } }, statusCode: 400),
+    };
+}));
+
+// DNS over HTTPS (JSON API) answered from the test's own table; unknown names are NXDOMAIN. Its field
+// names are case-exact ("Status", "Answer"), unlike the web default's camelCase.
+var dnsJson = new JsonSerializerOptions();
+app.MapGet("/dns-query", (string name) => state.Dns.TryGetValue(name.TrimEnd('.'), out var ip)
+    ? Results.Json(new { Status = 0, Answer = new[] { new { name, type = 1, TTL = 60, data = ip } } }, dnsJson)
+    : Results.Json(new { Status = 3 }, dnsJson));
+
+app.MapPost("/test/browser-user", (TestUser u) => { state.BrowserUser = state.User(u.Email); return Results.Ok(); });
+app.MapPost("/test/ban-profile", (TestUser u) => { state.ProfileBans.Add(u.Email); return Results.Ok(); });
+app.MapPost("/test/ban-device", (TestDevice d) => { state.DeviceBans.Add(d.Hardware); return Results.Ok(); });
+app.MapPost("/test/version-floor", (TestFloor f) => { state.MinVersion = f.MinVersion; return Results.Ok(); });
+app.MapPost("/test/recording-pause", (TestPause p) => { state.Pause = p.Paused ? new Pause(p.PauseId, DateTimeOffset.UtcNow) : null; return Results.Ok(); });
+app.MapPost("/test/config", async (HttpRequest req) =>
+{
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    state.Config = body.RootElement.Clone();
+    state.ConfigVersion++;
+    return Results.Ok(new { config_version = state.ConfigVersion });
+});
+app.MapPost("/test/dns", (TestDns d) => { state.Dns[d.Name] = d.Address; return Results.Ok(); });
+app.MapGet("/test/consents", () => Results.Json(state.Consents.Select(c => new { email = c.Email, document_type = c.Type, document_version = c.Version })));
+
 app.Run();
+
+static string? Str(JsonElement e, string name) =>
+    e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+sealed record User(string Id, string Email);
+sealed record Device(string Id, string OwnerEmail);
+sealed record Pause(long PauseId, DateTimeOffset Since);
+sealed record TestUser(string Email);
+sealed record TestDevice(string Hardware);
+sealed record TestFloor(string? MinVersion);
+sealed record TestPause(bool Paused, long PauseId);
+sealed record TestDns(string Name, string Address);
+
+sealed class BackendState
+{
+    private readonly ConcurrentDictionary<string, User> _users = new();
+    private readonly ConcurrentDictionary<string, (User User, string Challenge)> _codes = new();
+    private readonly ConcurrentDictionary<string, User> _access = new();
+    private readonly ConcurrentDictionary<string, User> _refresh = new();
+
+    public BackendState() => BrowserUser = User("user@example.test");
+
+    public User BrowserUser { get; set; }
+    public ConcurrentDictionary<string, Device> Devices { get; } = new();
+    public ConcurrentBag<string> ProfileBans { get; } = new();
+    public ConcurrentBag<string> DeviceBans { get; } = new();
+    public ConcurrentBag<(string Email, string Type, string Version)> Consents { get; } = new();
+    public ConcurrentDictionary<string, string> Dns { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public string? MinVersion { get; set; }
+    public Pause? Pause { get; set; }
+    public long ConfigVersion { get; set; } = 1;
+    public JsonElement Config { get; set; } = JsonDocument.Parse("""
+        {"video":{"bits_per_pixel_per_second":0.1,"min_mbps":1.0,"max_mbps":8.0},"video_source":"served",
+         "feature_flags":{"system_audio":false},"recorder_core_source":"global_default","upload_policy":{},
+         "masking":{"mode":"default"},"telemetry":{"level":"standard","upload_interval_s":1800},"logging_enabled":true}
+        """).RootElement.Clone();
+
+    public User User(string email) => _users.GetOrAdd(email, e => new User(Guid.NewGuid().ToString(), e));
+
+    public string IssueCode(User user, string challenge)
+    {
+        var code = Token();
+        _codes[code] = (user, challenge);
+        return code;
+    }
+
+    /// <summary>A code is good once, and only with the verifier whose S256 hash it was issued for.</summary>
+    public User? RedeemCode(string? code, string? verifier)
+    {
+        if (code is null || verifier is null || !_codes.TryRemove(code, out var issued)) return null;
+        var hash = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return hash == issued.Challenge ? issued.User : null;
+    }
+
+    /// <summary>A refresh token is good once: redeeming it rotates the pair.</summary>
+    public User? RedeemRefresh(string? refresh) => refresh is not null && _refresh.TryRemove(refresh, out var user) ? user : null;
+
+    public (string Access, string Refresh) IssueTokens(User user)
+    {
+        var (access, refresh) = (Token(), Token());
+        _access[access] = user;
+        _refresh[refresh] = user;
+        return (access, refresh);
+    }
+
+    public async Task<IResult> Authorized(HttpRequest req, Func<User, Task<IResult>> answer)
+    {
+        var header = req.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ") && _access.TryGetValue(header[7..], out var user)
+            ? await answer(user)
+            : Results.Json(new { error = new { code = "unauthorized", message = "a valid session is required" } }, statusCode: 401);
+    }
+
+    public Task<IResult> Authorized(HttpRequest req, Func<User, IResult> answer) => Authorized(req, u => Task.FromResult(answer(u)));
+
+    private static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+}
+

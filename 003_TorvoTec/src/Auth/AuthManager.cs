@@ -165,7 +165,7 @@ public sealed class AuthManager
 
             _api.SetAccessToken(session.AccessToken);
             Log($"op={operationId} restore: completing device-verified sign-in");
-            await CompleteDeviceVerifiedSignInAsync(session, operationId).ConfigureAwait(false);
+            await CompleteDeviceVerifiedSignInAsync(session, operationId, ClientTelemetry.BanNoticeSource.Launch).ConfigureAwait(false);
         }
         catch (DeviceCheckException ex) when (IsTerminalDeviceCheck(ex.Kind))
         {
@@ -306,7 +306,7 @@ public sealed class AuthManager
 
             _api.SetAccessToken(session.AccessToken);
             Log($"op={operationId} sign-in: completing device-verified sign-in");
-            await CompleteDeviceVerifiedSignInAsync(session, operationId).ConfigureAwait(false);
+            await CompleteDeviceVerifiedSignInAsync(session, operationId, ClientTelemetry.BanNoticeSource.SignIn).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -718,7 +718,7 @@ public sealed class AuthManager
         ex.StatusCode is 400 or 403 && ex.Code is "device_proof_invalid" or "device_key_mismatch"
             or "invalid_device_proof" or "device_proof_required";
 
-    private async Task CompleteProfileSignInAsync(UserSessionSummary session, int operationId)
+    private async Task CompleteProfileSignInAsync(UserSessionSummary session, int operationId, ClientTelemetry.BanNoticeSource source)
     {
         Log($"op={operationId} profile-check: calling desktop-v2-complete-signin user_id={session.UserId}");
         var response = await _api.CompleteSignInAsync().ConfigureAwait(false);
@@ -731,7 +731,7 @@ public sealed class AuthManager
                 return;
             case "profile_banned":
                 SetState(AuthState.UserBanned, notice: response.Notice, operationId: operationId,
-                    banSource: ClientTelemetry.BanNoticeSource.Launch, banSession: session);
+                    banSource: source, banSession: session);
                 throw new DeviceCheckException(DeviceCheckErrorKind.UserBanned, NoticeKind(response.Notice));
             case "signup_disabled":
                 throw new SignupPausedException();
@@ -740,7 +740,7 @@ public sealed class AuthManager
         }
     }
 
-    private async Task CompleteDeviceVerifiedSignInAsync(UserSessionSummary session, int operationId)
+    private async Task CompleteDeviceVerifiedSignInAsync(UserSessionSummary session, int operationId, ClientTelemetry.BanNoticeSource source)
     {
         // Re-checked after every await, because each step can outlive a newer operation. Nothing
         // is committed until all of them pass.
@@ -753,7 +753,7 @@ public sealed class AuthManager
         Log($"op={operationId} complete-sign-in: starting profile bootstrap");
         // First, because the device registration below needs the user profile
         // that this call creates for a first-time sign-in.
-        await CompleteProfileSignInAsync(session, operationId).ConfigureAwait(false);
+        await CompleteProfileSignInAsync(session, operationId, source).ConfigureAwait(false);
         if (!IsCurrentOperation(operationId))
         {
             Log($"op={operationId} complete-sign-in: ignored after profile bootstrap because a newer auth operation exists");
@@ -761,7 +761,7 @@ public sealed class AuthManager
         }
 
         Log($"op={operationId} complete-sign-in: starting device registration");
-        var deviceCheck = await RegisterDeviceAsync(session, operationId, ClientTelemetry.BanNoticeSource.Launch).ConfigureAwait(false);
+        var deviceCheck = await RegisterDeviceAsync(session, operationId, source).ConfigureAwait(false);
         if (!IsCurrentOperation(operationId))
         {
             Log($"op={operationId} complete-sign-in: ignored after device check because a newer auth operation exists");

@@ -96,6 +96,9 @@ internal static class IxvetoRunStateTracker
         });
     }
 
+    /// <summary>The previous run's record as it stands on disk, before this run writes its own.</summary>
+    internal static RunState? ReadPrevious() => ReadState();
+
     private static System.Threading.Timer? _heartbeat;
 
     public static void StartHeartbeat()
@@ -216,7 +219,7 @@ internal static class IxvetoRunStateTracker
         return clean.Length <= max ? clean : clean[..max] + "...";
     }
 
-    private sealed record RunState
+    internal sealed record RunState
     {
         [JsonPropertyName("run_id")]
         public string? RunId { get; init; }

@@ -1,0 +1,253 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using ClientTelemetry;
+using DesktopUpdates;
+using TorvoTec.Auth;
+using TorvoTec.Diagnostics;
+using TorvoTec.Net;
+using TorvoTec.Sync;
+using TorvoTec.Tests.Support;
+using TorvoTec.Update;
+using AuthState = TorvoTec.Auth.AuthState;
+
+namespace TorvoTec.Tests.App;
+
+public sealed class AppServicesTests : IDisposable
+{
+    private readonly BackendServer _backend = new();
+    private readonly string _dir = TempDir.New();
+
+    public AppServicesTests()
+    {
+        Environment.SetEnvironmentVariable("IXVETO_SUPABASE_URL", _backend.BaseUrl.ToString().TrimEnd('/'));
+        Environment.SetEnvironmentVariable("IXVETO_UPDATE_FEED_URL", new Uri(_backend.BaseUrl, "/win").ToString());
+        Environment.SetEnvironmentVariable("IXVETO_LOOPBACK_AUTH_REDIRECT_URL", $"http://127.0.0.1:{FreePort()}/auth/callback");
+    }
+
+    public void Dispose() => _backend.Dispose();
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private Task Post(string path, object body) => _backend.Http.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
+
+    /// <summary>The browser's part: follows the authorize URL and its redirect to the app's loopback callback.</summary>
+    private static void Browser(string url) => _ = new HttpClient().GetAsync(url);
+
+    /// <summary>A session for the browser's user, through the app's own client: authorize, then the PKCE exchange.</summary>
+    private async Task<(APIClient Api, SupabaseTokenResponse Session)> SignedInClient(string email)
+    {
+        await Post("/test/browser-user", new { email });
+        var verifier = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        using var noRedirect = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _backend.BaseUrl };
+        var answer = await noRedirect.GetAsync($"/auth/v1/authorize?provider=google&redirect_to=http%3A%2F%2F127.0.0.1%2Fcb&code_challenge={challenge}&code_challenge_method=S256");
+        var code = answer.Headers.Location!.Query.Split("code=")[1];
+        var api = new APIClient();
+        var session = await api.ExchangePkceCodeAsync(code, verifier);
+        api.SetAccessToken(session.AccessToken);
+        return (api, session);
+    }
+
+    [Fact]
+    public async Task Browser_sign_in_exchanges_the_code_passes_the_profile_check_and_stops_at_the_missing_hardware_id()
+    {
+        await Post("/test/browser-user", new { email = "alice@example.test" });
+        var states = new List<AuthState>();
+        AuthManager.Instance.StateChanged += (_, e) => states.Add(e.State);
+
+        var error = await Assert.ThrowsAsync<DeviceCheckException>(() => AuthManager.Instance.BeginSignInAsync(Browser, CancellationToken.None));
+
+        // No WMI hardware UUID and no MachineGuid here: registration refuses locally, after the code
+        // exchange and the profile check succeeded, and nothing is committed.
+        Assert.Equal(DeviceCheckErrorKind.NoHardwareUuid, error.Kind);
+        Assert.Equal(AuthState.SignedOut, AuthManager.Instance.State);
+        Assert.Null(AuthManager.Instance.Session);
+        Assert.Equal(new[] { AuthState.SigningIn, AuthState.SignedOut }, states.TakeLast(2));
+    }
+
+    [Fact]
+    public async Task Profile_ban_refuses_the_session_at_sign_in()
+    {
+        await Post("/test/browser-user", new { email = "banned@example.test" });
+        await Post("/test/ban-profile", new { email = "banned@example.test" });
+
+        var error = await Assert.ThrowsAsync<DeviceCheckException>(() => AuthManager.Instance.BeginSignInAsync(Browser, CancellationToken.None));
+
+        Assert.Equal(DeviceCheckErrorKind.UserBanned, error.Kind);
+        Assert.Equal(AuthState.UserBanned, AuthManager.Instance.State);
+        Assert.Equal("profile_ban", AuthManager.NoticeKind(AuthManager.Instance.LastBanNotice));
+        Assert.Null(AuthManager.Instance.Session);
+    }
+
+    [Fact]
+    public async Task Refresh_rotates_the_grant_and_a_refused_refresh_is_a_sign_out_status()
+    {
+        var (api, session) = await SignedInClient("bob@example.test");
+        var rotated = await api.RefreshTokenAsync(session.RefreshToken, CancellationToken.None);
+        Assert.NotEqual(session.AccessToken, rotated.AccessToken);
+
+        // The spent grant is refused with 400: the status the token path answers with a sign-out.
+        var refused = await Assert.ThrowsAsync<APIClientException>(() => api.RefreshTokenAsync(session.RefreshToken, CancellationToken.None));
+        Assert.Equal(400, refused.StatusCode);
+        Assert.Equal("invalid_grant", refused.Code);
+        Assert.False(refused.IsRetryable);
+    }
+
+    [Fact]
+    public async Task Consent_is_recorded_for_the_signed_in_user()
+    {
+        var (api, session) = await SignedInClient("carol@example.test");
+        var recorder = new ConsentRecorder(() => session.User!.Id, e => api.RecordConsentAsync(e.DocumentType, e.DocumentVersion, e.AgeConfirmed, null), () => { });
+        recorder.Enqueue(session.User!.Id!, ConsentRecorder.OnboardingDocuments);
+        await recorder.FlushAsync();
+
+        var recorded = JsonDocument.Parse(await _backend.Http.GetStringAsync("/test/consents")).RootElement.EnumerateArray()
+            .Where(c => c.GetProperty("email").GetString() == "carol@example.test")
+            .Select(c => c.GetProperty("document_type").GetString()).Order().ToArray();
+        Assert.Equal(new[] { "privacy_policy", "tos" }, recorded);
+        Assert.DoesNotContain(TorvoTec.Settings.UserSettings.Current.PendingConsents, c => c.UserId == session.User!.Id);
+    }
+
+    [Fact]
+    public async Task Dashboard_action_returns_the_servers_json()
+    {
+        var (api, _) = await SignedInClient("dave@example.test");
+        var dashboard = await api.PostDashboardActionAsync("get_dashboard", new { include_communications = false }, CancellationToken.None, null);
+        Assert.Equal("dave@example.test", dashboard.GetProperty("user").GetProperty("email").GetString());
+
+        var unknown = await Assert.ThrowsAsync<APIClientException>(() => api.PostDashboardActionAsync("no_such_action", new { }, CancellationToken.None, null));
+        Assert.Equal("unknown_action", unknown.Code);
+    }
+
+    [Fact]
+    public async Task Desktop_config_is_synced_cached_and_seeded_into_the_policies()
+    {
+        var (api, session) = await SignedInClient("erin@example.test");
+        await Post("/test/config", new
+        {
+            video = new { bits_per_pixel_per_second = 0.12, min_mbps = 2.0, max_mbps = 6.0 },
+            feature_flags = new { system_audio = true, capture_recovery = new { denied_hold_seconds = -5 } },
+            upload_policy = new { },
+            masking = new { mode = "strict", blocked_apps = new[] { " secret.exe ", "secret.exe" } },
+            telemetry = new { level = "verbose" },
+            logging_enabled = true,
+        });
+        await Post("/test/recording-pause", new { paused = true, pauseId = 7 });
+        var cachePath = Path.Combine(_dir, "desktop_config.json");
+        var sync = new DesktopSyncClient(api, () => session.User!.Id, () => null, new DesktopConfigCache(cachePath));
+        RecordingPause.Initialize(() => session.User!.Id, Path.Combine(_dir, "recording_pause.json"));
+
+        var snapshot = await sync.SyncOnceAsync(CancellationToken.None);
+
+        Assert.Equal(DesktopSyncStatuses.Synced, snapshot.Status);
+        Assert.Equal(2, snapshot.ConfigVersion);
+        Assert.Equal(2, new DesktopConfigCache(cachePath).Load()!.ConfigVersion);
+        Assert.True(DesktopFeatureFlags.Seeded.SystemAudio);
+        Assert.Null(DesktopFeatureFlags.Seeded.CaptureRecovery!.DeniedHoldSeconds);
+        Assert.Equal(new[] { "secret.exe" }, DesktopMaskingPolicy.Seeded.BlockedApps);
+        Assert.Equal((true, SystemAudio.SystemAudioPolicy.SourceServed), SystemAudio.SystemAudioPolicy.SnapshotForOpen());
+        Assert.True(RecordingPause.IsPaused);
+        Assert.Equal(7, RecordingPause.PauseId);
+        SystemAudio.SystemAudioPolicy.Apply(null);
+    }
+
+    [Fact]
+    public async Task Version_floor_from_the_check_makes_the_update_required()
+    {
+        await Post("/test/version-floor", new { minVersion = "99.0.0" });
+        var enteredBelowFloor = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var host = new AppUpdateHost(() => { enteredBelowFloor.TrySetResult(); return Task.CompletedTask; }, () => { },
+            (_, _) => Task.FromResult(false), () => { }, _ => Task.CompletedTask, () => false, _ => { }, () => { }) { IsShuttingDown = true };
+        using var service = AppUpdates.Create(host);
+
+        var (status, error) = await APIClient.CheckVersionResultAsync();
+
+        Assert.Equal(UpdateCheckStatus.UpdateRequired, status);
+        Assert.Null(error);
+        Assert.True(AppUpdates.IsBelowFloor);
+        Assert.Equal("99.0.0", service.Floor.MinVersion);
+        await enteredBelowFloor.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task Dns_fallback_uses_the_last_good_address_then_dns_over_https()
+    {
+        TestEnvironment.PointDohAt(_backend.BaseUrl);
+        await Post("/test/dns", new { name = "feed.torvotec.test", address = "127.0.0.1" });
+        var localDnsUp = true;
+        var resolver = new DnsFallbackResolver(new DnsLastGoodCache(), host => host.EndsWith(".torvotec.test"),
+            (host, ct) => localDnsUp ? ResilientDns.ResolveAsync("127.0.0.1", ct) : throw new SocketException((int)SocketError.HostNotFound),
+            ResilientDns.ConnectAsync, (host, port, ct) => throw new InvalidOperationException("not a platform host"), ResilientDns.DohFetchAsync);
+        var port = _backend.BaseUrl.Port;
+
+        await Answers(await resolver.GetConnectionAsync("api.torvotec.test", port, CancellationToken.None));
+        localDnsUp = false;
+        // The host that connected before connects again on its last-good address.
+        await Answers(await resolver.GetConnectionAsync("api.torvotec.test", port, CancellationToken.None));
+        // A host never seen is found over DNS over HTTPS.
+        await Answers(await resolver.GetConnectionAsync("feed.torvotec.test", port, CancellationToken.None));
+        // Neither way knows this one: the local resolver's own error comes back.
+        await Assert.ThrowsAsync<SocketException>(async () => await resolver.GetConnectionAsync("gone.torvotec.test", port, CancellationToken.None));
+        TestEnvironment.PointDohAt(new Uri("http://127.0.0.1:9"));
+    }
+
+    private static async Task Answers(Stream connection)
+    {
+        await using var stream = connection;
+        await stream.WriteAsync("GET /nothing HTTP/1.1\r\nHost: x\r\nConnection: close\r\n\r\n"u8.ToArray());
+        var buffer = new byte[12];
+        await stream.ReadExactlyAsync(buffer);
+        Assert.StartsWith("HTTP/1.1 ", Encoding.ASCII.GetString(buffer));
+    }
+
+    [Fact]
+    public void Crash_recorded_by_the_run_state_tracker_is_reported_on_the_next_start()
+    {
+        var sent = new List<string>();
+        Telemetry.ApplyConfig(new TelemetryConfigWire { Level = "standard" }, loggingEnabled: true);
+        Telemetry.Start(new TelemetryHost("torvotec", "1.0.0", "windows", TempDir.New(), new Uri("http://ingest.test/v1/batches"), _ => ValueTask.FromResult<string?>("tok"))
+        {
+            HttpHandler = new CapturingHandler(sent),
+        });
+        try
+        {
+            Telemetry.SetIdentity("user-1", "device-1");
+            IxvetoRunStateTracker.MarkStarted(["--background"]);
+            IxvetoRunStateTracker.MarkMilestone("recording");
+            IxvetoRunStateTracker.MarkFatal("unhandled_exception", new InvalidOperationException("boom"));
+
+            PostCrashReporter.ReportPreviousCrashIfAny();
+            Telemetry.Drain(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            Telemetry.Stop();
+        }
+        var crash = sent.Select(b => JsonDocument.Parse(b).RootElement).SelectMany(b => b.GetProperty("events").EnumerateArray())
+            .Single(e => e.GetProperty("name").GetString() == "app.crashed");
+        Assert.Equal("unhandled_exception", crash.GetProperty("attrs").GetProperty("crash_kind").GetString());
+        Assert.Equal("System.InvalidOperationException", crash.GetProperty("attrs").GetProperty("exception_type").GetString());
+        Assert.Equal("recording", crash.GetProperty("attrs").GetProperty("milestone").GetString());
+    }
+
+    private sealed class CapturingHandler(List<string> sent) : HttpMessageHandler
+    {
+        protected override HttpResponseMessage Send(HttpRequestMessage request, CancellationToken ct)
+        {
+            sent.Add(request.Content!.ReadAsStringAsync(ct).GetAwaiter().GetResult());
+            return new HttpResponseMessage(HttpStatusCode.OK);
+        }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => Task.FromResult(Send(request, ct));
+    }
+}
