@@ -50,7 +50,7 @@ internal class Program
             SeedDesktopConfigFromCache();
             // Telemetry starts disabled; sending is switched on only once this process is known to
             // be the primary instance.
-            IxvetoTelemetry.Start(enabled: false);
+            IxvetoTelemetry.Start(sendEnabled: false);
 
             // Update hooks run here, after logging and telemetry config are seeded, so hook
             // activity is captured with the cached settings.

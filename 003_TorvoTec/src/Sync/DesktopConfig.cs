@@ -52,7 +52,6 @@ public sealed record DesktopFeatureFlags
     public static DesktopFeatureFlags Seeded { get; set; } = Defaults;
 
     [JsonPropertyName("system_audio")] public bool? SystemAudio { get; init; }
-    [JsonPropertyName("h264_high_profile")] public bool? H264HighProfile { get; init; }
     [JsonPropertyName("capture_recovery")] public CaptureRecoveryFlags? CaptureRecovery { get; init; }
 
     /// <summary>A negative hold means none was served.</summary>
@@ -101,14 +100,15 @@ public sealed class DesktopConfigCache
 /// </summary>
 internal sealed class DesktopSyncClient
 {
-    private readonly APIClient _api;
+    private readonly Func<CancellationToken, Task<string>> _token;
     private readonly Func<string?> _userId;
     private readonly Func<string?> _deviceId;
     private readonly DesktopConfigCache _cache;
 
-    public DesktopSyncClient(APIClient api, Func<string?> userId, Func<string?> deviceId, DesktopConfigCache cache)
+    /// <param name="token">The signed-in session's access token for each sync (the app's AuthManager).</param>
+    public DesktopSyncClient(Func<CancellationToken, Task<string>> token, Func<string?> userId, Func<string?> deviceId, DesktopConfigCache cache)
     {
-        _api = api;
+        _token = token;
         _userId = userId;
         _deviceId = deviceId;
         _cache = cache;
@@ -132,7 +132,9 @@ internal sealed class DesktopSyncClient
         DesktopSyncSnapshot snapshot;
         try
         {
-            var answer = await _api.SyncAsync(_deviceId(), Last.ConfigVersion, ct).ConfigureAwait(false);
+            var api = new APIClient();
+            api.SetAccessToken(await _token(ct).ConfigureAwait(false));
+            var answer = await api.SyncAsync(_deviceId(), Last.ConfigVersion, ct).ConfigureAwait(false);
             snapshot = answer.Deserialize<DesktopSyncSnapshot>() ?? new DesktopSyncSnapshot();
             snapshot = snapshot with { Status = DesktopSyncStatuses.Synced, SyncedAt = DateTimeOffset.UtcNow, LastError = null };
             if (snapshot.HasConfig)
@@ -154,8 +156,8 @@ internal sealed class DesktopSyncClient
         {
             snapshot = Last with { Status = DesktopSyncStatuses.AccessDenied, LastError = ex.Code ?? ex.Message };
         }
-        catch (Exception ex) when (ex is APIClientException or HttpRequestException or JsonException
-            || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        catch (Exception ex) when (ex is APIClientException or HttpRequestException or JsonException or IOException
+            or InvalidOperationException || (ex is OperationCanceledException && !ct.IsCancellationRequested))
         {
             snapshot = Last with { Status = DesktopSyncStatuses.Error, LastError = ex.Message };
         }

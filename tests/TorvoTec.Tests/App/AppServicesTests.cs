@@ -132,7 +132,7 @@ public sealed class AppServicesTests : IDisposable
     [Fact]
     public async Task Desktop_config_is_synced_cached_and_seeded_into_the_policies()
     {
-        var (api, session) = await SignedInClient("erin@example.test");
+        var (_, session) = await SignedInClient("erin@example.test");
         await Post("/test/config", new
         {
             video = new { bits_per_pixel_per_second = 0.12, min_mbps = 2.0, max_mbps = 6.0 },
@@ -144,7 +144,7 @@ public sealed class AppServicesTests : IDisposable
         });
         await Post("/test/recording-pause", new { paused = true, pauseId = 7 });
         var cachePath = Path.Combine(_dir, "desktop_config.json");
-        var sync = new DesktopSyncClient(api, () => session.User!.Id, () => null, new DesktopConfigCache(cachePath));
+        var sync = new DesktopSyncClient(_ => Task.FromResult(session.AccessToken), () => session.User!.Id, () => null, new DesktopConfigCache(cachePath));
         RecordingPause.Initialize(() => session.User!.Id, Path.Combine(_dir, "recording_pause.json"));
 
         var snapshot = await sync.SyncOnceAsync(CancellationToken.None);
