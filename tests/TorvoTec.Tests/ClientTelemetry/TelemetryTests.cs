@@ -10,7 +10,14 @@ public sealed class TelemetryTests : IDisposable
     private readonly string _state = TempDir.New();
     private readonly List<JsonDocument> _sent = new();
 
-    public TelemetryTests() => Telemetry.ApplyConfig(new TelemetryConfigWire { Level = "standard" }, loggingEnabled: true);
+    public TelemetryTests()
+    {
+        Telemetry.ApplyConfig(new TelemetryConfigWire { Level = "standard" }, loggingEnabled: true);
+        // Events other parts emitted while no run was started wait in the shared intake; a throwaway
+        // run takes them, so each test sees only its own.
+        Telemetry.Start(new TelemetryHost("torvotec", "1.2.3", "windows", TempDir.New(), new Uri("http://127.0.0.1:9/"), _ => ValueTask.FromResult<string?>(null)) { SendEnabled = false });
+        Telemetry.Stop();
+    }
 
     public void Dispose() => Telemetry.Stop();
 
