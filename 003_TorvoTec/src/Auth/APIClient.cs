@@ -133,14 +133,7 @@ public sealed class APIClient
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(requestTimeout ?? DefaultRequestTimeout);
-        ResilientDns.RegisterEndpointHost(new Uri(url).Host);
-        using var request = new HttpRequestMessage(HttpMethod.Post, url)
-        {
-            Content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(body, Json)),
-        };
-        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-        request.Headers.TryAddWithoutValidation("apikey", AppConfig.SupabasePublishableKey);
-        if (bearer && _accessToken is { } token) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        using var request = Request(url, JsonSerializer.SerializeToUtf8Bytes(body, Json), bearer);
         using var response = await Http.SendAsync(request, timeout.Token).ConfigureAwait(false);
         var text = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw Refusal(operation, response, text);
@@ -153,11 +146,7 @@ public sealed class APIClient
         DeviceProof.Headers headers = default;
         var signed = proof is not null && proof.TrySign(out headers);
         if (proof is not null && !signed && proof.MustSign) throw new ProofUnavailableException();
-        ResilientDns.RegisterEndpointHost(new Uri(url).Host);
-        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new ByteArrayContent(body) };
-        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-        request.Headers.TryAddWithoutValidation("apikey", AppConfig.SupabasePublishableKey);
-        if (_accessToken is { } token) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var request = Request(url, body, bearer: true);
         if (signed)
         {
             request.Headers.TryAddWithoutValidation(AppConfig.DeviceKeyIdHeader, headers.KeyId);
@@ -166,6 +155,17 @@ public sealed class APIClient
         }
         var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
         return new ProofSent(response, signed, signed ? headers.KeyId : null);
+    }
+
+    /// <summary>A JSON POST to a platform host, with the bearer when asked for and one is set.</summary>
+    private HttpRequestMessage Request(string url, byte[] body, bool bearer)
+    {
+        ResilientDns.RegisterEndpointHost(new Uri(url).Host);
+        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new ByteArrayContent(body) };
+        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+        request.Headers.TryAddWithoutValidation("apikey", AppConfig.SupabasePublishableKey);
+        if (bearer && _accessToken is { } token) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return request;
     }
 
     /// <summary>

@@ -109,7 +109,12 @@ public sealed class AppServicesTests : IDisposable
         var (api, session) = await SignedInClient("carol@example.test");
         var recorder = new ConsentRecorder(() => session.User!.Id, e => api.RecordConsentAsync(e.DocumentType, e.DocumentVersion, e.AgeConfirmed, null), () => { });
         recorder.Enqueue(session.User!.Id!, ConsentRecorder.OnboardingDocuments);
-        await recorder.FlushAsync();
+        // Enqueue flushes in the background; a flush that finds one running leaves the queue to it.
+        for (var i = 0; i < 200 && TorvoTec.Settings.UserSettings.Current.PendingConsents.Any(c => c.UserId == session.User!.Id); i++)
+        {
+            await recorder.FlushAsync();
+            await Task.Delay(50);
+        }
 
         var recorded = JsonDocument.Parse(await _backend.Http.GetStringAsync("/test/consents")).RootElement.EnumerateArray()
             .Where(c => c.GetProperty("email").GetString() == "carol@example.test")
