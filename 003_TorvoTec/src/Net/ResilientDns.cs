@@ -38,27 +38,19 @@ internal static class ResilientDns
     internal static async ValueTask<IPAddress[]> ResolveAsync(string host, CancellationToken ct) =>
         await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false);
 
-    internal static async ValueTask<Stream> ConnectAsync(IPAddress[] addresses, int port, CancellationToken ct)
-    {
-        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-        try
-        {
-            await socket.ConnectAsync(addresses, port, ct).ConfigureAwait(false);
-            return new NetworkStream(socket, ownsSocket: true);
-        }
-        catch
-        {
-            socket.Dispose();
-            throw;
-        }
-    }
+    internal static ValueTask<Stream> ConnectAsync(IPAddress[] addresses, int port, CancellationToken ct) =>
+        OpenAsync(socket => socket.ConnectAsync(addresses, port, ct));
 
-    private static async ValueTask<Stream> ConnectUnresolvedAsync(string host, int port, CancellationToken ct)
+    private static ValueTask<Stream> ConnectUnresolvedAsync(string host, int port, CancellationToken ct) =>
+        OpenAsync(socket => socket.ConnectAsync(new DnsEndPoint(host, port), ct));
+
+    /// <summary>A TCP stream over a socket the given connect opened; the socket is closed if it fails.</summary>
+    private static async ValueTask<Stream> OpenAsync(Func<Socket, ValueTask> connect)
     {
         var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
         try
         {
-            await socket.ConnectAsync(new DnsEndPoint(host, port), ct).ConfigureAwait(false);
+            await connect(socket).ConfigureAwait(false);
             return new NetworkStream(socket, ownsSocket: true);
         }
         catch
