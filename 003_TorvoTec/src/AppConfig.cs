@@ -70,7 +70,7 @@ public static class AppConfig
     public static string CredentialVaultResource => "com.ixveto.app.auth";
     public static string CredentialVaultKey => "ixveto.auth.session";
 
-    public static readonly Uri TelemetryIngestUrl = new("https://telemetry.recorder.example/v1/batches");
+    public static Uri TelemetryIngestUrl => new(Environment.GetEnvironmentVariable("IXVETO_TELEMETRY_INGEST_URL") ?? "https://telemetry.recorder.example/v1/batches");
 
     public static int ClipDurationSeconds => 300;
     public static long MinimumDiskSpaceBytes => 2_000_000_000L;

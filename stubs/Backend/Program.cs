@@ -79,15 +79,19 @@ app.MapPost("/functions/v1/desktop-v2-complete-signin", (HttpRequest req) => sta
 
 app.MapPost("/functions/v1/desktop-v2-register-device", (HttpRequest req) => state.Authorized(req, async user =>
 {
-    using var body = await JsonDocument.ParseAsync(req.Body);
+    var bytes = await Bytes(req);
+    using var body = JsonDocument.Parse(bytes);
     var root = body.RootElement;
     var hardware = Str(root, "hardware_uuid") ?? Str(root, "machine_guid");
     if (hardware is null) return Results.Json(new { error = new { code = "invalid_request", message = "hardware_uuid or machine_guid is required" } }, statusCode: 400);
     var device = state.Devices.GetOrAdd(hardware, _ => new Device(Guid.NewGuid().ToString(), user.Email));
     if (state.DeviceBans.Contains(hardware)) return Results.Json(new { status = "device_banned", device_id = device.Id, notice = new { kind = "device_ban" } });
     if (device.OwnerEmail != user.Email) return Results.Json(new { status = "linked_to_other_user", linked_email = device.OwnerEmail });
-    var keyStatus = Str(root, "public_key") is null ? "absent" : req.Headers.ContainsKey("x-device-signature") ? "enrolled" : "absent";
-    return Results.Json(new { status = "ok", device_id = device.Id, key_status = keyStatus });
+    // The key is enrolled only when the body names it and the proof verifies with it over the bytes that arrived.
+    var publicKey = Str(root, "public_key");
+    var enrolled = publicKey is not null && ProofVerifies(req, user, bytes, Convert.FromBase64String(publicKey));
+    if (enrolled) device.PublicKey = publicKey;
+    return Results.Json(new { status = "ok", device_id = device.Id, key_status = enrolled ? "enrolled" : "absent" });
 }));
 
 app.MapPost("/functions/v1/desktop-v2-consent", (HttpRequest req) => state.Authorized(req, async user =>
@@ -155,11 +159,39 @@ app.MapGet("/test/consents", () => Results.Json(state.Consents.Select(c => new {
 
 app.Run();
 
+static async Task<byte[]> Bytes(HttpRequest req)
+{
+    using var buffer = new MemoryStream();
+    await req.Body.CopyToAsync(buffer);
+    return buffer.ToArray();
+}
+
+// The device proof: x-device-key-id is the SHA-256 of the key's SPKI, x-device-signature signs
+// "ixveto-device-proof/v1\n{user id}\n{x-device-ts}\n{sha256 of the body}" (ECDSA P-256 or RSA PKCS#1, SHA-256).
+static bool ProofVerifies(HttpRequest req, User user, byte[] body, byte[] spki)
+{
+    string keyId = req.Headers["x-device-key-id"].ToString(), ts = req.Headers["x-device-ts"].ToString();
+    if (keyId != Convert.ToHexString(SHA256.HashData(spki)).ToLowerInvariant()) return false;
+    var message = Encoding.UTF8.GetBytes($"ixveto-device-proof/v1\n{user.Id.Trim().ToLowerInvariant()}\n{ts}\n{Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant()}");
+    try
+    {
+        var signature = Convert.FromBase64String(req.Headers["x-device-signature"].ToString());
+        using var ecdsa = ECDsa.Create();
+        try { ecdsa.ImportSubjectPublicKeyInfo(spki, out _); return ecdsa.VerifyData(message, signature, HashAlgorithmName.SHA256); }
+        catch (CryptographicException) { }
+        using var rsa = RSA.Create();
+        rsa.ImportSubjectPublicKeyInfo(spki, out _);
+        return rsa.VerifyData(message, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    }
+    catch (FormatException) { return false; }
+    catch (CryptographicException) { return false; }
+}
+
 static string? Str(JsonElement e, string name) =>
     e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
 sealed record User(string Id, string Email);
-sealed record Device(string Id, string OwnerEmail);
+sealed record Device(string Id, string OwnerEmail) { public string? PublicKey { get; set; } }
 sealed record Pause(long PauseId, DateTimeOffset Since);
 sealed record TestUser(string Email);
 sealed record TestDevice(string Hardware);

@@ -140,13 +140,16 @@ public sealed class APIClient
         return JsonSerializer.Deserialize<T>(text, Json) ?? throw Refusal(operation, response, text);
     }
 
-    /// <summary>The proof loop's transport: the body as given, with the proof headers when the proof signs.</summary>
+    /// <summary>
+    /// The proof loop's transport: the body the proof signs, with the proof headers, when it signs;
+    /// the unsigned body otherwise.
+    /// </summary>
     private async Task<ProofSent> SendProofAsync(string url, byte[] body, ProofContext? proof, CancellationToken ct)
     {
         DeviceProof.Headers headers = default;
         var signed = proof is not null && proof.TrySign(out headers);
         if (proof is not null && !signed && proof.MustSign) throw new ProofUnavailableException();
-        var request = Request(url, body, bearer: true);
+        var request = Request(url, signed ? proof!.SignedBody : body, bearer: true);
         if (signed)
         {
             request.Headers.TryAddWithoutValidation(AppConfig.DeviceKeyIdHeader, headers.KeyId);

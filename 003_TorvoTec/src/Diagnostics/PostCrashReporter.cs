@@ -13,7 +13,9 @@ internal static class PostCrashReporter
 {
     private const int BreadcrumbBudgetChars = 8192;
 
-    public static void ReportPreviousCrashIfAny()
+    /// <param name="thisRunStartedAt">When this run began (the process start when not given): the prior
+    /// run's breadcrumbs end there, so a restart soon after it adds none of this run's own lines.</param>
+    public static void ReportPreviousCrashIfAny(DateTimeOffset? thisRunStartedAt = null)
     {
         try
         {
@@ -23,7 +25,9 @@ internal static class PostCrashReporter
             if (prior.CleanShutdown == true) return;
 
             var uptimeS = Math.Max(0, (long)(prior.LastSeenAt - prior.StartedAt).TotalSeconds);
-            var breadcrumbs = IxvetoLog.ReadTail(prior.StartedAt, prior.LastSeenAt.AddMinutes(1), BreadcrumbBudgetChars);
+            var until = prior.LastSeenAt.AddMinutes(1);
+            var thisRun = thisRunStartedAt ?? IxvetoLog.ProcessStartedAt;
+            var breadcrumbs = IxvetoLog.ReadTail(prior.StartedAt, thisRun < until ? thisRun : until, BreadcrumbBudgetChars);
             // A UI Automation call still in flight when the process ended names the app it was reading.
             var uia = UiaBreadcrumb.TryReadInFlight();
             var dump = AppDumpSince(prior.StartedAt, prior.ProcessId);

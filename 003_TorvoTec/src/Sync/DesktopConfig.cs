@@ -147,7 +147,8 @@ internal sealed class DesktopSyncClient
                 }
                 else
                 {
-                    snapshot = snapshot with { Status = DesktopSyncStatuses.Error, LastError = "invalid config: " + error };
+                    // The refused config is neither applied nor cached: the applied one stays, with its version.
+                    snapshot = snapshot with { ConfigVersion = Last.ConfigVersion, Config = Last.Config, Status = DesktopSyncStatuses.Error, LastError = "invalid config: " + error };
                 }
             }
             if (answer.TryGetProperty("recording", out var recording)) RecordingPause.ApplySync(_userId(), recording);

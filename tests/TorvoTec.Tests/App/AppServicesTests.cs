@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -164,6 +165,38 @@ public sealed class AppServicesTests : IDisposable
         Assert.True(RecordingPause.IsPaused);
         Assert.Equal(7, RecordingPause.PauseId);
         SystemAudio.SystemAudioPolicy.Apply(null);
+
+        // A config that fails validation is neither applied nor cached, and the applied version stays the one synced.
+        await Post("/test/config", new { upload_policy = (object?)null, masking = new { mode = "default" }, telemetry = new { level = "standard" } });
+        var refused = await sync.SyncOnceAsync(CancellationToken.None);
+        Assert.Equal(DesktopSyncStatuses.Error, refused.Status);
+        Assert.Equal(2, refused.ConfigVersion);
+        Assert.Equal(2, new DesktopConfigCache(cachePath).Load()!.ConfigVersion);
+    }
+
+    [Fact]
+    public async Task Signed_device_registration_sends_the_body_its_proof_signs()
+    {
+        var (api, session) = await SignedInClient("frank@example.test");
+        DeviceIdentity.DeviceIdentityRuntime.Configure(AppConfig.DeviceIdentity, (_, _, _, _) => { });
+        var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var key = new DeviceIdentity.DeviceKey.Snapshot(DeviceIdentity.DeviceKey.Rung.SoftwareEcdsaP256, null!, ecdsa, ecdsa.ExportSubjectPublicKeyInfo());
+        // The key ladder finds no key here (no CNG): a software identity stands where it would publish one.
+        var current = typeof(DeviceIdentity.DeviceKey).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static)!;
+        current.SetValue(null, key);
+        try
+        {
+            var result = await api.RegisterDeviceAsync("hw-frank", "windows", "model", "os", "host", null, session.User!.Id!,
+                key.PublicKeyBase64, key.AttestationKind, null, null);
+
+            // The backend enrols the key only when the body names it and the proof verifies over the bytes it got.
+            Assert.True(result.Signed);
+            Assert.Equal("enrolled", result.KeyStatus);
+        }
+        finally
+        {
+            current.SetValue(null, null);
+        }
     }
 
     [Fact]
@@ -228,10 +261,16 @@ public sealed class AppServicesTests : IDisposable
         {
             Telemetry.SetIdentity("user-1", "device-1");
             IxvetoRunStateTracker.MarkStarted(["--background"]);
+            IxvetoLog.App("prior run line");
             IxvetoRunStateTracker.MarkMilestone("recording");
             IxvetoRunStateTracker.MarkFatal("unhandled_exception", new InvalidOperationException("boom"));
+            // A restart within a minute of the prior run's last beat: this run's own lines are no breadcrumbs of it.
+            Thread.Sleep(20);
+            var thisRunStartedAt = DateTimeOffset.Now;
+            Thread.Sleep(20);
+            IxvetoLog.App("this run line");
 
-            PostCrashReporter.ReportPreviousCrashIfAny();
+            PostCrashReporter.ReportPreviousCrashIfAny(thisRunStartedAt);
             Telemetry.Drain(TimeSpan.FromSeconds(10));
         }
         finally
@@ -243,6 +282,9 @@ public sealed class AppServicesTests : IDisposable
         Assert.Equal("unhandled_exception", crash.GetProperty("attrs").GetProperty("crash_kind").GetString());
         Assert.Equal("System.InvalidOperationException", crash.GetProperty("attrs").GetProperty("exception_type").GetString());
         Assert.Equal("recording", crash.GetProperty("attrs").GetProperty("milestone").GetString());
+        var breadcrumbs = crash.GetProperty("attrs").GetProperty("breadcrumbs").GetString();
+        Assert.Contains("prior run line", breadcrumbs);
+        Assert.DoesNotContain("this run line", breadcrumbs);
     }
 
     private sealed class CapturingHandler(List<string> sent) : HttpMessageHandler

@@ -14,8 +14,9 @@ internal static class TestEnvironment
     internal static void Initialize()
     {
         var home = TempDir.New();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        // .NET answers "" for a folder that does not exist, and the app would then write into the current folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
         PointDohAt(new Uri("http://127.0.0.1:9"));
     }
 
