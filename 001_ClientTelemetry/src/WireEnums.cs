@@ -24,7 +24,7 @@ public enum QuarantineReason
 {
     EncodeFailed, ZeroFrames, FileMissing, ContainerInvalid, FinalizeTimeout,
     ManifestWriteFailed, NoDisplays, DurationZero, SidecarInvalid,
-    TimestampUnresolved, RecoveryFailed, HealEscalated, Legacy, Unknown
+    TimestampUnresolved, RecoveryFailed, HealEscalated, Legacy, BacklogOpportunityExpired, Unknown
 }
 /// <summary>
 /// RecordingPaused sits among the expiry causes but maps to its own label, "recording_paused".
@@ -32,7 +32,7 @@ public enum QuarantineReason
 public enum DeleteCause
 {
     BacklogPurged, QuarantineExpired, CorruptManifestExpired, OrphanExpired,
-    DebrisExpired, AlreadyUploadedCollision, RecordingPaused, Unknown
+    DebrisExpired, AlreadyUploadedCollision, RecordingPaused, OutputCap, Unknown
 }
 public enum AuthState { SignedOut, Restoring, SigningIn, SignedIn, Blocked, Unknown }
 public enum BanScope { Account, Device, Unknown }
@@ -267,6 +267,7 @@ public static class WireEnums
         QuarantineReason.RecoveryFailed => "recovery_failed",
         QuarantineReason.HealEscalated => "heal_escalated",
         QuarantineReason.Legacy => "legacy",
+        QuarantineReason.BacklogOpportunityExpired => "backlog_opportunity_expired",
         _ => "unknown",
     };
     /// <summary>
@@ -282,6 +283,7 @@ public static class WireEnums
         DeleteCause.DebrisExpired => "debris_expired",
         DeleteCause.AlreadyUploadedCollision => "already_uploaded_collision",
         DeleteCause.RecordingPaused => "recording_paused",
+        DeleteCause.OutputCap => "output_cap",
         _ => "unknown",
     };
     public static string ToWire(this AuthState v) => v switch

@@ -18,8 +18,8 @@ internal static partial class TelemetryMap
     public static CaptureSource? CaptureSourceFor(IReadOnlyList<SegmentDisplayManifest> displays) =>
         Agreed(displays, static d => d.Backend switch
         {
-            RecorderCore.Capture.CaptureBackendKind.WindowsGraphicsCapture => CaptureSource.WindowsGraphicsCapture,
-            RecorderCore.Capture.CaptureBackendKind.DesktopDuplication => CaptureSource.DesktopDuplication,
+            RecorderCore.Capture.CaptureBackendKind.WindowsGraphicsCapture => CaptureSource.Wgc,
+            RecorderCore.Capture.CaptureBackendKind.DesktopDuplication => CaptureSource.Dxgi,
             _ => (CaptureSource?)null,
         }, CaptureSource.Mixed);
 
@@ -27,8 +27,8 @@ internal static partial class TelemetryMap
     // from the manifest's encoder backend. An unlisted value gives null.
     private static (RecordingCore Core, EncoderKind Encoder)? EncoderFactsOf(string encoderBackend) => encoderBackend switch
     {
-        "mf_h264_software_cpu_memory" => (RecordingCore.SoftwareMemory, EncoderKind.SoftwareMemory),
-        "mf_h264_hardware_d3d11_texture" => (RecordingCore.HardwareTexture, EncoderKind.HardwareTexture),
+        "mf_h264_software_cpu_memory" => (RecordingCore.CpuV1, EncoderKind.Software),
+        "mf_h264_hardware_d3d11_texture" => (RecordingCore.GpuV2, EncoderKind.Hardware),
         _ => null,
     };
 

@@ -17,6 +17,7 @@ public static class MediaFactory
     public static IMFMediaType MFCreateMediaType() => new();
     public static IMFSample MFCreateSample() => new();
     public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new(maxLength);
+    public static IMFAttributes MFCreateAttributes(uint initialSize) => new();
 }
 
 public class IMFAttributes : IDisposable
@@ -24,6 +25,16 @@ public class IMFAttributes : IDisposable
     private readonly Dictionary<Guid, object?> _values = new();
 
     public void Set<T>(Guid key, T value) => _values[key] = value;
+
+    public string GetString(Guid key) =>
+        _values.TryGetValue(key, out var value) && value is string text ? text : throw new SharpGenException(Result.InvalidArg);
+
+    public Result GetUInt32(Guid key, out uint value)
+    {
+        var found = _values.TryGetValue(key, out var stored) && stored is uint;
+        value = found ? (uint)stored! : 0;
+        return found ? Result.Ok : Result.InvalidArg;
+    }
     public virtual void Dispose() { }
 }
 
@@ -102,6 +113,10 @@ public sealed class IMFSinkWriter : IDisposable
 
     public void NotifyEndOfSegment(int streamIndex) => Stream(streamIndex);
 
+    /// <summary>Only the extended writer interface is offered.</summary>
+    public T QueryInterface<T>() where T : class =>
+        typeof(T) == typeof(IMFSinkWriterEx) ? (T)(object)new IMFSinkWriterEx(this) : throw new SharpGenException(Result.NoInterface);
+
     public void Finalize()
     {
         if (_file is null) throw new InvalidOperationException("the sink writer is closed");
@@ -122,8 +137,40 @@ public sealed class IMFSinkWriter : IDisposable
     }
 }
 
+/// <summary>The writer's transform chain: this writer writes samples as given, so the chain is empty.</summary>
+public sealed class IMFSinkWriterEx : IDisposable
+{
+    private readonly IMFSinkWriter _writer;
+
+    internal IMFSinkWriterEx(IMFSinkWriter writer) => _writer = writer;
+
+    public void GetTransformForStream(int streamIndex, int transformIndex, out Guid category, out IMFTransform transform) =>
+        throw new SharpGenException(Result.InvalidArg);
+
+    public void Dispose() { }
+}
+
+public sealed class IMFTransform : IDisposable
+{
+    public IMFAttributes? Attributes { get; } = new();
+    public IMFMediaType GetOutputCurrentType(int outputStreamId) => new();
+    public void Dispose() { }
+}
+
+public static class TransformCategoryGuids
+{
+    public static readonly Guid VideoEncoder = new("f79eac7d-e545-4387-bdee-d647d7bde42a");
+}
+
+public static class TransformAttributeKeys
+{
+    public static readonly Guid MftFriendlyNameAttribute = new("314ffbae-5b41-4c95-9c19-4e7d586face3");
+    public static readonly Guid MftEnumHardwareUrlAttribute = new("2fb866ac-b078-4942-ab6c-003d05cda674");
+}
+
 public static class MediaTypeGuids
 {
+    public static readonly Guid Video = new("73646976-0000-0010-8000-00aa00389b71");
     public static readonly Guid Audio = new("73647561-0000-0010-8000-00aa00389b71");
 }
 
@@ -136,6 +183,13 @@ public static class MediaTypeAttributeKeys
 {
     public static readonly Guid MajorType = new("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
     public static readonly Guid Subtype = new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
+    public static readonly Guid FrameSize = new("1652c33d-d6b2-4012-b834-72030849a37d");
+    public static readonly Guid FrameRate = new("c459a2e8-3d2c-4e44-b132-fee5156c7bb0");
+    public static readonly Guid PixelAspectRatio = new("c6376a1e-8d0a-4027-be45-6d9a0ad39bb6");
+    public static readonly Guid InterlaceMode = new("e2724bb8-e676-4806-b4b2-a8d6efb44ccd");
+    public static readonly Guid AvgBitrate = new("20332624-fb0d-4d9e-bd0d-cbf6786c102e");
+    public static readonly Guid Mpeg2Profile = new("ad76a80b-2d5c-4e0b-b375-64e520137036");
+    public static readonly Guid Mpeg2Level = new("96f66574-11c5-4015-8666-bff516436da7");
     public static readonly Guid AudioSamplesPerSecond = new("5faeeae7-0290-4c31-9e8a-c534f68d9dba");
     public static readonly Guid AudioNumChannels = new("37e48bf5-645e-4c5b-89de-ada9e29b696a");
     public static readonly Guid AudioBitsPerSample = new("f2deb57f-40fa-4764-aa33-ed4f2d1ff669");

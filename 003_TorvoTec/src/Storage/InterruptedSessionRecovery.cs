@@ -140,14 +140,19 @@ namespace TorvoTec.Storage
             try
             {
                 var sid = Path.GetFileName(session.SessionDir);
-                // An unreadable manifest is skipped rather than quarantined. This way the fallback
-                // manifest never overwrites an existing file that exists but could not be parsed.
+                // An unreadable or unparseable manifest is skipped rather than quarantined. This way
+                // the fallback manifest never overwrites an existing file that could not be parsed.
                 if (loadResult.ReadError is { } manifestReadError)
                 {
                     IxvetoLog.LocalOnly(
                         "recording",
                         $"recovery skipped session={sid} seg={session.SegmentIndex} " +
                         $"manifest=unreadable error={IxvetoLog.ExceptionSummary(manifestReadError)}");
+                    return;
+                }
+                if (loadResult.Corrupt)
+                {
+                    IxvetoLog.LocalOnly("recording", $"recovery skipped session={sid} seg={session.SegmentIndex} manifest=corrupt");
                     return;
                 }
 
@@ -174,8 +179,8 @@ namespace TorvoTec.Storage
                     session.SessionDir,
                     session.SegmentIndex,
                     manifest,
-                    QuarantineReason.RecordingStartFailed,
-                    FateOrigin.Recovery,
+                    QuarantineReason.RecoveryFailed,
+                    FateOrigin.LaunchRecovery,
                     IxvetoLog.ExceptionSummary(ex));
             }
             finally
@@ -294,7 +299,7 @@ namespace TorvoTec.Storage
                 // is classed as NoVideoFrames before any file checks.
                 if (CommittedNoFrame(session.SessionDir, session.SegmentIndex, display))
                 {
-                    quarantine ??= (QuarantineReason.NoVideoFrames, $"display {display}");
+                    quarantine ??= (QuarantineReason.ZeroFrames, $"display {display}");
                     continue;
                 }
 
@@ -302,14 +307,14 @@ namespace TorvoTec.Storage
                 var eventsPath = Path.Combine(session.SessionDir, eventsFile);
                 if (!File.Exists(eventsPath))
                 {
-                    quarantine ??= (QuarantineReason.CriticalFileMissing, eventsFile);
+                    quarantine ??= (QuarantineReason.FileMissing, eventsFile);
                     continue;
                 }
                 if (manifestFiles.Contains(videoFile)
                     || !IsRecoverable(videoPath))
                 {
                     quarantine ??= (
-                        QuarantineReason.CriticalFileMissing,
+                        QuarantineReason.FileMissing,
                         videoFile);
                     continue;
                 }
@@ -317,7 +322,7 @@ namespace TorvoTec.Storage
                 if (manifestFiles.Contains(eventsFile) ||
                     !SegmentManifestStore.HasNonEmptyFile(session.SessionDir, eventsFile))
                 {
-                    quarantine ??= (QuarantineReason.CriticalFileMissing, eventsFile);
+                    quarantine ??= (QuarantineReason.FileMissing, eventsFile);
                     continue;
                 }
                 if (!CanResolveRecoveredSegmentEndTimestamp(
@@ -327,7 +332,7 @@ namespace TorvoTec.Storage
                     eventsPath,
                     out var endTimestampMs))
                 {
-                    quarantine ??= (QuarantineReason.TimingEvidenceMissing, $"display {display}");
+                    quarantine ??= (QuarantineReason.TimestampUnresolved, $"display {display}");
                     continue;
                 }
 
@@ -364,13 +369,13 @@ namespace TorvoTec.Storage
             if (finalizedDisplays == 0)
             {
                 var reason = quarantine
-                    ?? (QuarantineReason.NoDisplaysFinalized, (string?)null);
+                    ?? (QuarantineReason.NoDisplays, (string?)null);
                 SegmentFate.Quarantine(
                     session.SessionDir,
                     session.SegmentIndex,
                     manifest,
                     reason.reason,
-                    FateOrigin.Recovery,
+                    FateOrigin.LaunchRecovery,
                     reason.detail);
                 return;
             }
@@ -409,8 +414,8 @@ namespace TorvoTec.Storage
                 && SegmentFate.CandidateEligibility(
                         session.SessionDir,
                         manifest,
-                        requireClientId: false,
-                        requireFinition: true)
+                        diagnostic: false,
+                        fileReasonsPermanent: true)
                     .Kind == UploadEligibilityKind.Eligible;
             string? recoveredEndReason = null;
             string label;
@@ -448,14 +453,14 @@ namespace TorvoTec.Storage
             else
             {
                 var heldCriticalState = quarantine ?? (
-                    QuarantineReason.CriticalFileMissing,
+                    QuarantineReason.FileMissing,
                     MissingCriticalFile(session.SessionDir, manifest) ?? "recovered segment manifest is incomplete");
                 SegmentFate.Quarantine(
                     session.SessionDir,
                     session.SegmentIndex,
                     manifest,
                     heldCriticalState.reason,
-                    FateOrigin.Recovery,
+                    FateOrigin.LaunchRecovery,
                     heldCriticalState.detail);
                 return;
             }
@@ -465,7 +470,7 @@ namespace TorvoTec.Storage
             using (Telemetry.Scope(manifest.SessionId, manifest.SegmentIndex))
             {
                 // Emitted after the manifest has been saved.
-                SegmentFate.EmitSealed(manifest, FateOrigin.Recovery);
+                SegmentFate.EmitSealed(manifest, FateOrigin.LaunchRecovery);
                 if (recoveredEndReason is not null)
                     Telemetry.Emit(Ev.SegmentSuspect(
                         manifest.SessionId,
@@ -502,8 +507,8 @@ namespace TorvoTec.Storage
             return SegmentFate.CandidateEligibility(
                     sessionDir,
                     manifest,
-                    requireClientId: true,
-                    requireFinition: true)
+                    diagnostic: true,
+                    fileReasonsPermanent: true)
                 .Kind == UploadEligibilityKind.Eligible
                 && manifest.Displays.All(display =>
                     HasFinalizedVideoContainer(sessionDir, display.VideoFile));
@@ -514,10 +519,10 @@ namespace TorvoTec.Storage
             var eligibility = SegmentFate.CandidateEligibility(
                 sessionDir,
                 manifest,
-                requireClientId: true,
-                requireFinition: true);
+                diagnostic: true,
+                fileReasonsPermanent: true);
             if (eligibility.Kind != UploadEligibilityKind.Eligible)
-                return eligibility.Reason == QuarantineReason.CriticalFileMissing
+                return eligibility.Reason == QuarantineReason.FileMissing
                     ? eligibility.Detail
                     : null;
 
@@ -820,7 +825,7 @@ namespace TorvoTec.Storage
             // A display with no recorded backend defaults to DesktopDuplication. The sidecar
             // fields are set only when the sidecar exists, so stats from earlier runs remain
             // otherwise.
-            if (display.Backend == CaptureBackendKind.Unspecified)
+            if (display.Backend == CaptureBackendKind.Auto)
                 display.Backend = CaptureBackendKind.DesktopDuplication;
             display.VideoFile = Path.GetFileName(videoPath);
             display.EventsFile = Path.GetFileName(eventsPath);

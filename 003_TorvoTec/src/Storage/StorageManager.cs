@@ -71,10 +71,17 @@ public class StorageManager
         {
             target = Path.GetDirectoryName(target);
         }
-        if (!string.IsNullOrEmpty(target) && GetDiskFreeSpaceExW(target, out var free, out _, out _))
+        try
         {
-            // Clamps the unsigned byte count so a value above long.MaxValue cannot wrap negative.
-            return free > (ulong)long.MaxValue ? long.MaxValue : (long)free;
+            if (!string.IsNullOrEmpty(target) && GetDiskFreeSpaceExW(target, out var free, out _, out _))
+            {
+                // Clamps the unsigned byte count so a value above long.MaxValue cannot wrap negative.
+                return free > (ulong)long.MaxValue ? long.MaxValue : (long)free;
+            }
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // No kernel32 export here: the drive query below answers instead.
         }
         try
         {

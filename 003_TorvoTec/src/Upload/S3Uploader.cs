@@ -250,6 +250,16 @@ public sealed partial class S3UploadException : Exception
     public int? PartNumber { get; }
     public S3UploadFailure Failure { get; }
 
+    public S3UploadException(HttpStatusCode statusCode, string fileName, string body, int? partNumber)
+        : base(BuildMessage(statusCode, fileName, body))
+    {
+        StatusCode = statusCode;
+        FileName = fileName;
+        ResponseBody = body;
+        PartNumber = partNumber;
+        Failure = Classify(statusCode, body);
+    }
+
     /// <summary>
     /// Only 404 and 400 inspect the body; any other status, or an unmatched code, is Other. Body
     /// matching ignores case and is substring-based.

@@ -216,3 +216,27 @@ internal sealed class SessionFactsDisplayMetadata
     [JsonPropertyName("builtin")]
     public bool Builtin { get; set; }
 }
+
+internal sealed class SessionFactsExtraInfoMetadata
+{
+    [JsonPropertyName("tag")]
+    public string Tag { get; set; } = "";
+
+    [JsonPropertyName("count")]
+    public long Count { get; set; }
+}
+
+internal sealed class SessionFactsDeviceMetadata
+{
+    [JsonPropertyName("vid")]
+    public string Vid { get; set; } = "";
+
+    [JsonPropertyName("pid")]
+    public string Pid { get; set; } = "";
+
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = "";
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+}

@@ -17,7 +17,7 @@ namespace TorvoTec.Upload
             "desktop-v2-upload-multipart-complete";
 
         /// <summary>
-        /// The same three codes drive both the heal code and the HealRequired kind; HealReaction
+        /// The same three codes drive both the heal code and the IntegrityHeal kind; HealReaction
         /// must stay in step with this list.
         /// </summary>
         static bool IsHealCode(string code) =>
@@ -28,10 +28,10 @@ namespace TorvoTec.Upload
             code switch
             {
                 "missing_uploaded_object" =>
-                    ClientTelemetry.UploadReaction.HealMissing,
-                "size_mismatch" => ClientTelemetry.UploadReaction.HealSize,
+                    ClientTelemetry.UploadReaction.HealMissingObject,
+                "size_mismatch" => ClientTelemetry.UploadReaction.HealSizeMismatch,
                 "hash_metadata_mismatch" =>
-                    ClientTelemetry.UploadReaction.HealHash,
+                    ClientTelemetry.UploadReaction.HealHashMismatch,
                 _ => null,
             };
 
@@ -78,7 +78,7 @@ namespace TorvoTec.Upload
                         completeRejected.FileName,
                         UploadGone: false,
                         ServerRejected: false,
-                        ClientTelemetry.ErrorKind.HealRequired,
+                        ClientTelemetry.ErrorKind.IntegrityHeal,
                         ClientTelemetry.UploadPhase.MultipartComplete,
                         HttpStatus: null,
                         completeRejected.Code,
@@ -107,14 +107,14 @@ namespace TorvoTec.Upload
                     return Plain(ex, http.InnerException
                     is System.Security.Authentication.AuthenticationException
                     ? ClientTelemetry.ErrorKind.Tls
-                    : ClientTelemetry.ErrorKind.NetworkOffline,
+                    : ClientTelemetry.ErrorKind.Network,
                     retryInLoop: true,
                     httpStatus: (long?)http.StatusCode,
                     durableErrorCode: "network");
                 }
                 // Local disk or permission failures are not retried in the loop.
                 case IOException or UnauthorizedAccessException:
-                    return Plain(ex, ClientTelemetry.ErrorKind.LocalIo);
+                    return Plain(ex, ClientTelemetry.ErrorKind.Disk);
                 default:
                 {
                     // Unknown wrappers borrow only the kind and phase of their inner exception;
@@ -126,7 +126,7 @@ namespace TorvoTec.Upload
                         innerPolicy?.ErrorKind
                             ?? ClientTelemetry.ErrorKind.Unknown,
                         phase: innerPolicy?.Phase
-                            ?? ClientTelemetry.UploadPhase.PreUpload);
+                            ?? ClientTelemetry.UploadPhase.Local);
                 }
             }
         }
@@ -141,10 +141,10 @@ namespace TorvoTec.Upload
                 S3UploadFailure.DigestMismatch
                     => ClientTelemetry.ErrorKind.DigestMismatch,
                 S3UploadFailure.NoSuchUpload
-                    => ClientTelemetry.ErrorKind.MultipartNotFound,
+                    => ClientTelemetry.ErrorKind.UploadGone,
                 _ => status >= 500
-                    ? ClientTelemetry.ErrorKind.ServerError
-                    : ClientTelemetry.ErrorKind.ClientError,
+                    ? ClientTelemetry.ErrorKind.Http5xx
+                    : ClientTelemetry.ErrorKind.Http4xx,
             };
             string body = s3.ResponseBody;
             string errorCode = s3.Failure switch
@@ -180,8 +180,8 @@ namespace TorvoTec.Upload
                 ServerRejected: terminalOther,
                 kind,
                 s3.PartNumber != null
-                    ? ClientTelemetry.UploadPhase.MultipartUpload
-                    : ClientTelemetry.UploadPhase.PreUpload,
+                    ? ClientTelemetry.UploadPhase.MultipartPart
+                    : ClientTelemetry.UploadPhase.Local,
                 HttpStatus: status,
                 errorCode,
                 $"s3_{status}");
@@ -203,8 +203,7 @@ namespace TorvoTec.Upload
                     && api.Code == "multipart_upload_not_found"
                 ? S3UploadFailure.NoSuchUpload
                 : S3UploadFailure.Other;
-            // && binds tighter than the pattern's or: any upload-complete error gets a heal code,
-            // while multipart-complete needs a heal code match.
+            // Either completion call carries a heal code only when its code is one of the heal codes.
             string healCode = api.Operation is UploadCompleteOperation
                 or MultipartCompleteOperation
                 && IsHealCode(api.Code)
@@ -212,7 +211,7 @@ namespace TorvoTec.Upload
                     : null;
             HealScope? healScope = healCode != null
                 ? api.Operation == UploadCompleteOperation
-                    ? HealScope.Object
+                    ? HealScope.Segment
                     : HealScope.File
                 : null;
             // Arms are ordered: a 401 with a heal code is HealRequired, and 408 is reached only
@@ -220,30 +219,30 @@ namespace TorvoTec.Upload
             ClientTelemetry.ErrorKind kind = api switch
             {
                 { Code: "multipart_upload_not_found" }
-                    => ClientTelemetry.ErrorKind.MultipartNotFound,
+                    => ClientTelemetry.ErrorKind.UploadGone,
                 _ when IsHealCode(api.Code)
-                    => ClientTelemetry.ErrorKind.HealRequired,
+                    => ClientTelemetry.ErrorKind.IntegrityHeal,
                 _ when status == 401 || api.IsSessionExpired
-                    => ClientTelemetry.ErrorKind.ApiAuth,
+                    => ClientTelemetry.ErrorKind.Auth,
                 _ when api.IsUpdateRequired
-                    => ClientTelemetry.ErrorKind.ClientUpdateRequired,
+                    => ClientTelemetry.ErrorKind.UpdateRequired,
                 _ when api.IsDeviceOrProfileBlocked || api.IsRecordingPaused
-                    => ClientTelemetry.ErrorKind.DeviceBlocked,
+                    => ClientTelemetry.ErrorKind.Blocked,
                 _ when status >= 500
-                    => ClientTelemetry.ErrorKind.ServerError,
+                    => ClientTelemetry.ErrorKind.Http5xx,
                 _ when status < 400
                     => ClientTelemetry.ErrorKind.Unknown,
                 _ when status == 408
                     => ClientTelemetry.ErrorKind.Timeout,
-                _ => ClientTelemetry.ErrorKind.ClientError,
+                _ => ClientTelemetry.ErrorKind.Http4xx,
             };
             ClientTelemetry.UploadPhase phase = api.Operation switch
             {
-                UploadRequestOperation => ClientTelemetry.UploadPhase.Begin,
+                UploadRequestOperation => ClientTelemetry.UploadPhase.Request,
                 MultipartCompleteOperation
                     => ClientTelemetry.UploadPhase.MultipartComplete,
                 UploadCompleteOperation => ClientTelemetry.UploadPhase.Complete,
-                _ => ClientTelemetry.UploadPhase.PreUpload,
+                _ => ClientTelemetry.UploadPhase.Local,
             };
             bool deviceProofRejected = uploadScoped && api.Code
                 is "device_proof_required" or "device_key_mismatch"
@@ -295,7 +294,7 @@ namespace TorvoTec.Upload
         static UploadFailure Plain(Exception ex,
             ClientTelemetry.ErrorKind kind, bool retryInLoop = false,
             ClientTelemetry.UploadPhase phase =
-                ClientTelemetry.UploadPhase.PreUpload,
+                ClientTelemetry.UploadPhase.Local,
             long? httpStatus = null, string durableErrorCode = null)
         {
             return new UploadFailure(retryInLoop,
@@ -315,12 +314,24 @@ namespace TorvoTec.Upload
 
     sealed class MultipartCompleteRejectedException : Exception
     {
+        public MultipartCompleteRejectedException(string fileName, string code)
+            : base($"multipart complete rejected {fileName}: {code}")
+        {
+            FileName = fileName;
+            Code = code;
+        }
         public string FileName { get; }
         public string Code { get; }
     }
 
     sealed class UploadDigestRejectedException : Exception
     {
+        public UploadDigestRejectedException(string fileName, S3UploadException cause)
+            : base($"digest rejected again for unchanged {fileName}", cause)
+        {
+            FileName = fileName;
+            Cause = cause;
+        }
         public string FileName { get; }
         public S3UploadException Cause { get; }
     }

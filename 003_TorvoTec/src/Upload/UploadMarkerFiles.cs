@@ -1,4 +1,3 @@
-using TorvoTec.Local;
 
 namespace TorvoTec.Upload;
 

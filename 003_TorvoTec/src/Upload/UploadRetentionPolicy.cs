@@ -1,4 +1,3 @@
-using TorvoTec.Local;
 using TorvoTec.Sync;
 
 namespace TorvoTec.Upload;

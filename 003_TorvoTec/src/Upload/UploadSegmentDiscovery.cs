@@ -117,11 +117,11 @@ internal sealed class UploadSegmentDiscovery
                 if (Once(key, UploadEligibilityKind.Quarantine))
                 {
                     SegmentFate.Quarantine(sessionDir, index, segmentManifest, verdict.Reason!.Value,
-                        FateOrigin.Consumer, verdict.Detail);
+                        FateOrigin.Discovery, verdict.Detail);
                 }
                 continue;
             }
-            if (verdict.Kind != UploadEligibilityKind.Proceed)
+            if (verdict.Kind != UploadEligibilityKind.Eligible)
             {
                 // A segment owned by the sweep is logged as withheld rather than quarantined, so
                 // its log key differs from a normal quarantine.

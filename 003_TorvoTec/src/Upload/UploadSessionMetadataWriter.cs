@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TorvoTec.Capture;
-using TorvoTec.Audio;
 
 namespace TorvoTec.Upload;
 

@@ -104,7 +104,7 @@ public sealed class RecordingClock
         if (Math.Abs(correction) >= RelatchLogThresholdMs)
         {
             IxvetoLog.Capture($"recording_clock relatch reason={reason} correction_ms={correction}");
-            Telemetry.Emit(Ev.ClockJumped(correction, 0, ClockJumpSource.RelatchDrift));
+            Telemetry.Emit(Ev.ClockJumped(correction, 0, ClockJumpSource.WakeRelatch));
         }
 
         return correction;

@@ -1,5 +1,3 @@
-using TorvoTec.RecorderCore.Logging;
-
 namespace TorvoTec.RecorderCore.Encode;
 
 /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using ClientTelemetry;
 using TorvoTec.Diagnostics;
 using TorvoTec.Upload;
-using static ClientTelemetry.Telemetry;
 
 namespace TorvoTec.RecorderCore.Segments;
 
@@ -180,10 +179,10 @@ internal static class SegmentFate
             }
 
             QuarantineReason? reason = null;
-            // A Delete cause reports the stored quarantine reason; a missing or unknown wire value
-            // falls back to FileUnreadable, and the unknown wire string goes into detail unless a
+            // A QuarantineExpired cause reports the stored quarantine reason; a missing or unknown wire
+            // value falls back to Unknown, and the unknown wire string goes into detail unless a
             // detail was already given.
-            if (cause == DeleteCause.Delete)
+            if (cause == DeleteCause.QuarantineExpired)
             {
                 if (manifest?.QuarantineReason is { } wire && ReasonsByWire.TryGetValue(wire, out QuarantineReason known))
                     reason = known;
@@ -191,7 +190,7 @@ internal static class SegmentFate
                 {
                     // No quarantine facts survived. The sentinel keeps the required reason
                     // non-null instead of dropping the row; callers prefer the real outcome.
-                    reason = QuarantineReason.FileUnreadable;
+                    reason = QuarantineReason.Unknown;
                     detail ??= manifest?.QuarantineReason;
                 }
             }
@@ -237,7 +236,7 @@ internal static class SegmentFate
     /// Removes a session envelope with everything in it and records the deletion under the given cause.
     /// </summary>
     public static bool DeleteDirectory(string sessionDir, long bytes,
-        DeleteCause cause = DeleteCause.DebrisCleanup)
+        DeleteCause cause = DeleteCause.DebrisExpired)
     {
         string sessionId = Path.GetFileName(sessionDir);
         // A recursive delete of the whole folder; on failure nothing is emitted and false is
@@ -249,9 +248,9 @@ internal static class SegmentFate
                 $"session debris delete failed session={sessionId} error={IxvetoLog.ExceptionSummary(e)}");
             return false;
         }
-        using (Telemetry.Scope(sessionId))
+        using (Telemetry.Scope(sessionId, null))
         {
-            Telemetry.Emit(Ev.SegmentDeleted(sessionId, cause, bytesReleased: bytes));
+            Telemetry.Emit(Ev.SegmentDeleted(sessionId, cause, bytes: bytes));
         }
         Count.SegmentDeleted(cause);
         IxvetoLog.LocalOnly("upload",
@@ -323,10 +322,10 @@ internal static class SegmentFate
         bool diagnostic, bool fileReasonsPermanent)
     {
         if (manifest.Displays.Count == 0)
-            return UploadEligibility.Quarantine(QuarantineReason.MalformedManifest);
+            return UploadEligibility.Quarantine(QuarantineReason.NoDisplays);
         // Also quarantines when ClaimedDurationMs is null, zero or negative.
         if (manifest.ClaimedDurationMs is not > 0)
-            return UploadEligibility.Quarantine(QuarantineReason.NoClaimedDuration);
+            return UploadEligibility.Quarantine(QuarantineReason.DurationZero);
 
         foreach (SegmentDisplayManifest display in manifest.Displays)
         {
@@ -335,10 +334,10 @@ internal static class SegmentFate
             if (!diagnostic)
             {
                 if (display.EncodedFrameCount <= 0)
-                    return UploadEligibility.Quarantine(QuarantineReason.NoEncodedFrames, $"display {display.DisplayIndex}");
+                    return UploadEligibility.Quarantine(QuarantineReason.ZeroFrames, $"display {display.DisplayIndex}");
                 if (!string.IsNullOrWhiteSpace(display.SidecarIntegrityError))
                     return UploadEligibility.Quarantine(
-                        QuarantineReason.SidecarCrcMismatch,
+                        QuarantineReason.SidecarInvalid,
                         display.FrameSidecarFile + ": " + display.SidecarIntegrityError);
             }
 

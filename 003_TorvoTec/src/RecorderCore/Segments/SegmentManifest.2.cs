@@ -435,3 +435,19 @@ internal readonly record struct SegmentManifestLoadResult(
     bool Corrupt,
     DateTime LastWriteUtc,
     Exception? ReadError = null);
+
+/// <summary>One input extra-info tag and how often it was seen (InputExtraInfoFact).</summary>
+public sealed class SegmentInputExtraInfo
+{
+    [JsonPropertyName("tag")] public string Tag { get; set; } = "";
+    [JsonPropertyName("count")] public long Count { get; set; }
+}
+
+/// <summary>One input device as text (InputDeviceFact).</summary>
+public sealed class SegmentInputDevice
+{
+    [JsonPropertyName("vid")] public string Vid { get; set; } = "";
+    [JsonPropertyName("pid")] public string Pid { get; set; } = "";
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+}

@@ -3,36 +3,9 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using ClientTelemetry;
 using TorvoTec.RecorderCore.Capture;
-using TorvoTec.RecorderCore.Input;
 using TorvoTec.Upload;
 
 namespace TorvoTec.RecorderCore.Segments;
-
-/// <summary>
-/// Durable recording-segment lifecycle state. This is deliberately narrower than an
-/// upload ledger: a manifest exists before files are uploadable and survives recorder
-/// exits or crashes.
-/// </summary>
-public enum SegmentManifestState
-{
-    /// <summary>
-    /// The numeric values follow declaration order starting at 0; adding, moving or removing a
-    /// member changes the values of the ones after it.
-    /// </summary>
-    Recording = 0,
-    Paused,
-    Finalizing,
-    /// <summary>Every fact of the segment completed cleanly.</summary>
-    Sealed,
-    /// <summary>The segment is durable and still uploadable, but some fact was imperfect.</summary>
-    Suspect,
-    Quarantined,
-    Uploading,
-    Uploaded,
-    /// <summary>Explicit lifecycle label for a pre-release recorder build.</summary>
-    LegacyUploaded,
-    Failed,
-}
 
 /// <summary>
 /// Closed error identity copied from the press operation. Code and domain are kept as
@@ -48,7 +21,7 @@ public sealed class SegmentManifestError
 }
 
 /// <summary>
-/// The committed per-segment fact ledger written to <c>segment-NNNNNN.json</c>.
+/// The committed per-segment fact ledger written to <c>segment_{i}.manifest.json</c>.
 /// </summary>
 public sealed class SegmentManifest
 {
@@ -59,8 +32,7 @@ public sealed class SegmentManifest
     [JsonPropertyName("session_id")] public string SessionId { get; set; } = "";
     [JsonPropertyName("segment_index")] public int SegmentIndex { get; set; }
     /// <summary>
-    /// The state is written with the enum's default numeric form unless the store sets up a string
-    /// converter, so the member order matters for files already saved.
+    /// The store writes the state by name (snake_case), so member names are the on-disk form.
     /// </summary>
     [JsonPropertyName("state")] public SegmentManifestState State { get; set; }
     [JsonPropertyName("started_wall_ms")] public long StartedWallMs { get; set; }
@@ -135,4 +107,17 @@ internal enum SegmentArtifactKind
     Manifest,
     ManifestTemp,
     UploadState,
+}
+
+/// <summary>
+/// The manifest's copy of the system-audio facts (004's <c>SystemAudioFacts</c>, snake_case): the
+/// state ("on", "failed", "interrupted", …) and its reason are read here; the other facts ride along
+/// unchanged into the uploaded metadata.
+/// </summary>
+public sealed class SegmentAudioFacts
+{
+    [JsonPropertyName("state")] public string? State { get; set; }
+    [JsonPropertyName("reason")] public string? Reason { get; set; }
+    [JsonPropertyName("interrupted_at_ms")] public long? InterruptedAtMs { get; set; }
+    [JsonExtensionData] public Dictionary<string, JsonElement>? Other { get; set; }
 }

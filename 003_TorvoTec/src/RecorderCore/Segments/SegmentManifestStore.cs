@@ -81,7 +81,7 @@ public sealed class SegmentManifestStore
     internal static bool TryParseSegmentIndex(string fileName, out int segmentIndex, out SegmentArtifactKind kind)
     {
         segmentIndex = 0;
-        kind = SegmentArtifactKind.Other;
+        kind = SegmentArtifactKind.Unknown;
         if (fileName.StartsWith("audio_", StringComparison.OrdinalIgnoreCase))
         {
             var suffix = fileName.AsSpan("audio_".Length);
@@ -155,7 +155,7 @@ public sealed class SegmentManifestStore
     internal static bool IsAudioFile(string fileName, out int segmentIndex)
     {
         if (TryParseSegmentIndex(fileName, out segmentIndex, out var kind) &&
-            kind == SegmentArtifactKind.Other &&
+            kind == SegmentArtifactKind.Unknown &&
             fileName.StartsWith("audio_", StringComparison.OrdinalIgnoreCase))
         {
             return true;
@@ -179,7 +179,7 @@ public sealed class SegmentManifestStore
     {
         displayIndex = 0;
         if (!TryParseSegmentIndex(fileName, out segmentIndex, out var kind) ||
-            kind != SegmentArtifactKind.Other ||
+            kind != SegmentArtifactKind.Unknown ||
             !fileName.StartsWith("clip_", StringComparison.OrdinalIgnoreCase) ||
             !fileName.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase))
         {
@@ -222,7 +222,7 @@ public sealed class SegmentManifestStore
     }
 
     internal static bool IsInterruptedState(SegmentManifestState state) =>
-        state is SegmentManifestState.InProgress or SegmentManifestState.Stale;
+        state is SegmentManifestState.Recording or SegmentManifestState.Finalizing;
 
     internal static bool IsUploadCandidateState(SegmentManifestState state) =>
         state is SegmentManifestState.Complete or SegmentManifestState.FutureFastReady or SegmentManifestState.Recovered;
@@ -384,7 +384,7 @@ public sealed class SegmentManifestStore
     /// The span runs from first PTS to last PTS plus one frame time, rounded up to whole ms;
     /// without PTS it is frame count over fps.
     /// </summary>
-    private static long EncodedDurationMs(SegmentDisplayManifest display)
+    internal static long EncodedDurationMs(SegmentDisplayManifest display)
     {
         if (display.FirstPtsNs is { } firstPtsNs &&
             display.LastPtsNs is { } lastPtsNs &&
