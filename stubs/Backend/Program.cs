@@ -8,6 +8,8 @@ using System.Text.Json;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+// Parts of a multipart upload are 64 MiB, over the server's default body limit.
+builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = null);
 var app = builder.Build();
 var data = app.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N"));
 Directory.CreateDirectory(data);
@@ -135,6 +137,108 @@ app.MapPost("/functions/v1/desktop-dashboard", (HttpRequest req) => state.Author
     };
 }));
 
+// Uploads: upload-request hands out presigned URLs to this program's own object store (objects/), one
+// PUT for a file under 128 MiB, 64 MiB parts above; a PUT is stored only when its x-amz-checksum-sha256
+// matches the bytes; a part PUT answers with its ETag; multipart-complete assembles the parts in order;
+// upload-complete checks each object against what was declared and records the segment.
+var web = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
+const long MultipartThreshold = 128L * 1024 * 1024, PartSize = 64L * 1024 * 1024;
+var objects = Directory.CreateDirectory(Path.Combine(data, "objects")).FullName;
+string ObjectPath(string key) => Path.Combine(objects, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))));
+
+app.MapPost("/functions/v1/desktop-v2-upload-request", (HttpRequest req) => state.Authorized(req, async user =>
+{
+    if (state.Fault("upload-request") is { } fault) return fault;
+    var bytes = await Bytes(req);
+    var body = JsonSerializer.Deserialize<UploadRequestBody>(bytes, web)!;
+    if (state.Pause is not null) return Results.Json(new { error = new { code = "recording_paused", message = "recording is paused" } }, statusCode: 409);
+    if (state.MinVersion is { } floor && Version.TryParse(body.AppVersion, out var v) && v < Version.Parse(floor))
+        return Results.Json(new { error = new { code = "update_required", min_version = floor } }, statusCode: 426);
+    // A signed request must verify with the key the device enrolled.
+    if (req.Headers.ContainsKey("x-device-signature") &&
+        (state.Devices.Values.FirstOrDefault(d => d.Id == body.DeviceId)?.PublicKey is not { } key || !ProofVerifies(req, user, bytes, Convert.FromBase64String(key))))
+        return Results.Json(new { error = new { code = "device_proof_invalid" } }, statusCode: 401);
+    var targets = body.Files.Select(f =>
+    {
+        var key = $"{user.Id}/{body.ClientSessionId}/{body.SegmentIndex}/{Path.GetFileName(f.Name)}";
+        state.Declared[key] = (f.SizeBytes, f.Sha256);
+        if (f.SizeBytes < MultipartThreshold)
+            return new UploadTarget(f.Name, key, "single_put", state.Presign(req, new Presigned(key, null, 0)), Checksum(f.Sha256), null, null, null);
+        var uploadId = f.UploadId is { } known && state.Uploads.ContainsKey(known) ? known : Guid.NewGuid().ToString("N");
+        state.Uploads.TryAdd(uploadId, new ConcurrentDictionary<int, string>());
+        var parts = Enumerable.Range(1, (int)((f.SizeBytes + PartSize - 1) / PartSize)).Select(n => new UploadPartTarget(n,
+            state.Presign(req, new Presigned(key, uploadId, n)), Checksum(f.PartSha256?.ElementAtOrDefault(n - 1)))).ToList();
+        return new UploadTarget(f.Name, key, "multipart", null, null, uploadId, PartSize, parts);
+    }).ToList();
+    return Results.Json(new { files = targets }, web);
+}));
+
+app.MapPut("/objects/{token}", async (string token, HttpRequest req) =>
+{
+    if (!state.Presigns.TryGetValue(token, out var target))
+        return Results.Content("<Error><Code>AccessDenied</Code></Error>", "application/xml", statusCode: 403);
+    if (state.Fault(target.UploadId is null ? "put" : "part", target.Part) is { } fault) return fault;
+    var body = await Bytes(req);
+    if (req.Headers["x-amz-checksum-sha256"].ToString() is { Length: > 0 } sum && sum != Convert.ToBase64String(SHA256.HashData(body)))
+        return Results.Content("<Error><Code>BadDigest</Code></Error>", "application/xml", statusCode: 400);
+    var etag = "\"" + Convert.ToHexString(MD5.HashData(body)).ToLowerInvariant() + "\"";
+    if (target.UploadId is null)
+        await File.WriteAllBytesAsync(ObjectPath(target.Key), body);
+    else
+    {
+        await File.WriteAllBytesAsync(ObjectPath(target.Key) + "." + target.UploadId + "." + target.Part, body);
+        state.Uploads[target.UploadId][target.Part] = etag;
+    }
+    state.PutCount.AddOrUpdate($"{target.Key}#{target.Part}", 1, (_, n) => n + 1);
+    req.HttpContext.Response.Headers.ETag = etag;
+    return Results.Ok();
+});
+
+app.MapPost("/functions/v1/desktop-v2-upload-multipart-complete", (HttpRequest req) => state.Authorized(req, async user =>
+{
+    if (state.Fault("multipart-complete") is { } fault) return fault;
+    var body = (await JsonDocument.ParseAsync(req.Body)).RootElement;
+    var key = $"{user.Id}/{Str(body, "client_session_id")}/{body.GetProperty("segment_index").GetInt32()}/{Str(body, "file_name")}";
+    if (Str(body, "upload_id") is not { } uploadId || !state.Uploads.TryRemove(uploadId, out var etags))
+        return Results.Json(new { error = new { code = "multipart_upload_not_found" } }, statusCode: 404);
+    var parts = body.GetProperty("parts").EnumerateArray().Select(p => (N: p.GetProperty("part_number").GetInt32(), ETag: Str(p, "etag"))).OrderBy(p => p.N).ToList();
+    if (parts.Count != etags.Count || parts.Any(p => !etags.TryGetValue(p.N, out var e) || e != p.ETag))
+        return Results.Json(new { error = new { code = "invalid_parts" } }, statusCode: 400);
+    await using (var assembled = File.Create(ObjectPath(key)))
+        foreach (var (n, _) in parts)
+        {
+            var part = ObjectPath(key) + "." + uploadId + "." + n;
+            await using (var source = File.OpenRead(part)) await source.CopyToAsync(assembled);
+            File.Delete(part);
+        }
+    var size = new FileInfo(ObjectPath(key)).Length;
+    if (size != body.GetProperty("expected_size_bytes").GetInt64())
+        return Results.Json(new { error = new { code = "size_mismatch" } }, statusCode: 400);
+    return Results.Json(new { status = "completed", key, size_bytes = size, etag = "\"" + uploadId + "\"" });
+}));
+
+app.MapPost("/functions/v1/desktop-v2-upload-complete", (HttpRequest req) => state.Authorized(req, async user =>
+{
+    if (state.Fault("upload-complete") is { } fault) return fault;
+    var body = (await JsonDocument.ParseAsync(req.Body)).RootElement;
+    foreach (var file in body.GetProperty("files").EnumerateArray())
+    {
+        var key = Str(file, "key")!;
+        var path = ObjectPath(key);
+        if (!File.Exists(path)) return Results.Json(new { error = new { code = "missing_uploaded_object", message = key } }, statusCode: 409);
+        if (!state.Declared.TryGetValue(key, out var declared) || new FileInfo(path).Length != declared.Size)
+            return Results.Json(new { error = new { code = "size_mismatch", message = key } }, statusCode: 409);
+        await using var stream = File.OpenRead(path);
+        if (Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant() != declared.Sha256)
+            return Results.Json(new { error = new { code = "hash_metadata_mismatch", message = key } }, statusCode: 409);
+    }
+    var duration = body.TryGetProperty("claimed_duration_ms", out var d) ? d.GetInt64() : 0;
+    var segment = new UploadedSegment(Guid.NewGuid().ToString(), Str(body, "client_session_id")!, body.GetProperty("segment_index").GetInt32(),
+        req.Headers["x-upload-region"].ToString(), body.GetProperty("files").EnumerateArray().Select(f => Str(f, "key")!).ToArray());
+    state.Segments.Add(segment);
+    return Results.Json(new { recording_session_id = segment.ClientSessionId, recording_segment_id = segment.Id, status = "accepted", uploaded_duration_ms = duration, credited_amount_microusd = 0 });
+}));
+
 // DNS over HTTPS (JSON API) answered from the test's own table; unknown names are NXDOMAIN. Its field
 // names are case-exact ("Status", "Answer"), unlike the web default's camelCase.
 var dnsJson = new JsonSerializerOptions();
@@ -154,6 +258,12 @@ app.MapPost("/test/config", async (HttpRequest req) =>
     state.ConfigVersion++;
     return Results.Ok(new { config_version = state.ConfigVersion });
 });
+// The next `count` calls to an upload step ("upload-request", "put", "part" (of one part number when
+// given), "multipart-complete", "upload-complete") answer with this status and error code instead.
+app.MapPost("/test/fail", (TestFault f) => { state.Faults[f.Step] = f; return Results.Ok(); });
+app.MapGet("/test/segments", () => Results.Json(state.Segments));
+app.MapGet("/test/puts", () => Results.Json(state.PutCount));
+app.MapGet("/test/object", (string key) => File.Exists(ObjectPath(key)) ? Results.File(ObjectPath(key)) : Results.NotFound());
 app.MapPost("/test/dns", (TestDns d) => { state.Dns[d.Name] = d.Address; return Results.Ok(); });
 app.MapGet("/test/consents", () => Results.Json(state.Consents.Select(c => new { email = c.Email, document_type = c.Type, document_version = c.Version })));
 
@@ -187,6 +297,9 @@ static bool ProofVerifies(HttpRequest req, User user, byte[] body, byte[] spki)
     catch (CryptographicException) { return false; }
 }
 
+static Dictionary<string, string>? Checksum(string? sha256Hex) =>
+    sha256Hex is null ? null : new() { ["x-amz-checksum-sha256"] = Convert.ToBase64String(Convert.FromHexString(sha256Hex)) };
+
 static string? Str(JsonElement e, string name) =>
     e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
@@ -199,8 +312,40 @@ sealed record TestFloor(string? MinVersion);
 sealed record TestPause(bool Paused, long PauseId);
 sealed record TestDns(string Name, string Address);
 
+sealed record TestFault(string Step, int Status, string? Code, int Count, int? Part = null);
+sealed record Presigned(string Key, string? UploadId, int Part);
+sealed record UploadRequestFile(string Name, long SizeBytes, string Sha256, List<string>? PartSha256, string? UploadId);
+sealed record UploadRequestBody(string ClientSessionId, string? DeviceId, int SegmentIndex, string? AppVersion, List<UploadRequestFile> Files);
+sealed record UploadPartTarget(int PartNumber, string Url, Dictionary<string, string>? Headers);
+sealed record UploadTarget(string Name, string Key, string Mode, string? Url, Dictionary<string, string>? Headers, string? UploadId, long? PartSizeBytes, List<UploadPartTarget>? Parts);
+sealed record UploadedSegment(string Id, string ClientSessionId, int SegmentIndex, string Region, string[] Keys);
+
 sealed class BackendState
 {
+    public ConcurrentDictionary<string, Presigned> Presigns { get; } = new();
+    public ConcurrentDictionary<string, ConcurrentDictionary<int, string>> Uploads { get; } = new();
+    public ConcurrentDictionary<string, (long Size, string Sha256)> Declared { get; } = new();
+    public ConcurrentDictionary<string, int> PutCount { get; } = new();
+    public ConcurrentBag<UploadedSegment> Segments { get; } = new();
+    public ConcurrentDictionary<string, TestFault> Faults { get; } = new();
+
+    public string Presign(HttpRequest req, Presigned target)
+    {
+        var token = Token();
+        Presigns[token] = target;
+        return $"{req.Scheme}://{req.Host}/objects/{token}";
+    }
+
+    /// <summary>The injected answer for this step while its count lasts.</summary>
+    public IResult? Fault(string step, int part = 0)
+    {
+        if (!Faults.TryGetValue(step, out var f) || f.Count <= 0 || f.Part is { } only && only != part) return null;
+        Faults[step] = f with { Count = f.Count - 1 };
+        return step is "put" or "part"
+            ? Results.Content($"<Error><Code>{f.Code}</Code></Error>", "application/xml", statusCode: f.Status)
+            : Results.Json(new { error = new { code = f.Code } }, statusCode: f.Status);
+    }
+
     private readonly ConcurrentDictionary<string, User> _users = new();
     private readonly ConcurrentDictionary<string, (User User, string Challenge)> _codes = new();
     private readonly ConcurrentDictionary<string, User> _access = new();

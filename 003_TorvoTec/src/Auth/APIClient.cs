@@ -20,6 +20,7 @@ public sealed class APIClient
     private static readonly HttpClient Http = new(ResilientDns.CreateHandler()) { Timeout = Timeout.InfiniteTimeSpan };
     private static readonly TimeSpan DefaultRequestTimeout = TimeSpan.FromSeconds(30);
     private static readonly JsonSerializerOptions Json = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
+    internal const string UploadRegionHeader = "x-upload-region";
 
     private volatile string? _accessToken;
     private readonly DeviceProofCalls _proofCalls = new(
@@ -108,6 +109,30 @@ public sealed class APIClient
     }
 
     /// <summary>
+    /// Presigned targets for a segment's files, signed with the device key as an upload call once the
+    /// key is acknowledged or a proof is demanded.
+    /// </summary>
+    internal async Task<UploadRequestResponse> RequestUploadAsync(UploadRequestBody body, string? userId, CancellationToken ct)
+    {
+        const string operation = "desktop-v2-upload-request";
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(body, Json);
+        var sent = await _proofCalls.SendAsync(ProofCall.Upload, operation, userId, bytes, bytes,
+            (b, proof, c) => SendProofAsync(AppConfig.UploadRequestUrl, b, proof, c), ct).ConfigureAwait(false);
+        using var response = sent.Response;
+        var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode) throw Refusal(operation, response, text);
+        return JsonSerializer.Deserialize<UploadRequestResponse>(text, Json) ?? throw Refusal(operation, response, text);
+    }
+
+    internal Task<MultipartCompleteResponse> CompleteMultipartAsync(MultipartCompleteRequest body, CancellationToken ct) =>
+        PostAsync<MultipartCompleteResponse>("desktop-v2-upload-multipart-complete", AppConfig.UploadMultipartCompleteUrl, body, bearer: true, ct);
+
+    /// <summary>Records the uploaded segment; the completion region header is left out when the policy says auto.</summary>
+    internal Task<UploadCompleteResponse> CompleteUploadAsync(UploadCompleteRequest body, string? region, CancellationToken ct) =>
+        PostAsync<UploadCompleteResponse>("desktop-v2-upload-complete", AppConfig.UploadCompleteUrl, body, bearer: true, ct,
+            region: region);
+
+    /// <summary>
     /// The version check: 200 is up to date; 426 or update_required is the version floor, which is
     /// also handed to the update routine; anything else is an error with its text.
     /// </summary>
@@ -129,11 +154,13 @@ public sealed class APIClient
         }
     }
 
-    private async Task<T> PostAsync<T>(string operation, string url, object body, bool bearer, CancellationToken ct, TimeSpan? requestTimeout = null)
+    private async Task<T> PostAsync<T>(string operation, string url, object body, bool bearer, CancellationToken ct, TimeSpan? requestTimeout = null,
+        string? region = null)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(requestTimeout ?? DefaultRequestTimeout);
         using var request = Request(url, JsonSerializer.SerializeToUtf8Bytes(body, Json), bearer);
+        if (region is not null) request.Headers.TryAddWithoutValidation(UploadRegionHeader, region);
         using var response = await Http.SendAsync(request, timeout.Token).ConfigureAwait(false);
         var text = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw Refusal(operation, response, text);

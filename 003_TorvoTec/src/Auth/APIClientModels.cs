@@ -88,3 +88,70 @@ public record MultipartCompleteResponse
     [JsonPropertyName("etag")]
     public string ETag { get; init; }
 }
+
+/// <summary>desktop-v2-upload-request: a segment's files that still need a place in the object store.</summary>
+public record UploadRequestBody
+{
+    [JsonPropertyName("client_session_id")] public string ClientSessionId { get; init; } = "";
+    [JsonPropertyName("platform")] public string Platform { get; init; } = "windows";
+    [JsonPropertyName("device_id")] public string? DeviceId { get; init; }
+    [JsonPropertyName("segment_index")] public int SegmentIndex { get; init; }
+    [JsonPropertyName("app_version")] public string AppVersion { get; init; } = AppConfig.AppVersion;
+    [JsonPropertyName("files")] public List<UploadRequestFile> Files { get; init; } = new();
+}
+
+/// <summary>One file: its digest, the part digests of a multipart file, and the upload it resumes.</summary>
+public record UploadRequestFile
+{
+    [JsonPropertyName("name")] public string Name { get; init; } = "";
+    [JsonPropertyName("size_bytes")] public long SizeBytes { get; init; }
+    [JsonPropertyName("sha256")] public string Sha256 { get; init; } = "";
+    [JsonPropertyName("content_type")] public string ContentType { get; init; } = "";
+    [JsonPropertyName("part_sha256")] public IReadOnlyList<string>? PartSha256 { get; init; }
+    [JsonPropertyName("upload_id")] public string? UploadId { get; init; }
+}
+
+public record UploadRequestResponse
+{
+    [JsonPropertyName("files")] public List<UploadTarget> Files { get; init; } = new();
+}
+
+/// <summary>Where one file goes: a presigned URL for a single PUT, or one per part of a multipart upload.</summary>
+public record UploadTarget
+{
+    [JsonPropertyName("name")] public string Name { get; init; } = "";
+    [JsonPropertyName("key")] public string Key { get; init; } = "";
+    [JsonPropertyName("mode")] public string Mode { get; init; } = "single_put";
+    [JsonPropertyName("url")] public string? Url { get; init; }
+    [JsonPropertyName("headers")] public Dictionary<string, string>? Headers { get; init; }
+    [JsonPropertyName("upload_id")] public string? UploadId { get; init; }
+    [JsonPropertyName("part_size_bytes")] public long? PartSizeBytes { get; init; }
+    [JsonPropertyName("parts")] public List<UploadPartTarget>? Parts { get; init; }
+}
+
+public record UploadPartTarget
+{
+    [JsonPropertyName("part_number")] public int PartNumber { get; init; }
+    [JsonPropertyName("url")] public string Url { get; init; } = "";
+    [JsonPropertyName("headers")] public Dictionary<string, string>? Headers { get; init; }
+}
+
+/// <summary>desktop-v2-upload-complete: every file of the segment, as stored.</summary>
+public record UploadCompleteRequest
+{
+    [JsonPropertyName("client_session_id")] public string ClientSessionId { get; init; } = "";
+    [JsonPropertyName("platform")] public string Platform { get; init; } = "windows";
+    [JsonPropertyName("device_id")] public string? DeviceId { get; init; }
+    [JsonPropertyName("segment_index")] public int SegmentIndex { get; init; }
+    [JsonPropertyName("claimed_duration_ms")] public long? ClaimedDurationMs { get; init; }
+    [JsonPropertyName("started_wall_ms")] public long StartedWallMs { get; init; }
+    [JsonPropertyName("files")] public List<UploadedFile> Files { get; init; } = new();
+}
+
+public record UploadedFile
+{
+    [JsonPropertyName("name")] public string Name { get; init; } = "";
+    [JsonPropertyName("key")] public string Key { get; init; } = "";
+    [JsonPropertyName("size_bytes")] public long SizeBytes { get; init; }
+    [JsonPropertyName("sha256")] public string? Sha256 { get; init; }
+}

@@ -170,7 +170,7 @@ internal sealed class DesktopSyncClient
 
     /// <summary>
     /// The served configuration into the policies the program seeds from the cache at launch. The
-    /// upload policies and the H.264 profile join with the upload and capture parts.
+    /// H.264 profile joins with the capture part.
     /// </summary>
     internal static void Apply(DesktopConfig config)
     {
@@ -178,6 +178,8 @@ internal sealed class DesktopSyncClient
         VideoBitratePolicy.Apply(config.Video, config.VideoSource);
         SystemAudio.SystemAudioPolicy.Apply(config.FeatureFlags?.SystemAudio);
         RecorderCorePolicy.ApplyPolicy(config.RecorderCore, config.RecorderCoreSource);
+        Upload.UploadRetentionPolicy.Apply(config.Upload);
+        Upload.UploadCompletionRegion.Apply(config.Upload);
         DesktopFeatureFlags.Seeded = config.FeatureFlags?.Normalize() ?? DesktopFeatureFlags.Defaults;
         DesktopMaskingPolicy.Seeded = config.Masking.Normalize();
     }

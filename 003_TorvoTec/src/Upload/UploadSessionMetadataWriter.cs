@@ -282,3 +282,180 @@ internal sealed class SessionFactsMetadata
     [JsonPropertyName("displays")]
     public List<SessionFactsDisplayMetadata>? Displays { get; set; }
 }
+
+/// <summary>
+/// Builds the <c>metadata_{display}_{segment}.json</c> uploaded beside each display's clip, from the
+/// segment manifest and the display's events file.
+/// </summary>
+internal static class UploadSessionMetadataWriter
+{
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        Converters = { new Iso8601UtcConverter(), new NullableIso8601UtcConverter() },
+    };
+    private static readonly JsonSerializerOptions Facts = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    private static readonly HashSet<string> InputRows = new(StringComparer.Ordinal)
+    {
+        "mouse_move", "drag", "click", "scroll", "scroll_os", "key", "mouse_delta", "touch", "raw_delta", "injected_move",
+    };
+
+    public static string FileName(int displayIndex, int segmentIndex) => $"metadata_{displayIndex}_{segmentIndex}.json";
+
+    /// <summary>
+    /// Writes each display's metadata file once: a file already written stays as it is, so the
+    /// digest a retried upload declares is the one it declared before. Returns the file names.
+    /// </summary>
+    public static IReadOnlyList<string> Write(string sessionDir, RecorderCore.Segments.SegmentManifest manifest)
+    {
+        var names = new List<string>();
+        foreach (var display in manifest.Displays)
+        {
+            var name = FileName(display.DisplayIndex, manifest.SegmentIndex);
+            var path = Path.Combine(sessionDir, name);
+            if (!File.Exists(path))
+            {
+                var tmp = $"{path}.{Environment.ProcessId}.tmp";
+                File.WriteAllText(tmp, JsonSerializer.Serialize(Build(sessionDir, manifest, display), Json));
+                File.Move(tmp, path, overwrite: true);
+            }
+            names.Add(name);
+        }
+        return names;
+    }
+
+    internal static MetadataRoot Build(string sessionDir, RecorderCore.Segments.SegmentManifest manifest,
+        RecorderCore.Segments.SegmentDisplayManifest display)
+    {
+        var scan = ScanEvents(Path.Combine(sessionDir, display.EventsFile));
+        var claimed = manifest.ClaimedDurationMs ?? 0;
+        long? SizeOf(string? name) => name is { Length: > 0 } && new FileInfo(Path.Combine(sessionDir, name)) is { Exists: true } info ? info.Length : null;
+        var endReason = manifest.EndReason ?? scan.SegmentEndReason;
+        var maskTrigger = manifest.MaskTrigger ?? scan.SegmentMaskTrigger;
+        return new MetadataRoot
+        {
+            Session = new SessionMetadata
+            {
+                ClientSessionId = manifest.SessionId,
+                CapturedAt = manifest.StartedWallMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(manifest.StartedWallMs) : null,
+                UploadedAt = DateTimeOffset.UtcNow,
+            },
+            Device = new DeviceMetadata
+            {
+                OsVersion = Auth.AuthManager.GetOsVersion(),
+                MachineModel = Auth.AuthManager.GetMachineModel(),
+                PhysicalMemoryGb = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1L << 30),
+                CpuCount = Environment.ProcessorCount,
+                Timezone = TimeZoneInfo.Local.Id,
+                Locale = System.Globalization.CultureInfo.CurrentCulture.Name,
+            },
+            Segment = new SegmentMetadata
+            {
+                SegmentIndex = manifest.SegmentIndex,
+                DisplayIndex = display.DisplayIndex,
+                ClaimedDurationMs = claimed,
+                IdleDurationMs = scan.IdleDurationMs,
+                DurationSeconds = claimed / 1000.0,
+            },
+            Activity = new ActivityMetadata
+            {
+                TotalClicks = scan.Clicks,
+                TotalKeystrokes = scan.Keystrokes,
+                TotalScrolls = scan.Scrolls,
+                AppUsage = scan.AppUsage,
+            },
+            Files = new FilesMetadata
+            {
+                ClipFile = display.VideoFile,
+                ClipSizeBytes = SizeOf(display.VideoFile) ?? 0,
+                EventsFile = display.EventsFile,
+                EventsSizeBytes = SizeOf(display.EventsFile),
+                AudioFile = manifest.AudioFile,
+                AudioSizeBytes = SizeOf(manifest.AudioFile),
+            },
+            Integrity = new IntegrityMetadata
+            {
+                SyntheticEventCount = scan.SyntheticEventCount,
+                TotalInputEventCount = scan.TotalInputEventCount,
+                TimingCv = scan.TimingCv,
+                JigglerDetected = scan.JigglerDetected,
+                JigglerAppName = scan.JigglerAppName,
+                TimingValidation = new TimingValidationMetadata
+                {
+                    Suspect = display.TimingSuspect,
+                    SuspectReason = display.TimingSuspectReason,
+                    SidecarIntegrityError = display.SidecarIntegrityError,
+                    EncodedFrameCount = display.EncodedFrameCount,
+                    CaptureFps = display.CaptureFps,
+                    BitrateBps = display.BitrateBps,
+                    FallbackMode = display.FallbackMode,
+                },
+                CaptureFreshness = new CaptureFreshnessMetadata
+                {
+                    Suspect = display.CaptureSurfaceStale,
+                    SuspectReason = display.CaptureSurfaceStaleReason,
+                    EncodedFrameCount = display.EncodedFrameCount,
+                    SourceFrameCount = display.SourceFrameCount,
+                    CursorOnlyFrameCount = display.CursorOnlyFrameCount,
+                    DuplicateFrameCount = display.DuplicateFrameCount,
+                    SourceFrameDurationMs = display.SourceFrameDurationNs / 1_000_000,
+                    CursorOnlyFrameDurationMs = display.CursorOnlyFrameDurationNs / 1_000_000,
+                    DuplicateFrameDurationMs = display.DuplicateFrameDurationNs / 1_000_000,
+                    ActiveInputEventCount = display.ActiveInputEventCount,
+                    UniqueSourceFrameHashCount = display.UniqueSourceFrameHashCount,
+                    SourceFrameVisualChangeScore = display.SourceFrameVisualChangeScore,
+                    CaptureFps = display.CaptureFps,
+                    BitrateBps = display.BitrateBps,
+                    FallbackMode = display.FallbackMode,
+                },
+            },
+            SegmentEnd = endReason is null && maskTrigger is null ? null : new SegmentEndMetadata
+            {
+                Reason = endReason,
+                MaskTrigger = maskTrigger is null ? null : new MaskTriggerMetadata { Type = maskTrigger, Detail = manifest.MaskDetail ?? scan.SegmentMaskDetail },
+            },
+            // The manifest's facts and the uploaded ones share their keys.
+            SessionFacts = manifest.SessionFacts is null ? null : JsonSerializer.SerializeToElement(manifest.SessionFacts).Deserialize<SessionFactsMetadata>(),
+            Audio = manifest.Audio is null ? null : JsonSerializer.SerializeToElement(manifest.Audio, Facts).Deserialize<AudioMetadata>() is { } audio
+                ? audio with { FirstFrameOffsetUs = display.AudioFirstFrameOffsetUs }
+                : null,
+        };
+    }
+
+    /// <summary>
+    /// Counts the input rows of an events file: clicks and keys going down (not repeats), scrolls,
+    /// injected rows, and the reason its segment_end row gives.
+    /// </summary>
+    internal static EventScanResult ScanEvents(string eventsPath)
+    {
+        var result = EventScanResult.Empty;
+        if (!File.Exists(eventsPath)) return result;
+        int clicks = 0, keys = 0, scrolls = 0, injected = 0, total = 0;
+        string? endReason = null;
+        foreach (var line in File.ReadLines(eventsPath))
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+            JsonElement row;
+            try { row = JsonDocument.Parse(line).RootElement; }
+            catch (JsonException) { continue; }
+            if (row.ValueKind != JsonValueKind.Object || !row.TryGetProperty("type", out var type) || type.ValueKind != JsonValueKind.String) continue;
+            bool Flag(string name) => row.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+            switch (type.GetString())
+            {
+                case "segment_end":
+                    endReason = row.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.String ? reason.GetString() : endReason;
+                    continue;
+                case "click" when Flag("down"): clicks++; break;
+                case "key" when Flag("down") && !Flag("repeat"): keys++; break;
+                case "scroll" or "scroll_os": scrolls++; break;
+            }
+            if (!InputRows.Contains(type.GetString()!)) continue;
+            total++;
+            if (Flag("injected")) injected++;
+        }
+        return result with
+        {
+            Clicks = clicks, Keystrokes = keys, Scrolls = scrolls, SyntheticEventCount = injected,
+            TotalInputEventCount = total, SegmentEndReason = endReason,
+        };
+    }
+}

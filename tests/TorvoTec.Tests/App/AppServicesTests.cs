@@ -39,25 +39,12 @@ public sealed class AppServicesTests : IDisposable
         return port;
     }
 
-    private Task Post(string path, object body) => _backend.Http.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
+    private Task Post(string path, object body) => _backend.Post(path, body);
 
     /// <summary>The browser's part: follows the authorize URL and its redirect to the app's loopback callback.</summary>
     private static void Browser(string url) => _ = new HttpClient().GetAsync(url);
 
-    /// <summary>A session for the browser's user, through the app's own client: authorize, then the PKCE exchange.</summary>
-    private async Task<(APIClient Api, SupabaseTokenResponse Session)> SignedInClient(string email)
-    {
-        await Post("/test/browser-user", new { email });
-        var verifier = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        using var noRedirect = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _backend.BaseUrl };
-        var answer = await noRedirect.GetAsync($"/auth/v1/authorize?provider=google&redirect_to=http%3A%2F%2F127.0.0.1%2Fcb&code_challenge={challenge}&code_challenge_method=S256");
-        var code = answer.Headers.Location!.Query.Split("code=")[1];
-        var api = new APIClient();
-        var session = await api.ExchangePkceCodeAsync(code, verifier);
-        api.SetAccessToken(session.AccessToken);
-        return (api, session);
-    }
+    private Task<(APIClient Api, SupabaseTokenResponse Session)> SignedInClient(string email) => _backend.SignIn(email);
 
     [Fact]
     public async Task Browser_sign_in_exchanges_the_code_passes_the_profile_check_and_stops_at_the_missing_hardware_id()
