@@ -163,6 +163,13 @@ public sealed class UploadTests : IDisposable
         Assert.Equal(1, await (await Service()).RunPassAsync(CancellationToken.None));
         Assert.Equal(changed, await Stored((await Uploaded("2026-12-03_11-00-00")).Single(), "clip_0_0.mp4"));
 
+        // The same digest refused again for unchanged bytes: not retried, recorded as a rejection.
+        dir = Session("2026-12-03_11-30-00", 0);
+        await _backend.Post("/test/fail", new { step = "put", status = 400, code = "BadDigest", count = 1 });
+        Assert.Equal(0, await (await Service()).RunPassAsync(CancellationToken.None));
+        Assert.Equal("digest_rejected_unchanged", UploadManifestStore.TryLoad(UploadManifestStore.ManifestPath(dir, 0))!.LastErrorCode);
+        Directory.Delete(dir, recursive: true);
+
         // A refused session token: the token after the rejection is used.
         Session("2026-12-03_12-00-00", 0);
         var fresh = new List<string>();
