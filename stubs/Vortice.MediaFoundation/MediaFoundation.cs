@@ -1,7 +1,9 @@
 // Stand-in for the Vortice.MediaFoundation package (not served by the registry here): only the members
-// this project calls. MFStartup/MFShutdown have nothing to start here. The sink writer does plain work
-// on the file it is given: it creates it, appends each written sample's bytes, and closes it on
-// Finalize. It is not a muxer. On Windows the real package replaces this project (README).
+// this project calls, COM types as SharpGen ComObjects like the package's. MFStartup/MFShutdown have
+// nothing to start here. The sink writer does plain work on the file it is given: it creates it,
+// appends each written sample's bytes, and closes it on Finalize. It is not a muxer, and it has no
+// encoder chain; no transform is registered and no DXGI surface can be wrapped. On Windows the real
+// package replaces this project (README).
 using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 
@@ -18,11 +20,40 @@ public static class MediaFactory
     public static IMFSample MFCreateSample() => new();
     public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new(maxLength);
     public static IMFAttributes MFCreateAttributes(uint initialSize) => new();
+
+    public static Result MFCreateVideoSampleFromSurface(object? surface, out IMFSample sample)
+    {
+        sample = new IMFSample();
+        return Result.Ok;
+    }
+
+    /// <summary>There are no DXGI surfaces here to wrap.</summary>
+    public static IMFMediaBuffer MFCreateDXGISurfaceBuffer(Guid riid, ComObject surface, uint subresourceIndex, bool bottomUpWhenLinear) =>
+        throw new SharpGenException(Result.NotImplemented);
+
+    public static Result MFCreateDXGIDeviceManager(out int resetToken, out IMFDXGIDeviceManager deviceManager)
+    {
+        resetToken = Environment.TickCount;
+        deviceManager = new IMFDXGIDeviceManager(resetToken);
+        return Result.Ok;
+    }
+
+    /// <summary>No transform is registered here: the enumeration finds none.</summary>
+    public static Result MFTEnum2(Guid category, uint flags, RegisterTypeInfo inputType, RegisterTypeInfo outputType, IMFAttributes? attributes,
+        out nint activates, out int count)
+    {
+        (activates, count) = (0, 0);
+        return Result.Ok;
+    }
 }
 
-public class IMFAttributes : IDisposable
+public class IMFAttributes : ComObject
 {
     private readonly Dictionary<Guid, object?> _values = new();
+
+    public IMFAttributes() { }
+
+    public IMFAttributes(nint nativePointer) : base(nativePointer) { }
 
     public void Set<T>(Guid key, T value) => _values[key] = value;
 
@@ -35,12 +66,16 @@ public class IMFAttributes : IDisposable
         value = found ? (uint)stored! : 0;
         return found ? Result.Ok : Result.InvalidArg;
     }
-    public virtual void Dispose() { }
 }
 
 public sealed class IMFMediaType : IMFAttributes { }
 
-public sealed class IMFMediaBuffer : IDisposable
+public sealed class IMFActivate : IMFAttributes
+{
+    public IMFActivate(nint nativePointer) : base(nativePointer) { }
+}
+
+public sealed class IMFMediaBuffer : ComObject
 {
     private nint _data;
 
@@ -69,11 +104,11 @@ public sealed class IMFMediaBuffer : IDisposable
         return bytes;
     }
 
-    public void Dispose()
+    protected override void DisposeCore(nint nativePointer, bool disposing)
     {
-        if (_data == 0) return;
-        Marshal.FreeHGlobal(_data);
+        if (_data != 0) Marshal.FreeHGlobal(_data);
         _data = 0;
+        base.DisposeCore(nativePointer, disposing);
     }
 }
 
@@ -86,7 +121,60 @@ public sealed class IMFSample : IMFAttributes
     public void AddBuffer(IMFMediaBuffer buffer) => Buffers.Add(buffer);
 }
 
-public sealed class IMFSinkWriter : IDisposable
+/// <summary>A sample that calls its allocator back when released; kept for the callback it is given.</summary>
+public sealed class IMFTrackedSample : ComObject
+{
+    public IMFAsyncCallback? Allocator { get; private set; }
+
+    public void SetAllocator(IMFAsyncCallback sampleAllocator, object? unkState) => Allocator = sampleAllocator;
+}
+
+public sealed class IMFDXGIDeviceManager : ComObject
+{
+    private readonly int _resetToken;
+
+    internal IMFDXGIDeviceManager(int resetToken) => _resetToken = resetToken;
+
+    public ComObject? Device { get; private set; }
+
+    public void ResetDevice(ComObject device, int resetToken)
+    {
+        if (resetToken != _resetToken) throw new SharpGenException(Result.InvalidArg);
+        Device = device;
+    }
+}
+
+public sealed class IMFAsyncResult : ComObject
+{
+    private readonly ComObject? _object;
+
+    public IMFAsyncResult(ComObject? item) => _object = item;
+
+    public ComObject? GetObject() => _object;
+}
+
+public interface IMFAsyncCallback : ICallbackable
+{
+    Result GetParameters(out AsyncCallbackFlags flags, out int queue);
+    Result Invoke(IMFAsyncResult asyncResult);
+}
+
+[Flags]
+public enum AsyncCallbackFlags { None = 0, FastIOProcessingCallback = 1, SignalCallback = 2, BlockingCallback = 4, ReplyCallback = 8 }
+
+public enum VideoInterlaceMode { Unknown = 0, Progressive = 2 }
+
+public struct RegisterTypeInfo
+{
+    public Guid GuidMajorType;
+    public Guid GuidSubtype;
+}
+
+/// <summary>
+/// The sink writer: it creates the file it is given, appends each written sample's bytes, and closes it
+/// on Finalize. It has no transform chain (it encodes nothing).
+/// </summary>
+public sealed class IMFSinkWriter : ComObject
 {
     private FileStream? _file;
     private readonly List<IMFMediaType> _streams = new();
@@ -114,17 +202,23 @@ public sealed class IMFSinkWriter : IDisposable
     public void NotifyEndOfSegment(int streamIndex) => Stream(streamIndex);
 
     /// <summary>Only the extended writer interface is offered.</summary>
-    public T QueryInterface<T>() where T : class =>
-        typeof(T) == typeof(IMFSinkWriterEx) ? (T)(object)new IMFSinkWriterEx(this) : throw new SharpGenException(Result.NoInterface);
+    public new T QueryInterface<T>() where T : ComObject =>
+        typeof(T) == typeof(IMFSinkWriterEx) ? (T)(ComObject)new IMFSinkWriterEx() : throw new SharpGenException(Result.NoInterface);
 
     public void Finalize()
     {
         if (_file is null) throw new InvalidOperationException("the sink writer is closed");
         _file.Flush();
-        Dispose();
+        Close();
     }
 
-    public void Dispose()
+    protected override void DisposeCore(nint nativePointer, bool disposing)
+    {
+        Close();
+        base.DisposeCore(nativePointer, disposing);
+    }
+
+    private void Close()
     {
         _file?.Dispose();
         _file = null;
@@ -138,23 +232,39 @@ public sealed class IMFSinkWriter : IDisposable
 }
 
 /// <summary>The writer's transform chain: this writer writes samples as given, so the chain is empty.</summary>
-public sealed class IMFSinkWriterEx : IDisposable
+public sealed class IMFSinkWriterEx : ComObject
 {
-    private readonly IMFSinkWriter _writer;
-
-    internal IMFSinkWriterEx(IMFSinkWriter writer) => _writer = writer;
-
     public void GetTransformForStream(int streamIndex, int transformIndex, out Guid category, out IMFTransform transform) =>
         throw new SharpGenException(Result.InvalidArg);
-
-    public void Dispose() { }
 }
 
-public sealed class IMFTransform : IDisposable
+public sealed class IMFTransform : ComObject
 {
     public IMFAttributes? Attributes { get; } = new();
     public IMFMediaType GetOutputCurrentType(int outputStreamId) => new();
-    public void Dispose() { }
+}
+
+public static class VideoFormatGuids
+{
+    public static readonly Guid NV12 = new("3231564e-0000-0010-8000-00aa00389b71");
+    public static readonly Guid H264 = new("34363248-0000-0010-8000-00aa00389b71");
+    public static readonly Guid Argb32 = new("00000015-0000-0010-8000-00aa00389b71");
+}
+
+public static class SinkWriterAttributeKeys
+{
+    public static readonly Guid ReadwriteEnableHardwareTransforms = new("a634a91c-822b-41b9-a494-4de4643612b0");
+    public static readonly Guid EncoderConfig = new("ad91cd04-a7cc-4ac7-99b6-a57b9a4a7c70");
+}
+
+public static class TranscodeAttributeKeys
+{
+    public static readonly Guid TranscodeContainertype = new("150ff23f-4abc-478b-ac4f-e1916fba1cca");
+}
+
+public static class TranscodeContainerTypeGuids
+{
+    public static readonly Guid Mpeg4 = new("dc6cd05d-b9d0-40ef-bd35-fa622c1ab28a");
 }
 
 public static class TransformCategoryGuids

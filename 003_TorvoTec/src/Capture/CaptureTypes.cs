@@ -3,13 +3,6 @@ using TorvoTec.RecorderCore.Encode;
 
 namespace TorvoTec.Capture;
 
-internal enum CaptureDeniedHoldOutcome
-{
-    Recovered,
-    Escalated,
-    Cancelled,
-}
-
 internal enum CapturePathKind
 {
     DxgiDda,

@@ -2068,9 +2068,7 @@ public sealed class DisplayCapture : IDisposable
                         // cursor coordinates, so the category (reason prefix)
                         // bounds the log by distinct failure modes.
                         var category = overlayReason.Split(' ')[0];
-                        // && binds tighter than `or`, so _loggedOverlayFailureCategories.Add runs
-                        // only for "renderer-disposed". The other listed categories log on every
-                        // occurrence.
+                        // The `or` pattern binds before &&, so every listed category logs once.
                         if (category is "no-cursor-info" or "copy-icon-failed" or "get-icon-info-failed"
                             or "draw-icon-failed" or "invalid-icon-size" or "renderer-disposed" &&
                             _loggedOverlayFailureCategories.Add(category))

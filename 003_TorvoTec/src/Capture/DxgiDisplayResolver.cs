@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using TorvoTec.RecorderCore.Logging;
 using Vortice.DXGI;
 
 namespace TorvoTec.Capture;

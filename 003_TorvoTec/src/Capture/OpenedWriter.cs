@@ -3,7 +3,7 @@ using TorvoTec.RecorderCore.Encode;
 namespace TorvoTec.Capture;
 
 /// <summary>
-/// StreamIndex is the writer's audio stream slot.
+/// StreamIndex is the writer's video stream slot.
 /// </summary>
 internal readonly record struct OpenedWriter(
     Vortice.MediaFoundation.IMFSinkWriter Writer,

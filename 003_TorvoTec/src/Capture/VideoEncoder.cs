@@ -196,7 +196,7 @@ public sealed class VideoEncoder : IDisposable, ISegmentVideoEncoder
 
             var outcome = RecorderCore.Encode.BoundedFinalize.Drain(
                 _writer, _streamIndex, TimeSpan.FromSeconds(20), out var finalizeFault);
-            if (outcome == RecorderCore.Encode.BoundedFinalizeOutcome.Completed)
+            if (outcome == RecorderCore.Encode.BoundedFinalizeOutcome.Ok)
             {
                 Log($"finalized {Path.GetFileName(_outputPath)} frames={_frameIndex}");
             }

@@ -97,6 +97,15 @@ internal static class WgcInterop
         }
     }
 
+    /// <summary>The D3D11 texture behind a captured WinRT surface (an owned reference).</summary>
+    public static Vortice.Direct3D11.ID3D11Texture2D GetTextureFromSurface(IDirect3DSurface surface)
+    {
+        var access = surface.As<IDirect3DDxgiInterfaceAccess>();
+        var iid = typeof(Vortice.Direct3D11.ID3D11Texture2D).GUID;
+        access.GetInterface(ref iid, out var texture);
+        return new Vortice.Direct3D11.ID3D11Texture2D(texture);
+    }
+
     [DllImport("user32.dll")]
     private static extern IntPtr MonitorFromRect([In] ref NativeRect rect, uint flags);
 

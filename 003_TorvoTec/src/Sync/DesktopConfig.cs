@@ -52,6 +52,7 @@ public sealed record DesktopFeatureFlags
     public static DesktopFeatureFlags Seeded { get; set; } = Defaults;
 
     [JsonPropertyName("system_audio")] public bool? SystemAudio { get; init; }
+    [JsonPropertyName("h264_high_profile")] public bool? H264HighProfile { get; init; }
     [JsonPropertyName("capture_recovery")] public CaptureRecoveryFlags? CaptureRecovery { get; init; }
 
     /// <summary>A negative hold means none was served.</summary>
@@ -169,13 +170,13 @@ internal sealed class DesktopSyncClient
     }
 
     /// <summary>
-    /// The served configuration into the policies the program seeds from the cache at launch. The
-    /// H.264 profile joins with the capture part.
+    /// The served configuration into the policies the program seeds from the cache at launch.
     /// </summary>
     internal static void Apply(DesktopConfig config)
     {
         IxvetoTelemetry.ApplyConfig(config);
         VideoBitratePolicy.Apply(config.Video, config.VideoSource);
+        H264WireProfilePolicy.Apply(config.FeatureFlags);
         SystemAudio.SystemAudioPolicy.Apply(config.FeatureFlags?.SystemAudio);
         RecorderCorePolicy.ApplyPolicy(config.RecorderCore, config.RecorderCoreSource);
         Upload.UploadRetentionPolicy.Apply(config.Upload);

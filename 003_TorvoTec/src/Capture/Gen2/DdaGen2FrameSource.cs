@@ -85,14 +85,15 @@ internal sealed class DdaGen2FrameSource : IGen2FrameSource, IDisposable
         _displayIndex = displayIndex;
         _outputWidth = outputWidth;
         _outputHeight = outputHeight;
-        // The denied hold only escalates to the sink or rebuilds the duplication; its deadline
-        // callback is deliberately empty.
+        // The hold reports the denial to the sink on entry, as the CPU path does, and rebuilds the
+        // duplication while it waits; an escalation comes back as the hold's result. Marking the
+        // source unavailable is deliberately empty: the liveness watchdog owns any demote.
         _deniedHold = new CaptureDeniedHold(
             displayIndex,
             DesktopFeatureFlags.Seeded.CaptureRecovery?.DeniedHoldSeconds,
-            onDeadlineTripped: () => { }, // liveness watchdog owns any demote
-            onEscalate: _ => _sink.SourceAccessDenied(),
-            onRecreateForHold: RecreateDuplicationForHold);
+            markSourceUnavailable: () => { },
+            signalCaptureAccessDenied: _ => _sink.SourceAccessDenied(),
+            tryRecreateDuplicationOnly: RecreateDuplicationForHold);
     }
 
     public void Start()

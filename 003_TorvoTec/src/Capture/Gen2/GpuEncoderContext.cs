@@ -152,6 +152,66 @@ sealed class GpuEncoderContext : IDisposable
         }
     }
 
+    /// <summary>
+    /// Builds the chain for a screen: the adapter that drives it, a multithread-protected D3D11
+    /// device on it, a hardware H.264 encoder on the same adapter, the DXGI device manager the sink
+    /// writer shares, the conversion and cursor shaders and the sample pool. False with the reason
+    /// when any step fails; the caller owns one user of the context.
+    /// </summary>
+    public static bool TryCreate(Screen screen, int width, int height, out GpuEncoderContext gpu, out string reason)
+    {
+        gpu = null!;
+        var created = new List<IDisposable>();
+        MediaFoundationRuntime.Acquire();
+        try
+        {
+            using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+            using var adapter = FindAdapterForScreen(factory, screen);
+            if (adapter is null)
+            {
+                reason = "gpu_no_adapter_for_screen";
+                MediaFoundationRuntime.Release();
+                return false;
+            }
+            var description = adapter.Description1;
+            var luid = DxgiDisplayResolver.AdapterLuidToInt64(description.Luid.LowPart, description.Luid.HighPart);
+            var mft = FindHardwareH264Mft(BitConverter.GetBytes(luid));
+            if (mft is null)
+            {
+                reason = "gpu_no_hardware_h264_mft";
+                MediaFoundationRuntime.Release();
+                return false;
+            }
+            var device = CaptureD3DDevice.Create(adapter, Vortice.Direct3D.DriverType.Unknown);
+            created.Add(device.Context);
+            created.Add(device.Device);
+            var multithread = device.Device.QueryInterface<ID3D11Multithread>();
+            created.Add(multithread);
+            multithread.SetMultithreadProtected(true);
+            MediaFactory.MFCreateDXGIDeviceManager(out var resetToken, out var manager).CheckError();
+            created.Add(manager);
+            manager.ResetDevice(device.Device, resetToken);
+            var convert = CompileShader(device.Device, Gen2Shaders.ConvertBgraToNv12, "convert_bgra_nv12");
+            created.Add(convert);
+            var cursor = CompileShader(device.Device, Gen2Shaders.BlendCursorOntoMailbox, "blend_cursor");
+            created.Add(cursor);
+            var sampler = device.Device.CreateSamplerState(SamplerDescription.LinearClamp);
+            created.Add(sampler);
+            gpu = new GpuEncoderContext(device.Device, device.Context, multithread, manager, convert, cursor, sampler,
+                width, height, mft, description.Description, luid);
+            reason = "";
+            return true;
+        }
+        catch (Exception ex)
+        {
+            created.Reverse();
+            foreach (var item in created) item.Dispose();
+            MediaFoundationRuntime.Release();
+            reason = $"gpu_context_failed_{ex.GetType().Name}_0x{ex.HResult:x8}";
+            return false;
+        }
+    }
+
     private static IDXGIAdapter1? FindAdapterForScreen(IDXGIFactory1 factory, Screen screen)
     {
         var topologyLuid = DxgiDisplayResolver.TryGetDisplayConfigAdapterLuid(screen);
@@ -205,7 +265,7 @@ sealed class GpuEncoderContext : IDisposable
         using var attributes = MediaFactory.MFCreateAttributes(1);
         // Restricts enumeration to encoders on the adapter with this LUID, so encoding runs on the
         // same card as the capture.
-        attributes.SetBlob(MftEnumAdapterLuid, luidBytes);
+        attributes.Set(MftEnumAdapterLuid, luidBytes);
         var input = new RegisterTypeInfo
         {
             GuidMajorType = MediaTypeGuids.Video,

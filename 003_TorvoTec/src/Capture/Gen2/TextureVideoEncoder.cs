@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using TorvoTec.RecorderCore.Clock;
-using TorvoTec.RecorderCore.Lifecycle;
 using TorvoTec.RecorderCore.Encode;
 using SharpGen.Runtime;
 using Vortice.MediaFoundation;
@@ -280,7 +279,7 @@ internal sealed partial class TextureVideoEncoder : ISegmentVideoEncoder
             // The drain is capped at 20 seconds. Dispose therefore returns even if the encoder MFT
             // never completes finalization.
             var outcome = BoundedFinalize.Drain(_writer, _streamIndex, TimeSpan.FromSeconds(20), out var finalizeError);
-            if (outcome == BoundedFinalizeOutcome.Completed)
+            if (outcome == BoundedFinalizeOutcome.Ok)
             {
                 LogSinkStatistics();
                 IxvetoLog.Capture($"finalized {Path.GetFileName(_outputPath)} frames={_frameIndex}");
@@ -466,6 +465,17 @@ internal sealed partial class TextureVideoEncoder : ISegmentVideoEncoder
                 throw;
             }
         }
+    }
+
+    /// <summary>IMFSinkWriter.GetStatistics (vtable slot 13: IUnknown, AddStream … Finalize, GetServiceForStream).</summary>
+    private static unsafe MfSinkWriterStats GetSinkWriterStatistics(IMFSinkWriter writer, int streamIndex)
+    {
+        var native = writer.NativePointer;
+        if (native == 0) throw new InvalidOperationException("the sink writer has no native object");
+        var stats = new MfSinkWriterStats { Cb = (uint)sizeof(MfSinkWriterStats) };
+        Marshal.ThrowExceptionForHR(((delegate* unmanaged[Stdcall]<nint, uint, MfSinkWriterStats*, int>)(*(nint**)native)[13])(
+            native, (uint)streamIndex, &stats));
+        return stats;
     }
 
     /// <summary>Raw MF_SINK_WRITER_STATISTICS for a sink writer stream via IMFSinkWriter.GetStatistics.</summary>

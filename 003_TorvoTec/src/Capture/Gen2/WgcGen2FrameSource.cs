@@ -283,7 +283,7 @@ internal sealed class WgcGen2FrameSource : IGen2FrameSource, IDisposable
         _sink.RecordAcquireOutcome(Gen2AcquireOutcome.DesktopUpdate, 1);
         // The sink decides on pacing before the texture is fetched, so skipped frames never touch
         // the surface.
-        if (!_sink.ShouldDeliverFrame(qpc, qpc, rateChanged: false))
+        if (!_sink.ShouldDeliverFrame(qpc, qpc, bypassPacing: false))
             return;
         using var texture = WgcInterop.GetTextureFromSurface(frame.Surface);
         var description = texture.Description;
@@ -299,10 +299,10 @@ internal sealed class WgcGen2FrameSource : IGen2FrameSource, IDisposable
         }
         _sink.DeliverFrame(
             texture,
+            sourceQpc: qpc,
             captureQpc: qpc,
-            presentQpc: qpc,
-            qpcKind: TimestampKind.WgcSystemRelativeTime,
-            qpcQuality: TimestampQuality.Authoritative);
+            timestampKind: TimestampKind.WgcSystemRelativeTime,
+            timestampQuality: TimestampQuality.Authoritative);
     }
 
     private void OnItemClosed(GraphicsCaptureItem sender, object args)

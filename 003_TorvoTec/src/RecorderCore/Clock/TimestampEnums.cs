@@ -11,4 +11,6 @@ public enum TimestampQuality
     /// Authoritative is value 0, so an unset quality reads as Authoritative.
     /// </summary>
     Authoritative, Degraded,
+    /// <summary>Stamped at acquisition because the source gave no present time.</summary>
+    Unknown,
 }

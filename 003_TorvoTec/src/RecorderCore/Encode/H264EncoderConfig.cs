@@ -232,6 +232,140 @@ internal static class H264EncoderConfig
         return new H264EncoderChainInfo(transformCount, name, isHardware, negotiatedProfile, negotiatedLevel);
     }
 
+    // ---- ICodecAPI on the stream's encoder MFT ----
+
+    // eAVEncCommonRateControlMode_UnconstrainedVBR: the encoder aims at the mean bitrate.
+    private const uint RateControlUnconstrainedVbr = 2;
+
+    /// <summary>
+    /// Sets the stream encoder's rate control (unconstrained VBR at <paramref name="targetBitrate"/>)
+    /// through ICodecAPI, and, where the caller permits setting them, the B-frame count to zero and
+    /// CABAC on. Each field is the HRESULT of its set (null when not set); Error says why the encoder
+    /// could not be reached.
+    /// </summary>
+    public static H264EncoderProperties ConfigureEncoderProperties(IMFSinkWriter writer, int streamIndex, uint targetBitrate,
+        bool permitBFrames, bool permitCabac)
+    {
+        var codecApi = OpenCodecApi(writer, streamIndex, out var error);
+        if (codecApi == 0) return new H264EncoderProperties(null, null, null, null, error);
+        try
+        {
+            return new H264EncoderProperties(
+                SetCodecValue(codecApi, CodecApiRateControlMode, Variant.UI4(RateControlUnconstrainedVbr)),
+                SetCodecValue(codecApi, CodecApiMeanBitRate, Variant.UI4(targetBitrate)),
+                permitBFrames ? SetCodecValue(codecApi, CodecApiBPictureCount, Variant.UI4(0)) : null,
+                permitCabac ? SetCodecValue(codecApi, CodecApiCabacEnable, Variant.Bool(true)) : null,
+                null!);
+        }
+        finally
+        {
+            Marshal.Release(codecApi);
+        }
+    }
+
+    /// <summary>The encoder's B-frame count and CABAC setting as it reports them; null where it cannot.</summary>
+    public static (uint? Num, bool? Cabac) TryReadBackEncoderProperties(IMFSinkWriter writer, int streamIndex)
+    {
+        var codecApi = OpenCodecApi(writer, streamIndex, out _);
+        if (codecApi == 0) return (null, null);
+        try
+        {
+            uint? frames = GetCodecValue(codecApi, CodecApiBPictureCount, out var count) >= 0 && count.Vt == Variant.UI4(0).Vt ? count.UlVal : null;
+            bool? cabac = GetCodecValue(codecApi, CodecApiCabacEnable, out var flag) >= 0 && flag.Vt == Variant.Bool(false).Vt ? flag.BoolVal != 0 : null;
+            return (frames, cabac);
+        }
+        finally
+        {
+            Marshal.Release(codecApi);
+        }
+    }
+
+    /// <summary>
+    /// The encoder configuration store a High-profile sink writer is created with: an in-memory
+    /// property store holding zero B-frames and CABAC on (keys are the CODECAPI GUIDs, pid 0). The
+    /// caller owns the returned reference; zero with the failure when it cannot be made.
+    /// </summary>
+    public static IntPtr CreateHighProfileEncoderConfigStore(out string failure)
+    {
+        try
+        {
+            var iid = IidIPropertyStore;
+            var hr = PSCreateMemoryPropertyStore(ref iid, out var store);
+            if (hr < 0 || store == 0)
+            {
+                failure = $"PSCreateMemoryPropertyStore hr={FormatHr(hr)}";
+                return IntPtr.Zero;
+            }
+            foreach (var (key, value) in new[] { (CodecApiBPictureCount, Variant.UI4(0)), (CodecApiCabacEnable, Variant.Bool(true)) })
+            {
+                hr = SetStoreValue(store, new PropertyKey { Fmtid = key, Pid = 0 }, value);
+                if (hr < 0)
+                {
+                    Marshal.Release(store);
+                    failure = $"IPropertyStore.SetValue {key} hr={FormatHr(hr)}";
+                    return IntPtr.Zero;
+                }
+            }
+            failure = "";
+            return store;
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            failure = "propsys unavailable: " + ex.Message;
+            return IntPtr.Zero;
+        }
+    }
+
+    /// <summary>The stream's video encoder as ICodecAPI (an owned reference), or zero with the reason.</summary>
+    private static nint OpenCodecApi(IMFSinkWriter writer, int streamIndex, out string error)
+    {
+        try
+        {
+            using var sinkEx = writer.QueryInterface<IMFSinkWriterEx>();
+            for (int i = 0; ; i++)
+            {
+                Guid category;
+                IMFTransform transform;
+                try { sinkEx.GetTransformForStream(streamIndex, i, out category, out transform); }
+                catch (SharpGenException) { break; }
+                using (transform)
+                {
+                    if (category != TransformCategoryGuids.VideoEncoder) continue;
+                    if (transform.QueryInterface(CodecApiIid, out var codecApi).Success && codecApi != 0)
+                    {
+                        error = "";
+                        return codecApi;
+                    }
+                    error = "encoder has no ICodecAPI";
+                    return 0;
+                }
+            }
+            error = "no video encoder in the stream's transform chain";
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+        }
+        return 0;
+    }
+
+    // ICodecAPI's vtable: IUnknown (0-2), IsSupported, IsModifiable, GetParameterRange,
+    // GetParameterValues, GetDefaultValue, GetValue (8), SetValue (9).
+    private static unsafe int GetCodecValue(nint codecApi, Guid api, out Variant value)
+    {
+        Variant read = default;
+        var hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, Variant*, int>)(*(nint**)codecApi)[8])(codecApi, &api, &read);
+        value = read;
+        return hr;
+    }
+
+    private static unsafe int SetCodecValue(nint codecApi, Guid api, Variant value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, Variant*, int>)(*(nint**)codecApi)[9])(codecApi, &api, &value);
+
+    // IPropertyStore's vtable: IUnknown (0-2), GetCount, GetAt, GetValue, SetValue (6).
+    private static unsafe int SetStoreValue(nint store, PropertyKey key, Variant value) =>
+        ((delegate* unmanaged[Stdcall]<nint, PropertyKey*, Variant*, int>)(*(nint**)store)[6])(store, &key, &value);
+
     // ---- 0x%08lx formatting helper ----
 
     public static string FormatHr(int? hr)
