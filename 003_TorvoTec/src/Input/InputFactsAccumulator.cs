@@ -54,7 +54,12 @@ internal sealed class InputFactsAccumulator
     public void NoteRawFailure() => Interlocked.Increment(ref _rawFailures);
     public void NoteRawKeyboard() => Interlocked.Increment(ref _rawKeyboard);
     public void NoteRearm() => Interlocked.Increment(ref _rearms);
-    public void NoteGap(long gapMs) => Interlocked.Add(ref _gapMs, gapMs);
+    /// <summary>Keeps the largest gap, which is what the segment's gap_ms reports.</summary>
+    public void NoteGap(long gapMs)
+    {
+        var current = Interlocked.Read(ref _gapMs);
+        while (gapMs > current && Interlocked.CompareExchange(ref _gapMs, gapMs, current) is var seen && seen != current) current = seen;
+    }
 
     /// <summary>Drop every device-derived entry for a RIM_REMOVAL hDevice (events are pumped
     /// in order, so the cached Describe answer must not be reused for a later arrival reusing

@@ -183,5 +183,9 @@ internal sealed class DesktopSyncClient
         Upload.UploadCompletionRegion.Apply(config.Upload);
         DesktopFeatureFlags.Seeded = config.FeatureFlags?.Normalize() ?? DesktopFeatureFlags.Defaults;
         DesktopMaskingPolicy.Seeded = config.Masking.Normalize();
+        MaskingApplied?.Invoke(DesktopMaskingPolicy.Seeded);
     }
+
+    /// <summary>A served masking policy, for the privacy manager and the capture contention monitor of a recording.</summary>
+    internal static event Action<DesktopMaskingPolicy>? MaskingApplied;
 }

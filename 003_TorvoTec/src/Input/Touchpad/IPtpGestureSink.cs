@@ -6,15 +6,15 @@ namespace TorvoTec.Input.Touchpad;
 /// </summary>
 internal interface IPtpGestureSink
 {
-    /// <summary>A classified ScrollBegan. t = Stopwatch ticks. Coords are in MM.</summary>
+    /// <summary>A classified ScrollBegan. t = the frame's wall-clock ms. dxPx/dyPx are px (mm × gain × sign).</summary>
     void ScrollBegan(int gestureId, double dxPx, double dyPx, long t);
 
-    /// <summary>A held ScrollChanged. dxPx/dyPx are in MM (the name survives; the unit is the continuous mm
-    /// model). Emitted every qualifying report while held.</summary>
+    /// <summary>A held ScrollChanged. dxPx/dyPx are px, the motion since the last flush. Emitted every
+    /// CoalesceMs while held.</summary>
     void ScrollChanged(int gestureId, double dxPx, double dyPx, long t);
 
-    /// <summary>The terminal ScrollEnded for a mapped gesture. velocityX/Y = MM/ms;
-    /// totalMmX/Y = lifetime net.</summary>
+    /// <summary>The terminal ScrollEnded for a mapped gesture. velocityX/Y = px/s;
+    /// totalMmX/Y = lifetime net, in mm.</summary>
     void ScrollEnded(int gestureId, double velocityX, double velocityY, double totalMmX, double totalMmY, ScrollEndReason reason, long t);
 
     /// <summary>A completed non-scroll gesture. kind: e.g. "pinch_in"/"pinch_out"/"two_finger_swipe".

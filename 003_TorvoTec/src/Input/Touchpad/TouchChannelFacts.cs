@@ -1,7 +1,5 @@
 namespace TorvoTec.Input.Touchpad;
 
-using TorvoTec.RecorderCore.Rows;
-
 /// <summary>
 /// Facts for one touch channel: the touchpad snapshot with the gamepad packet count.
 /// </summary>
