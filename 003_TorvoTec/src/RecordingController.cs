@@ -55,6 +55,7 @@ internal sealed class RecordingController : IDisposable
     private bool _installHold;
     private string? _unsupportedReason;
     private PrivacyContext? _privacy;
+    private bool _announced;
 
     /// <param name="availableDisk">The free bytes where recordings go (the storage's probe when not given).</param>
     /// <param name="delay">How retries and timers wait (Task.Delay when not given).</param>
@@ -202,11 +203,12 @@ internal sealed class RecordingController : IDisposable
 
     private async Task StartAsync(string trigger)
     {
+        var fresh = _sessionDir is null;
         _sessionDir ??= _storage.CreateSessionDirectory();
         var recordingId = Path.GetFileName(_sessionDir);
         Telemetry.SetContext(recordingId, null);
         _parks.Recording();
-        _profiles.ResetForNewRecordingSession();
+        if (fresh) _profiles.ResetForNewRecordingSession();
         OpenSegment();
         try
         {
@@ -219,7 +221,8 @@ internal sealed class RecordingController : IDisposable
         }
         _audio ??= new SystemAudioSession(_sessionDir);
         _audio.PostOpen(_segmentIndex, _segment!.StartedWallMs, Stopwatch.GetTimestamp());
-        Telemetry.Emit(Ev.SessionStarted(recordingId, _displays.Count));
+        if (!_announced) Telemetry.Emit(Ev.SessionStarted(recordingId, _displays.Count));
+        _announced = true;
         IxvetoLog.Recording($"recording started session={recordingId} seg={_segmentIndex} displays={_displays.Count} trigger={trigger}");
         _recordingSinceMs = Environment.TickCount64;
         SetState(SessionState.Recording, null);
@@ -290,6 +293,9 @@ internal sealed class RecordingController : IDisposable
         if (_sessionDir is null) return;
         Telemetry.Emit(Ev.CaptureStartFailed(errorCode: ex.GetType().Name, errorMessage: ex.Message, source: source,
             hresult: Capture.CaptureAccessDeniedClassifier.LoggableHResult(ex).ToString("X8")));
+        if (source == "capture_start")
+            Telemetry.Emit(Ev.SessionStartFailed(ex is NotSupportedException && _unsupportedReason is not null
+                ? SessionStartFailure.TopologyUnsupported : SessionStartFailure.CaptureFailed, ex.GetType().Name, ex.Message));
         if (_policy is not null) _profiles.RecordFailure(_policy, source);
         await EndSegmentAsync("capture_failure", ex.Message).ConfigureAwait(false);
         var delays = AppConfig.CaptureRetryDelaysSeconds;
@@ -327,7 +333,9 @@ internal sealed class RecordingController : IDisposable
     }
 
     /// <summary>Ends recording for the reason given; the session folder is released.</summary>
-    public Task StopAsync(string reason) => RunAsync(async () =>
+    public Task StopAsync(string reason) => RunAsync(() => StopCoreAsync(reason));
+
+    private async Task StopCoreAsync(string reason)
     {
         await EndSegmentAsync(reason, null).ConfigureAwait(false);
         if (_sessionDir is not null)
@@ -338,10 +346,11 @@ internal sealed class RecordingController : IDisposable
             _audio = null;
             _sessionDir = null;
             _segmentIndex = 0;
+            _announced = false;
         }
         SetState(reason is "low_disk" ? SessionState.LowDisk : reason is "force_update" ? SessionState.UpdateRequired
             : reason is "user_stop" or "recording_paused" ? SessionState.Paused : SessionState.Idle, reason);
-    });
+    }
 
     /// <summary>
     /// Seals the open segment: captures stop and their writers finalize, the input and audio close,
@@ -433,7 +442,9 @@ internal sealed class RecordingController : IDisposable
                 {
                     if (timer.IsCancellationRequested || _segment is null) return;
                     await EndSegmentAsync("rotation", null).ConfigureAwait(false);
-                    await StartAsync("rotation").ConfigureAwait(false);
+                    // A gate that closed during the segment (an install waiting for its boundary) ends the session here.
+                    if (Refusal() is { } refusal) await StopCoreAsync(refusal.Reason).ConfigureAwait(false);
+                    else await StartAsync("rotation").ConfigureAwait(false);
                 }).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { }
@@ -460,14 +471,19 @@ internal sealed class RecordingController : IDisposable
         catch (OperationCanceledException) { }
     }
 
-    /// <summary>The update's install moment: recording ends now, or at the segment boundary when not immediate.</summary>
+    /// <summary>The update's install moment: recording ends now, or when the open segment ends when not immediate.</summary>
     public async Task<bool> EndForInstallAsync(bool immediate, CancellationToken ct)
     {
         _installHold = true;
-        if (!immediate && _segment is not null)
+        var segment = _segmentIndex;
+        try
         {
-            try { await _delay(TimeSpan.FromSeconds(AppConfig.ClipDurationSeconds), ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) { return false; }
+            while (!immediate && _segment is not null && _segmentIndex == segment)
+                await _delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
         }
         await StopAsync("force_update").ConfigureAwait(false);
         return true;
