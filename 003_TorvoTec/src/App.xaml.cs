@@ -150,8 +150,11 @@ public partial class App : Application
     internal void ShowSettings()
     {
         if (_quitting) return;
-        _window ??= new SettingsWindow(this);
-        _window.Closed += (_, _) => _window = null;
+        if (_window is null)
+        {
+            _window = new SettingsWindow(this);
+            _window.Closed += (_, _) => _window = null;
+        }
         _window.Show();
         _window.Activate();
     }

@@ -72,7 +72,15 @@ internal sealed class RecordingController : IDisposable
             _privacy = null;
             return Task.CompletedTask;
         }).ContinueWith(step => EvaluateAsync("privacy_end"));
-        RecordingPause.Changed += () => _ = EvaluateAsync("recording_pause");
+        RecordingPause.Changed += OnRecordingPauseChanged;
+    }
+
+    private void OnRecordingPauseChanged() => _ = RecordingPause.IsPaused ? StopAsync("recording_paused") : EvaluateAsync("recording_pause");
+
+    private void OnMaskingApplied(DesktopMaskingPolicy policy)
+    {
+        Privacy.ApplyPolicy(policy);
+        _contention?.ApplyPolicy(policy);
     }
 
     public PrivacyManager Privacy { get; } = new();
@@ -133,11 +141,7 @@ internal sealed class RecordingController : IDisposable
         _contention.SetAuthState(_signedIn() ? Auth.AuthState.SignedIn : Auth.AuthState.SignedOut);
         _contention.Start();
         Privacy.ApplyPolicy(DesktopMaskingPolicy.Seeded);
-        DesktopSyncClient.MaskingApplied += policy =>
-        {
-            Privacy.ApplyPolicy(policy);
-            _contention.ApplyPolicy(policy);
-        };
+        DesktopSyncClient.MaskingApplied += OnMaskingApplied;
         _tracker = new RecentApplicationWindowTracker(Privacy);
         if (uia is not null)
         {
@@ -514,6 +518,8 @@ internal sealed class RecordingController : IDisposable
 
     public void Dispose()
     {
+        RecordingPause.Changed -= OnRecordingPauseChanged;
+        DesktopSyncClient.MaskingApplied -= OnMaskingApplied;
         StopAsync("app_quit").Wait(TimeSpan.FromSeconds(PipelineStallPolicy.FinalizeTimeoutSeconds + PipelineStallPolicy.AudioSealBudgetSeconds));
         _life.Cancel();
         _tracker?.Dispose();

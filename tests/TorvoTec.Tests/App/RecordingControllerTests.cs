@@ -41,16 +41,16 @@ public sealed class RecordingControllerTests : IDisposable
     [Fact]
     public async Task Refuses_to_start_while_signed_out_paused_or_low_on_disk()
     {
-        var signedOut = Controller(signedIn: false);
+        using var signedOut = Controller(signedIn: false);
         await signedOut.EvaluateAsync("test");
         Assert.Equal((SessionState.Idle, SessionEndReason.Policy), (signedOut.State, TelemetryMap.SessionEndReasonFor(signedOut.Reason)));
 
-        var lowDisk = Controller(freeBytes: 1_000);
+        using var lowDisk = Controller(freeBytes: 1_000);
         await lowDisk.EvaluateAsync("test");
         Assert.Equal((SessionState.LowDisk, SessionEndReason.LowDisk), (lowDisk.State, TelemetryMap.SessionEndReasonFor(lowDisk.Reason)));
 
         RecordingPause.ApplyUploadRefusal("user-1");
-        var paused = Controller();
+        using var paused = Controller();
         await paused.EvaluateAsync("test");
         Assert.Equal((SessionState.Paused, "recording_paused", SessionEndReason.Policy), (paused.State, paused.Reason, TelemetryMap.SessionEndReasonFor(paused.Reason)));
         // None of them opened a session.
