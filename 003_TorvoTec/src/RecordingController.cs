@@ -195,14 +195,18 @@ internal sealed class RecordingController : IDisposable
         if (AppUpdates.IsBelowFloor) return (SessionState.UpdateRequired, "force_update");
         if (_installHold) return (SessionState.Idle, "force_update");
         if (_availability is { SessionInteractive: false }) return (SessionState.Idle, "screen_lock");
-        var free = _availableDisk();
-        var needed = AppConfig.MinimumDiskSpaceBytesForDisplayCount(Math.Max(1, _policy?.LogicalDisplayCount ?? 1));
-        if (free < needed)
-        {
-            Telemetry.Emit(Ev.DiskLow(free, needed, DiskAction.BlockedStart));
-            return (SessionState.LowDisk, "low_disk");
-        }
+        if (DiskLow(_policy?.LogicalDisplayCount ?? 1)) return (SessionState.LowDisk, "low_disk");
         return null;
+    }
+
+    /// <summary>Free space below what this many displays need; reported when so.</summary>
+    private bool DiskLow(int displayCount)
+    {
+        var free = _availableDisk();
+        var needed = AppConfig.MinimumDiskSpaceBytesForDisplayCount(Math.Max(1, displayCount));
+        if (free >= needed) return false;
+        Telemetry.Emit(Ev.DiskLow(free, needed, DiskAction.BlockedStart));
+        return true;
     }
 
     private async Task StartAsync(string trigger)
@@ -463,12 +467,7 @@ internal sealed class RecordingController : IDisposable
             while (!_life.IsCancellationRequested)
             {
                 await _delay(TimeSpan.FromSeconds(AppConfig.DiskCheckIntervalSeconds), _life.Token).ConfigureAwait(false);
-                var needed = AppConfig.MinimumDiskSpaceBytesForDisplayCount(Math.Max(1, _displays.Count));
-                if (_segment is not null && _availableDisk() is var free && free < needed)
-                {
-                    Telemetry.Emit(Ev.DiskLow(free, needed, DiskAction.BlockedStart));
-                    await StopAsync("low_disk").ConfigureAwait(false);
-                }
+                if (_segment is not null && DiskLow(_displays.Count)) await StopAsync("low_disk").ConfigureAwait(false);
                 else if (State == SessionState.LowDisk) await EvaluateAsync("disk").ConfigureAwait(false);
             }
         }

@@ -287,7 +287,7 @@ internal sealed class UploadSegmentDiscovery
         ForgetLockedFiles(key);
     }
 
-    private static string SegmentKey(string clientSessionId, int segmentIndex) =>
+    internal static string SegmentKey(string clientSessionId, int segmentIndex) =>
         $"{clientSessionId}:{segmentIndex}";
 
     /// <summary>One log line per backed-off segment per verdict: true the first time.</summary>

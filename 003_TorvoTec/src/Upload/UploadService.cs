@@ -114,7 +114,7 @@ internal sealed class UploadService : IDisposable
         try
         {
             UploadRetentionSweep.Run(_storage, _clock.Seconds,
-                (dir, index) => IsActive(dir, index) || _inFlight.ContainsKey(Key(Path.GetFileName(dir), index)));
+                (dir, index) => IsActive(dir, index) || _inFlight.ContainsKey(UploadSegmentDiscovery.SegmentKey(Path.GetFileName(dir), index)));
             var segments = _discovery.DiscoverPendingSegments();
             if (segments.Count == 0) return 0;
             try
@@ -134,7 +134,7 @@ internal sealed class UploadService : IDisposable
                 foreach (var segment in segments)
                 {
                     ct.ThrowIfCancellationRequested();
-                    var key = Key(segment.ClientSessionId, segment.SegmentIndex);
+                    var key = UploadSegmentDiscovery.SegmentKey(segment.ClientSessionId, segment.SegmentIndex);
                     if (!_inFlight.TryAdd(key, 0)) continue;
                     try
                     {
@@ -166,7 +166,7 @@ internal sealed class UploadService : IDisposable
     private async Task<Reaction?> UploadWithRetriesAsync(SegmentInfo segment, CancellationToken ct)
     {
         var store = new UploadManifestStore(segment.SessionDir, segment.SegmentIndex);
-        var key = Key(segment.ClientSessionId, segment.SegmentIndex);
+        var key = UploadSegmentDiscovery.SegmentKey(segment.ClientSessionId, segment.SegmentIndex);
         for (var attempt = 1; ; attempt++)
         {
             var ledger = store.LoadOrCreate();
@@ -459,6 +459,4 @@ internal sealed class UploadService : IDisposable
             // No power requests on this system: the pass runs without one.
         }
     }
-
-    private static string Key(string sessionId, int index) => $"{sessionId}:{index}";
 }
