@@ -1,4 +1,4 @@
-// Stand-in for the product's backend (PROJECT.md, "Stand-ins"): one minimal-API program serving only
+// Stand-in for the product's backend (README, "Stand-ins"): one minimal-API program serving only
 // what the client calls, doing the real work on what it receives. Files live under --data (default: a
 // fresh temp folder). Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
@@ -105,8 +105,13 @@ app.MapPost("/functions/v1/desktop-v2-consent", (HttpRequest req) => state.Autho
     return Results.Json(new { recorded = true });
 }));
 
-app.MapPost("/functions/v1/desktop-v2-sync", (HttpRequest req) => state.Authorized(req, user =>
+app.MapPost("/functions/v1/desktop-v2-sync", (HttpRequest req) => state.Authorized(req, async user =>
 {
+    using var body = await JsonDocument.ParseAsync(req.Body);
+    // A banned device is refused here too, as the device the sync names.
+    var hardware = state.Devices.FirstOrDefault(d => d.Value.Id == Str(body.RootElement, "device_id")).Key;
+    if (hardware is not null && state.DeviceBans.Contains(hardware))
+        return Results.Json(new { error = new { code = "device_banned" } }, statusCode: 403);
     var pause = state.Pause;
     return Results.Json(new
     {

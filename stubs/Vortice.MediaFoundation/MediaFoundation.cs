@@ -205,12 +205,14 @@ public sealed class IMFSinkWriter : ComObject
     public new T QueryInterface<T>() where T : ComObject =>
         typeof(T) == typeof(IMFSinkWriterEx) ? (T)(ComObject)new IMFSinkWriterEx() : throw new SharpGenException(Result.NoInterface);
 
+#pragma warning disable CS0465 // the callers name the writer's final step Finalize; it is not a destructor
     public void Finalize()
     {
         if (_file is null) throw new InvalidOperationException("the sink writer is closed");
         _file.Flush();
         Close();
     }
+#pragma warning restore CS0465
 
     protected override void DisposeCore(nint nativePointer, bool disposing)
     {

@@ -36,7 +36,7 @@ public record MultipartPartComplete
     /// No default is given, so a part built without a hash serializes sha256 as null.
     /// </summary>
     [JsonPropertyName("sha256")]
-    public string Sha256 { get; init; }
+    public string? Sha256 { get; init; }
 }
 
 /// <summary>

@@ -296,7 +296,7 @@ namespace TorvoTec.Storage
                 var videoFile = VideoFileName(manifest, display, session.SegmentIndex);
                 var videoPath = Path.Combine(session.SessionDir, videoFile);
                 // A segment whose committed timing says zero frames is empty, not damaged, so it
-                // is classed as NoVideoFrames before any file checks.
+                // is classed as ZeroFrames before any file checks.
                 if (CommittedNoFrame(session.SessionDir, session.SegmentIndex, display))
                 {
                     quarantine ??= (QuarantineReason.ZeroFrames, $"display {display}");

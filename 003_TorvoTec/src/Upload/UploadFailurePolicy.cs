@@ -214,7 +214,7 @@ namespace TorvoTec.Upload
                     ? HealScope.Segment
                     : HealScope.File
                 : null;
-            // Arms are ordered: a 401 with a heal code is HealRequired, and 408 is reached only
+            // Arms are ordered: a 401 with a heal code is IntegrityHeal, and 408 is reached only
             // after the 5xx and below-400 checks.
             ClientTelemetry.ErrorKind kind = api switch
             {

@@ -18,7 +18,7 @@ namespace TorvoTec.Upload;
 internal sealed class UploadSegmentDiscovery
 {
     private readonly StorageManager _storage;
-    private readonly Func<(string Directory, int? Index)> _getActiveSegment;
+    private readonly Func<(string? Directory, int? Index)> _getActiveSegment;
     private readonly Func<string, bool> _isInFlight;
     private readonly Action<string, string> _scheduleLocalReadinessRetry;
     private readonly Func<long> _opportunitySeconds;
@@ -30,7 +30,7 @@ internal sealed class UploadSegmentDiscovery
 
     public UploadSegmentDiscovery(
         StorageManager storage,
-        Func<(string Directory, int? Index)> getActiveSegment,
+        Func<(string? Directory, int? Index)> getActiveSegment,
         Func<string, bool> isInFlight,
         Action<string, string> scheduleLocalReadinessRetry,
         Func<long> opportunitySeconds)

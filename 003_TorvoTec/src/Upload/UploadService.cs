@@ -27,7 +27,7 @@ internal sealed class UploadService : IDisposable
     private readonly Func<string, CancellationToken, Task<string?>> _tokenAfterRejection;
     private readonly Func<string?> _userId;
     private readonly Func<string?> _deviceId;
-    private readonly Func<(string Directory, int? Index)> _activeSegment;
+    private readonly Func<(string? Directory, int? Index)> _activeSegment;
     private readonly UploadSegmentDiscovery _discovery;
     private readonly UploadOpportunityClock _clock;
     private readonly UploadRetryScheduler _retries;
@@ -45,7 +45,7 @@ internal sealed class UploadService : IDisposable
     /// <param name="usable">Whether upload is usable now (signed in, online); the opportunity clock counts only that time.</param>
     public UploadService(StorageManager storage, Func<CancellationToken, Task<string>> token,
         Func<string, CancellationToken, Task<string?>> tokenAfterRejection, Func<string?> userId, Func<string?> deviceId,
-        Func<(string Directory, int? Index)> activeSegment, Func<bool> usable)
+        Func<(string? Directory, int? Index)> activeSegment, Func<bool> usable)
     {
         _storage = storage;
         _token = token;

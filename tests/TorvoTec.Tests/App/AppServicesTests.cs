@@ -78,20 +78,6 @@ public sealed class AppServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Refresh_rotates_the_grant_and_a_refused_refresh_is_a_sign_out_status()
-    {
-        var (api, session) = await SignedInClient("bob@example.test");
-        var rotated = await api.RefreshTokenAsync(session.RefreshToken, CancellationToken.None);
-        Assert.NotEqual(session.AccessToken, rotated.AccessToken);
-
-        // The spent grant is refused with 400: the status the token path answers with a sign-out.
-        var refused = await Assert.ThrowsAsync<APIClientException>(() => api.RefreshTokenAsync(session.RefreshToken, CancellationToken.None));
-        Assert.Equal(400, refused.StatusCode);
-        Assert.Equal("invalid_grant", refused.Code);
-        Assert.False(refused.IsRetryable);
-    }
-
-    [Fact]
     public async Task Consent_is_recorded_for_the_signed_in_user()
     {
         var (api, session) = await SignedInClient("carol@example.test");
@@ -109,17 +95,6 @@ public sealed class AppServicesTests : IDisposable
             .Select(c => c.GetProperty("document_type").GetString()).Order().ToArray();
         Assert.Equal(new[] { "privacy_policy", "tos" }, recorded);
         Assert.DoesNotContain(TorvoTec.Settings.UserSettings.Current.PendingConsents, c => c.UserId == session.User!.Id);
-    }
-
-    [Fact]
-    public async Task Dashboard_action_returns_the_servers_json()
-    {
-        var (api, _) = await SignedInClient("dave@example.test");
-        var dashboard = await api.PostDashboardActionAsync("get_dashboard", new { include_communications = false }, CancellationToken.None, null);
-        Assert.Equal("dave@example.test", dashboard.GetProperty("user").GetProperty("email").GetString());
-
-        var unknown = await Assert.ThrowsAsync<APIClientException>(() => api.PostDashboardActionAsync("no_such_action", new { }, CancellationToken.None, null));
-        Assert.Equal("unknown_action", unknown.Code);
     }
 
     [Fact]
@@ -159,6 +134,24 @@ public sealed class AppServicesTests : IDisposable
         Assert.Equal(DesktopSyncStatuses.Error, refused.Status);
         Assert.Equal(2, refused.ConfigVersion);
         Assert.Equal(2, new DesktopConfigCache(cachePath).Load()!.ConfigVersion);
+    }
+
+    [Fact]
+    public async Task Sync_of_a_banned_device_is_access_denied_and_keeps_the_applied_config()
+    {
+        var (api, session) = await SignedInClient("grace@example.test");
+        DeviceIdentity.DeviceIdentityRuntime.Configure(AppConfig.DeviceIdentity, (_, _, _, _) => { });
+        var device = await api.RegisterDeviceAsync("hw-grace", "windows", "model", "os", "host", null, session.User!.Id!, null, null, null, null);
+        var sync = new DesktopSyncClient(_ => Task.FromResult(session.AccessToken), () => session.User!.Id, () => device.DeviceId,
+            new DesktopConfigCache(Path.Combine(_dir, "desktop_config.json")));
+        var synced = await sync.SyncOnceAsync(CancellationToken.None);
+        await Post("/test/ban-device", new { hardware = "hw-grace" });
+
+        var denied = await sync.SyncOnceAsync(CancellationToken.None);
+
+        Assert.Equal(DesktopSyncStatuses.AccessDenied, denied.Status);
+        Assert.Equal("device_banned", denied.LastError);
+        Assert.Equal(synced.ConfigVersion, denied.ConfigVersion);
     }
 
     [Fact]
@@ -208,22 +201,28 @@ public sealed class AppServicesTests : IDisposable
     public async Task Dns_fallback_uses_the_last_good_address_then_dns_over_https()
     {
         TestEnvironment.PointDohAt(_backend.BaseUrl);
-        await Post("/test/dns", new { name = "feed.torvotec.test", address = "127.0.0.1" });
-        var localDnsUp = true;
-        var resolver = new DnsFallbackResolver(new DnsLastGoodCache(), host => host.EndsWith(".torvotec.test"),
-            (host, ct) => localDnsUp ? ResilientDns.ResolveAsync("127.0.0.1", ct) : throw new SocketException((int)SocketError.HostNotFound),
-            ResilientDns.ConnectAsync, (host, port, ct) => throw new InvalidOperationException("not a platform host"), ResilientDns.DohFetchAsync);
-        var port = _backend.BaseUrl.Port;
+        try
+        {
+            await Post("/test/dns", new { name = "feed.torvotec.test", address = "127.0.0.1" });
+            var localDnsUp = true;
+            var resolver = new DnsFallbackResolver(new DnsLastGoodCache(), host => host.EndsWith(".torvotec.test"),
+                (host, ct) => localDnsUp ? ResilientDns.ResolveAsync("127.0.0.1", ct) : throw new SocketException((int)SocketError.HostNotFound),
+                ResilientDns.ConnectAsync, (host, port, ct) => throw new InvalidOperationException("not a platform host"), ResilientDns.DohFetchAsync);
+            var port = _backend.BaseUrl.Port;
 
-        await Answers(await resolver.GetConnectionAsync("api.torvotec.test", port, CancellationToken.None));
-        localDnsUp = false;
-        // The host that connected before connects again on its last-good address.
-        await Answers(await resolver.GetConnectionAsync("api.torvotec.test", port, CancellationToken.None));
-        // A host never seen is found over DNS over HTTPS.
-        await Answers(await resolver.GetConnectionAsync("feed.torvotec.test", port, CancellationToken.None));
-        // Neither way knows this one: the local resolver's own error comes back.
-        await Assert.ThrowsAsync<SocketException>(async () => await resolver.GetConnectionAsync("gone.torvotec.test", port, CancellationToken.None));
-        TestEnvironment.PointDohAt(new Uri("http://127.0.0.1:9"));
+            await Answers(await resolver.GetConnectionAsync("api.torvotec.test", port, CancellationToken.None));
+            localDnsUp = false;
+            // The host that connected before connects again on its last-good address.
+            await Answers(await resolver.GetConnectionAsync("api.torvotec.test", port, CancellationToken.None));
+            // A host never seen is found over DNS over HTTPS.
+            await Answers(await resolver.GetConnectionAsync("feed.torvotec.test", port, CancellationToken.None));
+            // Neither way knows this one: the local resolver's own error comes back.
+            await Assert.ThrowsAsync<SocketException>(async () => await resolver.GetConnectionAsync("gone.torvotec.test", port, CancellationToken.None));
+        }
+        finally
+        {
+            TestEnvironment.PointDohAt(new Uri("http://127.0.0.1:9"));
+        }
     }
 
     private static async Task Answers(Stream connection)

@@ -60,7 +60,7 @@ public sealed class RecordingControllerTests : IDisposable
     [Fact]
     public async Task Failed_capture_start_follows_the_retry_ladder_and_its_segment_is_quarantined()
     {
-        var controller = Controller();
+        using var controller = Controller();
         await controller.EvaluateAsync("test");
         // Capture can't start here (no display stack): the segment opened for it ends without frames.
         var session = Directory.GetDirectories(_storage.RecordingsDirectory()).Single();
@@ -80,13 +80,12 @@ public sealed class RecordingControllerTests : IDisposable
         Assert.Null(StorageManager.TryReadActiveSessionMarker(session));
         // The upload discovery finds it and leaves it alone.
         Assert.Equal(UploadEligibilityKind.Withheld, SegmentFate.UploadEligibilityFor(session, load, DateTime.UtcNow).Kind);
-        controller.Dispose();
     }
 
     [Fact]
     public async Task Parks_while_a_privacy_context_holds_and_starts_again_after()
     {
-        var controller = Controller();
+        using var controller = Controller();
         controller.Privacy.ApplyPolicy(new DesktopMaskingPolicy { BlockedApps = ["secret"] });
         controller.Privacy.Prime(new ForegroundWindowInfo("notepad.exe", "Notepad", "notes", null, 0), isSecureFieldFocused: false);
 
@@ -100,6 +99,5 @@ public sealed class RecordingControllerTests : IDisposable
         // The start is tried again (and here ends at the capture).
         await Until(() => controller.Reason == "capture_failure");
         Assert.Single(Directory.GetDirectories(_storage.RecordingsDirectory()));
-        controller.Dispose();
     }
 }

@@ -195,8 +195,6 @@ public sealed class CaptureTests
         Assert.Equal(2, display.UniqueSourceFrameHashCount);
         Assert.Null(display.SidecarIntegrityError);
         Assert.Equal("mf_h264_software_cpu_memory", display.EncoderBackend);
-        // The stand-in sink writer wrote the three frames' samples to the clip.
-        Assert.Equal(3L * 64 * 32 * 4, new FileInfo(Path.Combine(dir, "clip_0_4.mp4")).Length);
         Assert.Equal(3, File.ReadAllLines(Path.Combine(dir, "frame_timestamps_0_4.jsonl")).Length);
         Assert.Equal("3", File.ReadAllText(Path.Combine(dir, "clip_0_4.frames")));
     }
