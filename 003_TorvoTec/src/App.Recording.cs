@@ -14,6 +14,10 @@ public partial class App
 
     internal CoreBridgeRecordingState RecordingState() => _recording?.Snapshot ?? new CoreBridgeRecordingState();
 
+    internal CoreBridgeMaskingState MaskingState() => _recording?.MaskingSnapshot ?? new CoreBridgeMaskingState();
+
+    internal CoreBridgeDiskState DiskState() => _recording?.DiskSnapshot ?? new CoreBridgeDiskState();
+
     internal void ToggleRecording() => _ = _recording?.SetUserPausedAsync(!RecordingPausedByUser);
 
     private void StartServices()

@@ -2,6 +2,8 @@ using System.Windows;
 using DesktopUpdates;
 using DeviceIdentity;
 using TorvoTec.Auth;
+using TorvoTec.CoreBridge;
+using TorvoTec.Dashboard;
 using TorvoTec.Diagnostics;
 using TorvoTec.Settings;
 using TorvoTec.Storage;
@@ -29,11 +31,16 @@ public partial class App : Application
     private CancellationTokenSource? _signedIn;
     private TrayIcon? _tray;
     private SettingsWindow? _window;
+    private StartupRegistrationStatus? _startupRegistration;
     private bool _quitting;
 
     internal UpdateService? Updates => _updates;
     internal UploadService? Uploads => _uploads;
     internal DesktopSyncClient? Sync => _sync;
+    internal DashboardApiClient Dashboard { get; private set; } = null!;
+    /// <summary>The signed-in user's communications, which the window shows.</summary>
+    internal CommunicationsSession Communications { get; private set; } = null!;
+    internal GuardNoticePresenter GuardNotices { get; private set; } = null!;
 
     /// <summary>Something the window or tray shows has changed.</summary>
     internal event Action? StateChanged;
@@ -74,9 +81,13 @@ public partial class App : Application
         if (_updates.InstallStagedAtLaunch(args.Contains("--background"))) return;
 
         InterruptedSessionRecovery.Recover(_storage);
-        StartupManager.SyncRegistration();
+        _startupRegistration = StartupManager.SyncRegistration();
         RecordingPause.Initialize(() => AuthManager.Instance.Session?.UserId);
         RecordingPause.Changed += OnStateChanged;
+        Dashboard = new DashboardApiClient(AuthManager.Instance);
+        Communications = new CommunicationsSession(() => AuthManager.Instance.Session?.UserId,
+            (revision, ct) => Dashboard.GetCommunicationsAsync(revision, ct));
+        GuardNotices = new GuardNoticePresenter((id, revision, ct) => Dashboard.PresentGuardNoticeAsync(id, revision, ct));
         AuthManager.Instance.StateChanged += OnAuthStateChanged;
         AuthManager.Instance.StartCallbackServer(AppConfig.EnableCustomSchemeFallback && OAuthCallbackServer.RegisterUrlScheme());
         _commands = new AppCommandServer(command => Dispatcher.BeginInvoke(() => OnCommand(command)));
@@ -107,10 +118,12 @@ public partial class App : Application
         if (e.State == AuthState.SignedIn)
         {
             _ = ConsentRecorder.Instance.FlushAsync();
+            Communications.SynchronizeOwner();
             StartSignedInWork();
         }
         else
         {
+            Communications.Reset();
             StopSignedInWork();
         }
         OnAuthChanged(e.State);
@@ -138,6 +151,7 @@ public partial class App : Application
     {
         _signedIn?.Cancel();
         _signedIn = null;
+        _sync = null;
         _uploads?.Stop();
     }
 
@@ -175,6 +189,31 @@ public partial class App : Application
 
     internal void SignOut() => _ = AuthManager.Instance.SignOutAsync();
 
+    /// <summary>The signed-in user accepted the onboarding documents.</summary>
+    internal void CompleteOnboarding()
+    {
+        if (AuthManager.Instance.Session?.UserId is not { } userId) return;
+        _startupRegistration = ConsentRecorder.Instance.CompleteOnboarding(userId);
+        OnStateChanged();
+    }
+
+    internal void SetLaunchAtStartup(bool enabled)
+    {
+        UserSettings.Current.LaunchAtStartup = enabled;
+        UserSettings.Save();
+        _startupRegistration = StartupManager.SyncRegistration();
+        OnStateChanged();
+    }
+
+    internal CoreBridgeSettingsState SettingsState() => new()
+    {
+        LaunchAtStartup = UserSettings.Current.LaunchAtStartup,
+        LaunchAtStartupRegistered = _startupRegistration?.IsRegistered ?? false,
+        LaunchAtStartupError = _startupRegistration?.Error ?? "",
+        OnboardingCompleted = UserSettings.Current.OnboardingCompleted,
+        Theme = UserSettings.Current.Theme,
+    };
+
     /// <summary>
     /// Ends the program: recording stops, the command pipe and diagnostics close, uploads and helpers
     /// stop, a staged update installs when the tray's Quit asked for it, and telemetry is flushed.
@@ -190,6 +229,7 @@ public partial class App : Application
         StopSignedInWork();
         StopHelperProcessesForInstall("app_quit");
         _window?.Close();
+        Communications?.Dispose();
         _tray?.Dispose();
         if (fromTray) _updates?.InstallStagedOnQuit();
         else _updates?.Shutdown();

@@ -81,6 +81,7 @@ internal sealed class RecordingController : IDisposable
     {
         Privacy.ApplyPolicy(policy);
         _contention?.ApplyPolicy(policy);
+        Changed?.Invoke();
     }
 
     public PrivacyManager Privacy { get; } = new();
@@ -114,6 +115,35 @@ internal sealed class RecordingController : IDisposable
         HasActiveSession = _sessionDir is not null,
         UnsupportedTopologyReason = _unsupportedReason,
         RecordingsPaused = RecordingPause.IsPaused,
+    };
+
+    /// <summary>What masks the screen now, the masking policy in force and the capture contention.</summary>
+    public CoreBridgeMaskingState MaskingSnapshot
+    {
+        get
+        {
+            var (context, policy) = (Privacy.CurrentContext, Privacy.Policy);
+            return new()
+            {
+                Status = context is null ? "normal" : "masked",
+                ContextType = context?.Type ?? "",
+                ContextDetail = context?.Detail ?? "",
+                ContextAppName = context?.AppName ?? "",
+                Mode = policy.Mode,
+                BlockedAppCount = policy.BlockedApps.Length,
+                SensitiveBrowserTitleKeywordCount = policy.SensitiveBrowserTitleKeywords.Length,
+                ExcludedBrowserTitleKeywordCount = policy.ExcludedBrowserTitleKeywords.Length,
+                CaptureContention = _contention?.IsContended ?? false,
+            };
+        }
+    }
+
+    /// <summary>The free space against what the displays recorded need; low as the controller's state says.</summary>
+    public CoreBridgeDiskState DiskSnapshot => new()
+    {
+        AvailableBytes = _availableDisk(),
+        MinimumRequiredBytes = AppConfig.MinimumDiskSpaceBytesForDisplayCount(_policy?.LogicalDisplayCount ?? 1),
+        LowDisk = State == SessionState.LowDisk,
     };
 
     /// <summary>
@@ -469,6 +499,7 @@ internal sealed class RecordingController : IDisposable
                 await _delay(TimeSpan.FromSeconds(AppConfig.DiskCheckIntervalSeconds), _life.Token).ConfigureAwait(false);
                 if (_segment is not null && DiskLow(_displays.Count)) await StopAsync("low_disk").ConfigureAwait(false);
                 else if (State == SessionState.LowDisk) await EvaluateAsync("disk").ConfigureAwait(false);
+                Changed?.Invoke(); // the free space the window shows
             }
         }
         catch (OperationCanceledException) { }

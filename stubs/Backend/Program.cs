@@ -128,6 +128,8 @@ app.MapPost("/functions/v1/desktop-v2-sync", (HttpRequest req) => state.Authoriz
 app.MapPost("/functions/v1/desktop-dashboard", (HttpRequest req) => state.Authorized(req, async user =>
 {
     using var body = await JsonDocument.ParseAsync(req.Body);
+    var args = body.RootElement.TryGetProperty("params", out var p) ? p : default;
+    var envelope = state.EnvelopeOf(user);
     return Str(body.RootElement, "action") switch
     {
         "get_dashboard" => Results.Json(new
@@ -136,7 +138,15 @@ app.MapPost("/functions/v1/desktop-dashboard", (HttpRequest req) => state.Author
             devices = state.Devices.Values.Count(d => d.OwnerEmail == user.Email),
             consents = state.Consents.Count(c => c.Email == user.Email),
             recording_paused = state.Pause is not null,
+            // The hint says which envelope revision is current; the client fetches it when it differs.
+            communications = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("include_communications", out var include)
+                && include.ValueKind == JsonValueKind.True ? new { schema_version = 1, revision = envelope.Revision } : null,
         }),
+        "get_communications" => Results.Json(envelope),
+        // Recorded only for the notice and revision the user is shown now.
+        "present_guard_notice" => envelope.GuardNotice is { } notice && notice.Id == Str(args, "notice_id") && notice.Revision == Str(args, "content_revision")
+            ? Results.Json(new { presented = state.Present(user, notice) })
+            : Results.Json(new { error = new { code = "notice_not_found" } }, statusCode: 404),
         "get_referral" => Results.Json(new { code = user.Id[..8], referrals = 0 }),
         var other => Results.Json(new { error = new { code = "unknown_action", message = other } }, statusCode: 400),
     };
@@ -270,6 +280,13 @@ app.MapGet("/test/segments", () => Results.Json(state.Segments));
 app.MapGet("/test/puts", () => Results.Json(state.PutCount));
 app.MapGet("/test/object", (string key) => File.Exists(ObjectPath(key)) ? Results.File(ObjectPath(key)) : Results.NotFound());
 app.MapPost("/test/dns", (TestDns d) => { state.Dns[d.Name] = d.Address; return Results.Ok(); });
+app.MapPost("/test/guard-notice", (TestNotice n) =>
+{
+    state.GuardNotices.AddOrUpdate(n.Email, _ => new GuardNotice(Guid.NewGuid().ToString(), n.Title, n.Reason, n.Correction, n.EmailHint),
+        (_, old) => old with { Title = n.Title, Reason = n.Reason, Correction = n.Correction, EmailHint = n.EmailHint });
+    return Results.Ok();
+});
+app.MapGet("/test/presented", () => Results.Json(state.Presented.Select(p => new { email = p.Email, notice_id = p.NoticeId, revision = p.Revision })));
 app.MapGet("/test/consents", () => Results.Json(state.Consents.Select(c => new { email = c.Email, document_type = c.Type, document_version = c.Version })));
 
 app.Run();
@@ -316,6 +333,30 @@ sealed record TestDevice(string Hardware);
 sealed record TestFloor(string? MinVersion);
 sealed record TestPause(bool Paused, long PauseId);
 sealed record TestDns(string Name, string Address);
+sealed record TestNotice(string Email, string Title, string Reason, string Correction, string EmailHint);
+
+/// <summary>A guard notice; its revision is a hash of its text, so it changes exactly when the text does.</summary>
+sealed record GuardNotice(
+    [property: System.Text.Json.Serialization.JsonPropertyName("id")] string Id,
+    [property: System.Text.Json.Serialization.JsonPropertyName("title")] string Title,
+    [property: System.Text.Json.Serialization.JsonPropertyName("reason")] string Reason,
+    [property: System.Text.Json.Serialization.JsonPropertyName("correction")] string Correction,
+    [property: System.Text.Json.Serialization.JsonPropertyName("email_hint")] string EmailHint)
+{
+    [System.Text.Json.Serialization.JsonPropertyName("revision")]
+    public string Revision => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{Title}\n{Reason}\n{Correction}\n{EmailHint}")))[..16].ToLowerInvariant();
+}
+
+/// <summary>A user's communications envelope (schema 1); its revision follows what it holds.</summary>
+sealed record Envelope(
+    [property: System.Text.Json.Serialization.JsonPropertyName("owner_user_id")] string OwnerUserId,
+    [property: System.Text.Json.Serialization.JsonPropertyName("guard_notice")] GuardNotice? GuardNotice)
+{
+    [System.Text.Json.Serialization.JsonPropertyName("schema_version")] public int SchemaVersion => 1;
+    [System.Text.Json.Serialization.JsonPropertyName("revision")] public string Revision => "r-" + (GuardNotice?.Revision ?? "none");
+    [System.Text.Json.Serialization.JsonPropertyName("signups_enabled")] public bool SignupsEnabled => true;
+    [System.Text.Json.Serialization.JsonPropertyName("notices")] public object[] Notices => [];
+}
 
 sealed record TestFault(string Step, int Status, string? Code, int Count, int? Part = null);
 sealed record Presigned(string Key, string? UploadId, int Part);
@@ -363,6 +404,17 @@ sealed class BackendState
     public ConcurrentBag<string> ProfileBans { get; } = new();
     public ConcurrentBag<string> DeviceBans { get; } = new();
     public ConcurrentBag<(string Email, string Type, string Version)> Consents { get; } = new();
+    public ConcurrentDictionary<string, GuardNotice> GuardNotices { get; } = new();
+    /// <summary>Every presentation reported, repeats included.</summary>
+    public ConcurrentQueue<(string Email, string NoticeId, string Revision)> Presented { get; } = new();
+
+    public bool Present(User user, GuardNotice notice)
+    {
+        Presented.Enqueue((user.Email, notice.Id, notice.Revision));
+        return true;
+    }
+
+    public Envelope EnvelopeOf(User user) => new(user.Id, GuardNotices.GetValueOrDefault(user.Email));
     public ConcurrentDictionary<string, string> Dns { get; } = new(StringComparer.OrdinalIgnoreCase);
     public string? MinVersion { get; set; }
     public Pause? Pause { get; set; }

@@ -80,6 +80,18 @@ public sealed class ConsentRecorder
         _ = Task.Run(FlushAsync);
     }
 
+    /// <summary>
+    /// The onboarding acceptance of a signed-in account: its documents are queued and drained, onboarding
+    /// is complete, and the login start is registered as the settings now say.
+    /// </summary>
+    public StartupRegistrationStatus CompleteOnboarding(string userId)
+    {
+        Enqueue(userId, OnboardingDocuments);
+        UserSettings.Current.OnboardingCompleted = true;
+        _persist();
+        return StartupManager.SyncRegistration();
+    }
+
     public async Task FlushAsync()
     {
         var userId = _currentUserId();

@@ -81,6 +81,18 @@ public sealed class PrivacyManager : IDisposable
         }
     }
 
+    /// <summary>The context holding the screen private now, or null while nothing does.</summary>
+    public PrivacyContext? CurrentContext
+    {
+        get { lock (_sync) { return _inPrivacy ? _currentContext : null; } }
+    }
+
+    /// <summary>The masking policy in force, normalized.</summary>
+    public DesktopMaskingPolicy Policy
+    {
+        get { lock (_sync) { return _policy; } }
+    }
+
     public bool LastKnownExeIsLockShell
     {
         get { lock (_sync) { return LockShellExes.Contains(_currentExeName); } }

@@ -7,8 +7,10 @@ using System.Text.Json;
 using ClientTelemetry;
 using DesktopUpdates;
 using TorvoTec.Auth;
+using TorvoTec.Dashboard;
 using TorvoTec.Diagnostics;
 using TorvoTec.Net;
+using TorvoTec.Settings;
 using TorvoTec.Sync;
 using TorvoTec.Tests.Support;
 using TorvoTec.Update;
@@ -78,13 +80,23 @@ public sealed class AppServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Consent_is_recorded_for_the_signed_in_user()
+    public async Task Consents_queued_at_the_onboarding_acceptance_reach_the_backend_once_signed_in()
     {
         var (api, session) = await SignedInClient("carol@example.test");
-        var recorder = new ConsentRecorder(() => session.User!.Id, e => api.RecordConsentAsync(e.DocumentType, e.DocumentVersion, e.AgeConfirmed, null), () => { });
-        recorder.Enqueue(session.User!.Id!, ConsentRecorder.OnboardingDocuments);
-        // Enqueue flushes in the background; a flush that finds one running leaves the queue to it.
-        for (var i = 0; i < 200 && TorvoTec.Settings.UserSettings.Current.PendingConsents.Any(c => c.UserId == session.User!.Id); i++)
+        var signedIn = false;
+        var recorder = new ConsentRecorder(() => signedIn ? session.User!.Id : null,
+            e => api.RecordConsentAsync(e.DocumentType, e.DocumentVersion, e.AgeConfirmed, null), UserSettings.Save);
+        UserSettings.Current.OnboardingCompleted = false;
+
+        var registration = recorder.CompleteOnboarding(session.User!.Id!);
+
+        // Onboarding is complete, so the login start is wanted (the registry itself is Windows-only).
+        Assert.True(UserSettings.Current.OnboardingCompleted);
+        Assert.True(registration.DesiredEnabled);
+        Assert.Equal(2, UserSettings.Current.PendingConsents.Count(c => c.UserId == session.User!.Id));
+        signedIn = true;
+        // The app flushes at sign-in; a flush that finds one running leaves the queue to it.
+        for (var i = 0; i < 200 && UserSettings.Current.PendingConsents.Any(c => c.UserId == session.User!.Id); i++)
         {
             await recorder.FlushAsync();
             await Task.Delay(50);
@@ -94,7 +106,42 @@ public sealed class AppServicesTests : IDisposable
             .Where(c => c.GetProperty("email").GetString() == "carol@example.test")
             .Select(c => c.GetProperty("document_type").GetString()).Order().ToArray();
         Assert.Equal(new[] { "privacy_policy", "tos" }, recorded);
-        Assert.DoesNotContain(TorvoTec.Settings.UserSettings.Current.PendingConsents, c => c.UserId == session.User!.Id);
+        Assert.DoesNotContain(UserSettings.Current.PendingConsents, c => c.UserId == session.User!.Id);
+    }
+
+    [Fact]
+    public async Task Guard_notice_is_reported_once_per_revision_and_not_shown_once_dismissed()
+    {
+        var (api, session) = await SignedInClient("heidi@example.test");
+        var notice = new { email = "heidi@example.test", title = "Account check", reason = "Two accounts", correction = "Keep one", emailHint = "h***@example.test" };
+        await Post("/test/guard-notice", notice);
+        var now = DateTimeOffset.UtcNow;
+        using var communications = new CommunicationsSession(() => session.User!.Id, (revision, ct) =>
+            api.PostDashboardActionAsync("get_communications", new { known_revision = revision, include_current = true }, ct, null), () => now);
+        var presenter = new GuardNoticePresenter((id, revision, ct) =>
+            api.PostDashboardActionAsync("present_guard_notice", new { notice_id = id, content_revision = revision }, ct, null));
+        var changed = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        communications.Changed += envelope => changed.TrySetResult(envelope);
+
+        // The dashboard's hint brings the envelope.
+        var dashboard = await api.PostDashboardActionAsync("get_dashboard", new { include_communications = true }, CancellationToken.None, null);
+        communications.Observe(dashboard.GetProperty("communications"));
+        var envelope = await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var shown = await presenter.PresentAsync(envelope);
+        Assert.Equal("Account check", shown!.Value.GetProperty("title").GetString());
+        Assert.NotNull(await presenter.PresentAsync(envelope));
+        // The same notice revised is reported again; once dismissed it is neither shown nor reported.
+        await Post("/test/guard-notice", notice with { reason = "Two accounts, one device" });
+        now += TimeSpan.FromSeconds(2);
+        var revised = await communications.RefreshAsync(force: true);
+        Assert.NotNull(await presenter.PresentAsync(revised));
+        GuardNoticePresenter.Dismiss(shown.Value.GetProperty("id").GetString()!);
+        Assert.Null(await presenter.PresentAsync(revised));
+
+        var presented = JsonDocument.Parse(await _backend.Http.GetStringAsync("/test/presented")).RootElement.EnumerateArray()
+            .Select(p => p.GetProperty("revision").GetString()).ToArray();
+        Assert.Equal(2, presented.Distinct().Count());
+        Assert.Equal(2, presented.Length);
     }
 
     [Fact]
