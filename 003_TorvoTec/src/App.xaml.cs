@@ -194,6 +194,7 @@ public partial class App : Application
     {
         if (AuthManager.Instance.Session?.UserId is not { } userId) return;
         _startupRegistration = ConsentRecorder.Instance.CompleteOnboarding(userId);
+        _ = _recording?.EvaluateAsync("onboarding"); // the contention monitor is armed by the settings
         OnStateChanged();
     }
 

@@ -25,7 +25,8 @@ namespace TorvoTec;
 /// otherwise), the system audio and the input. Segments rotate every
 /// <see cref="AppConfig.ClipDurationSeconds"/>; each is sealed into a Complete, Suspect or quarantined
 /// manifest, its metadata is written and the upload service is woken. A privacy context parks the
-/// session; a lock, a suspend, low disk, a recording pause, a version floor or a sign-out ends it; a
+/// session until the masking policy's resume linger has passed after it, a listed app already running
+/// parks a start (capture contention, armed as the settings say); a lock, a suspend, low disk, a recording pause, a version floor or a sign-out ends it; a
 /// failed capture is retried along <see cref="AppConfig.CaptureRetryDelaysSeconds"/>.
 /// </summary>
 internal sealed class RecordingController : IDisposable
@@ -44,7 +45,7 @@ internal sealed class RecordingController : IDisposable
     private SystemAvailabilityEvents? _availability;
     private RecentApplicationWindowTracker? _tracker;
     private CameraMonitor? _camera;
-    private CaptureContentionMonitor? _contention;
+    private CancellationTokenSource? _linger;
     private string? _sessionDir;
     private int _segmentIndex;
     private SegmentManifest? _segment;
@@ -66,13 +67,35 @@ internal sealed class RecordingController : IDisposable
         _signedIn = signedIn;
         _availableDisk = availableDisk ?? storage.AvailableDiskSpaceBytes;
         _delay = delay ?? Task.Delay;
-        Privacy.OnPrivacyStart = context => _ = RunAsync(() => ParkAsync(context));
-        Privacy.OnPrivacyEnd = ended => _ = RunAsync(() =>
+        Privacy.OnPrivacyStart = context =>
         {
-            _privacy = null;
-            return Task.CompletedTask;
-        }).ContinueWith(step => EvaluateAsync("privacy_end"));
+            Interlocked.Exchange(ref _linger, null)?.Cancel();
+            _ = RunAsync(() => ParkAsync(context));
+        };
+        Privacy.OnPrivacyEnd = ended => _ = ResumeAfterLingerAsync();
+        Contention.Changed += Privacy.CaptureContentionChanged;
         RecordingPause.Changed += OnRecordingPauseChanged;
+    }
+
+    /// <summary>A privacy end resumes once the masking policy's linger has passed with no new privacy start.</summary>
+    private async Task ResumeAfterLingerAsync()
+    {
+        var linger = new CancellationTokenSource();
+        Interlocked.Exchange(ref _linger, linger)?.Cancel();
+        try
+        {
+            await _delay(TimeSpan.FromMilliseconds(Privacy.Policy.PrivacyResumeLingerMs), linger.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        await RunAsync(() =>
+        {
+            if (!linger.IsCancellationRequested) _privacy = null;
+            return Task.CompletedTask;
+        }).ConfigureAwait(false);
+        await EvaluateAsync("privacy_end").ConfigureAwait(false);
     }
 
     private void OnRecordingPauseChanged() => _ = RecordingPause.IsPaused ? StopAsync("recording_paused") : EvaluateAsync("recording_pause");
@@ -80,11 +103,13 @@ internal sealed class RecordingController : IDisposable
     private void OnMaskingApplied(DesktopMaskingPolicy policy)
     {
         Privacy.ApplyPolicy(policy);
-        _contention?.ApplyPolicy(policy);
+        Contention.ApplyPolicy(policy);
         Changed?.Invoke();
     }
 
     public PrivacyManager Privacy { get; } = new();
+    /// <summary>Listed apps running that contend for the capture; it parks the session like a privacy context.</summary>
+    public CaptureContentionMonitor Contention { get; } = new();
     public FrameStateSource Frames { get; } = new();
     public InputRecorder Input => _input ??= new InputRecorder(Frames);
     private InputRecorder? _input;
@@ -133,7 +158,7 @@ internal sealed class RecordingController : IDisposable
                 BlockedAppCount = policy.BlockedApps.Length,
                 SensitiveBrowserTitleKeywordCount = policy.SensitiveBrowserTitleKeywords.Length,
                 ExcludedBrowserTitleKeywordCount = policy.ExcludedBrowserTitleKeywords.Length,
-                CaptureContention = _contention?.IsContended ?? false,
+                CaptureContention = Contention.IsContended,
             };
         }
     }
@@ -165,33 +190,35 @@ internal sealed class RecordingController : IDisposable
         _camera = new CameraMonitor { ActiveChanged = Privacy.CameraActiveChanged };
         _camera.SetEventSink(Input.Events);
         _camera.Start();
-        _contention = new CaptureContentionMonitor();
-        _contention.Changed += Privacy.CaptureContentionChanged;
-        _contention.ApplyPolicy(DesktopMaskingPolicy.Seeded);
-        _contention.SetAuthState(_signedIn() ? Auth.AuthState.SignedIn : Auth.AuthState.SignedOut);
-        _contention.Start();
+        Contention.ApplyPolicy(DesktopMaskingPolicy.Seeded);
+        Contention.SetAuthState(_signedIn() ? Auth.AuthState.SignedIn : Auth.AuthState.SignedOut);
+        Contention.Start();
         Privacy.ApplyPolicy(DesktopMaskingPolicy.Seeded);
         DesktopSyncClient.MaskingApplied += OnMaskingApplied;
         _tracker = new RecentApplicationWindowTracker(Privacy);
         if (uia is not null)
         {
-            // A new window in front is asked whether its focused element is a secure field.
-            _tracker.ForegroundChanged += (info, window) => _ = Task.Run(() =>
-            {
-                if (uia.Probe(UiaProbeSite.ForegroundProbe, window, info.ExeName, UiaProbeReads.SecureField) is { Status: UiaProbeStatus.Ok } answer)
-                    Privacy.SecureFieldChanged(answer.Secure);
-            });
+            // A new window in front, and focus moving inside the window in front, are asked whether the
+            // focused element is a secure field.
+            _tracker.ForegroundChanged += (info, window) => ProbeSecureField(uia, UiaProbeSite.ForegroundProbe, info, window);
+            _tracker.FocusChanged += (info, window) => ProbeSecureField(uia, UiaProbeSite.SecureFieldBridge, info, window);
         }
-        if (_tracker.Start(_camera.IsActive, _contention.IsContended) is { } context) _ = RunAsync(() => ParkAsync(context));
+        if (_tracker.Start(_camera.IsActive, Contention.IsContended) is { } context) _ = RunAsync(() => ParkAsync(context));
         Input.Start();
         _ = Task.Run(DiskWatchAsync);
         _ = EvaluateAsync("listening");
     }
 
+    private void ProbeSecureField(UiaProbeSupervisor uia, UiaProbeSite site, Hardware.ForegroundWindowInfo info, nint window) => _ = Task.Run(() =>
+    {
+        if (uia.Probe(site, window, info.ExeName, UiaProbeReads.SecureField) is { Status: UiaProbeStatus.Ok } answer)
+            Privacy.SecureFieldChanged(answer.Secure);
+    });
+
     /// <summary>Sign-in changed: the contention monitor follows, and recording starts or ends.</summary>
     public Task OnAuthChangedAsync(Auth.AuthState state)
     {
-        _contention?.SetAuthState(state);
+        Contention.SetAuthState(state);
         return state == Auth.AuthState.SignedIn ? EvaluateAsync("auth") : StopAsync("auth_signed_out");
     }
 
@@ -200,20 +227,35 @@ internal sealed class RecordingController : IDisposable
     {
         Settings.UserSettings.Current.RecordingEnabled = !paused;
         Settings.UserSettings.Save();
+        ArmContention();
         return paused ? StopAsync("user_stop") : EvaluateAsync("user_resume");
     }
 
-    /// <summary>Starts recording when every gate is open, or says which one is closed.</summary>
+    /// <summary>
+    /// Starts recording when every gate is open and no listed app contends for the capture, or says which
+    /// gate is closed.
+    /// </summary>
     public Task EvaluateAsync(string trigger) => RunAsync(async () =>
     {
+        ArmContention();
         if (_segment is not null) return;
         if (Refusal() is { } refusal)
         {
             SetState(refusal.State, refusal.Reason);
             return;
         }
+        var contended = await Task.Run(() => Contention.WaitForAnswer(TimeSpan.FromMilliseconds(CaptureContentionMonitor.ScanIntervalMs)))
+            .ConfigureAwait(false);
+        if (contended && Privacy.PrimeCaptureContention(true) is { } context)
+        {
+            await ParkAsync(context).ConfigureAwait(false);
+            return;
+        }
         await StartAsync(trigger).ConfigureAwait(false);
     });
+
+    /// <summary>The contention monitor scans while the settings want recording (and the user is signed in), parked or not.</summary>
+    private void ArmContention() => Contention.SetRecordingArmed(CaptureContentionMonitor.ArmedBySettings);
 
     /// <summary>The first closed gate, in order: sign-in, the user's pause, the account's pause, the version floor, disk, an install.</summary>
     private (SessionState State, string Reason)? Refusal()
@@ -533,7 +575,6 @@ internal sealed class RecordingController : IDisposable
     {
         if (State == state && Reason == reason) return;
         (State, Reason) = (state, reason);
-        _contention?.SetRecordingArmed(state == SessionState.Recording);
         Changed?.Invoke();
     }
 
@@ -552,9 +593,10 @@ internal sealed class RecordingController : IDisposable
         DesktopSyncClient.MaskingApplied -= OnMaskingApplied;
         StopAsync("app_quit").Wait(TimeSpan.FromSeconds(PipelineStallPolicy.FinalizeTimeoutSeconds + PipelineStallPolicy.AudioSealBudgetSeconds));
         _life.Cancel();
+        _linger?.Cancel();
         _tracker?.Dispose();
         _camera?.Dispose();
-        _contention?.Dispose();
+        Contention.Dispose();
         _availability?.Dispose();
         _input?.Dispose();
         Privacy.Dispose();

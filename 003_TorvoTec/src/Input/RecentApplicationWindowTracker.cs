@@ -9,7 +9,8 @@ namespace TorvoTec.Input;
 /// Follows the foreground window every <see cref="AppConfig.WindowTitlePollMs"/> and keeps the
 /// privacy manager current: a new window is <see cref="PrivacyManager.UpdateForeground"/>, a new
 /// title on the same window <see cref="PrivacyManager.TitleDidChange"/>. For a browser the address
-/// bar is read through UI Automation within a short budget, so the URL rules can see the page.
+/// bar is read through UI Automation within a short budget, so the URL rules can see the page. Focus
+/// moving inside the window in front is followed through the system's focus events.
 /// </summary>
 internal sealed class RecentApplicationWindowTracker : IDisposable
 {
@@ -18,11 +19,17 @@ internal sealed class RecentApplicationWindowTracker : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private nint _window;
     private string? _title;
+    private Thread? _focusThread;
+    private uint _focusThreadId;
+    private WinEventProc? _onFocus;
 
     public RecentApplicationWindowTracker(PrivacyManager privacy) => _privacy = privacy;
 
     /// <summary>A different window came to the foreground (the UIA probe checks it for a secure field).</summary>
     public event Action<ForegroundWindowInfo, nint>? ForegroundChanged;
+
+    /// <summary>Focus moved inside the window in front (the UIA probe checks it for a secure field).</summary>
+    public event Action<ForegroundWindowInfo, nint>? FocusChanged;
 
     public ForegroundWindowInfo? Current { get; private set; }
 
@@ -34,7 +41,23 @@ internal sealed class RecentApplicationWindowTracker : IDisposable
         _title = info.WindowTitle;
         var context = _privacy.Prime(info, isSecureFieldFocused: false, isCameraActive, isCaptureContended);
         _ = Task.Run(() => FollowAsync(_cts.Token));
+        _focusThread = new Thread(WatchFocus) { IsBackground = true, Name = "IxvetoFocus" };
+        _focusThread.Start();
         return context;
+    }
+
+    /// <summary>Out-of-context focus events arrive on this thread's message loop until Dispose ends it.</summary>
+    private void WatchFocus()
+    {
+        _focusThreadId = GetCurrentThreadId();
+        _onFocus = (_, _, window, _, _, _, _) =>
+        {
+            var front = _window;
+            if (window != 0 && GetAncestor(window, GaRoot) == front && Current is { } info) FocusChanged?.Invoke(info, front);
+        };
+        var hook = SetWinEventHook(EventObjectFocus, EventObjectFocus, 0, _onFocus, 0, 0, WinEventOutOfContext | WinEventSkipOwnProcess);
+        while (GetMessage(out var msg, 0, 0, 0) > 0) DispatchMessage(ref msg);
+        if (hook != 0) UnhookWinEvent(hook);
     }
 
     private async Task FollowAsync(CancellationToken ct)
@@ -122,7 +145,39 @@ internal sealed class RecentApplicationWindowTracker : IDisposable
         }
     }
 
-    public void Dispose() => _cts.Cancel();
+    public void Dispose()
+    {
+        _cts.Cancel();
+        if (_focusThreadId != 0) PostThreadMessage(_focusThreadId, WmQuit, 0, 0);
+    }
+
+    private const uint EventObjectFocus = 0x8005, WinEventOutOfContext = 0, WinEventSkipOwnProcess = 2, GaRoot = 2, WmQuit = 0x0012;
+
+    private delegate void WinEventProc(nint hook, uint eventType, nint window, int objectId, int childId, uint thread, uint time);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct Msg { public nint Window; public uint Message; public nint WParam, LParam; public uint Time; public int X, Y; }
+
+    [DllImport("user32.dll")]
+    private static extern nint SetWinEventHook(uint eventMin, uint eventMax, nint module, WinEventProc callback, uint process, uint thread, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool UnhookWinEvent(nint hook);
+
+    [DllImport("user32.dll")]
+    private static extern nint GetAncestor(nint window, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern int GetMessage(out Msg msg, nint window, uint min, uint max);
+
+    [DllImport("user32.dll")]
+    private static extern nint DispatchMessage(ref Msg msg);
+
+    [DllImport("user32.dll")]
+    private static extern bool PostThreadMessage(uint thread, uint msg, nint wParam, nint lParam);
+
+    [DllImport("kernel32.dll")]
+    private static extern uint GetCurrentThreadId();
 
     [DllImport("user32.dll")]
     private static extern nint GetForegroundWindow();

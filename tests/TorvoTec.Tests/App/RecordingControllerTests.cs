@@ -1,6 +1,9 @@
+using System.Diagnostics;
 using ClientTelemetry;
+using TorvoTec.Input;
 using TorvoTec.Hardware;
 using TorvoTec.RecorderCore.Segments;
+using TorvoTec.Settings;
 using TorvoTec.Storage;
 using TorvoTec.Sync;
 using TorvoTec.Tests.Support;
@@ -32,9 +35,9 @@ public sealed class RecordingControllerTests : IDisposable
             await _retry.WaitAsync(ct);
         });
 
-    private async Task Until(Func<bool> condition)
+    private async Task Until(Func<bool> condition, int seconds = 5)
     {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
+        for (var i = 0; i < seconds * 40 && !condition(); i++) await Task.Delay(25);
         Assert.True(condition());
     }
 
@@ -83,21 +86,59 @@ public sealed class RecordingControllerTests : IDisposable
     }
 
     [Fact]
-    public async Task Parks_while_a_privacy_context_holds_and_starts_again_after()
+    public async Task Parks_while_a_privacy_context_holds_and_starts_again_once_its_linger_passed()
     {
         using var controller = Controller();
-        controller.Privacy.ApplyPolicy(new DesktopMaskingPolicy { BlockedApps = ["secret"] });
-        controller.Privacy.Prime(new ForegroundWindowInfo("notepad.exe", "Notepad", "notes", null, 0), isSecureFieldFocused: false);
+        var changes = 0;
+        controller.Changed += () => Interlocked.Increment(ref changes);
+        var (notepad, secret) = (new ForegroundWindowInfo("notepad.exe", "Notepad", "notes", null, 0), new ForegroundWindowInfo("secret.exe", "Secret", "main", null, 0));
+        controller.Privacy.ApplyPolicy(new DesktopMaskingPolicy { BlockedApps = ["secret"], PrivacyResumeLingerMs = 2500 });
+        controller.Privacy.Prime(notepad, isSecureFieldFocused: false);
 
-        controller.Privacy.UpdateForeground(new ForegroundWindowInfo("secret.exe", "Secret", "main", null, 0));
+        controller.Privacy.UpdateForeground(secret);
         await Until(() => controller.State == SessionState.PrivacyPaused);
         await controller.EvaluateAsync("test");
         Assert.Equal((SessionState.PrivacyPaused, SessionEndReason.Privacy), (controller.State, TelemetryMap.SessionEndReasonFor(controller.Reason)));
+
+        // The blocked window flickers: each privacy end waits out the linger, and a return within it keeps the session parked.
+        for (var i = 0; i < 3; i++)
+        {
+            controller.Privacy.UpdateForeground(notepad);
+            controller.Privacy.UpdateForeground(secret);
+        }
+        controller.Privacy.UpdateForeground(notepad);
+        await Until(() => _delays.Count == 4);
+        Assert.All(_delays, delay => Assert.Equal(TimeSpan.FromMilliseconds(2500), delay));
+        Assert.Equal((SessionState.PrivacyPaused, 1), (controller.State, changes));
         Assert.Empty(Directory.GetDirectories(_storage.RecordingsDirectory()));
 
-        controller.Privacy.UpdateForeground(new ForegroundWindowInfo("notepad.exe", "Notepad", "notes", null, 0));
-        // The start is tried again (and here ends at the capture).
+        // The last linger passes: the start is tried again (and here ends at the capture).
+        _retry.Release();
         await Until(() => controller.Reason == "capture_failure");
         Assert.Single(Directory.GetDirectories(_storage.RecordingsDirectory()));
+    }
+
+    [Fact]
+    public async Task A_listed_app_running_parks_the_start_and_keeps_the_session_parked_until_it_ends()
+    {
+        using var listed = Process.Start("sleep", "60");
+        (UserSettings.Current.RecordingEnabled, UserSettings.Current.OnboardingCompleted) = (true, true);
+        using var controller = Controller();
+        var scans = 0;
+        controller.Contention.Scanned += _ => Interlocked.Increment(ref scans);
+        controller.Contention.ApplyPolicy(new DesktopMaskingPolicy { CaptureContention = [CaptureContentionMonitor.Digest("sleep.exe")!] });
+        controller.Contention.Start();
+
+        await controller.OnAuthChangedAsync(TorvoTec.Auth.AuthState.SignedIn);
+        Assert.Equal((SessionState.PrivacyPaused, "privacy_mask"), (controller.State, controller.Reason));
+        // A later scan still finds it: the session stays parked and no recording was started.
+        await Until(() => scans >= 2, seconds: 15);
+        Assert.Equal(SessionState.PrivacyPaused, controller.State);
+        Assert.Empty(Directory.GetDirectories(_storage.RecordingsDirectory()));
+
+        listed.Kill();
+        await Until(() => _delays.Count == 1, seconds: 15);
+        _retry.Release();
+        await Until(() => controller.Reason == "capture_failure");
     }
 }
