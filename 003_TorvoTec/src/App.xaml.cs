@@ -238,5 +238,12 @@ public partial class App : Application
         Shutdown();
     }
 
+    /// <summary>Windows is logging off or shutting down: the same exit as the tray's Quit.</summary>
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
+    {
+        base.OnSessionEnding(e);
+        Quit(fromTray: true);
+    }
+
     internal void OnStateChanged() => StateChanged?.Invoke();
 }

@@ -46,6 +46,9 @@ internal sealed class RecordingController : IDisposable
     private RecentApplicationWindowTracker? _tracker;
     private CameraMonitor? _camera;
     private CancellationTokenSource? _linger;
+    private CancellationTokenSource? _retryWait;
+    private bool _diskBlocked;
+    private SessionConnectState _connectState = SessionConnectState.Attached;
     private string? _sessionDir;
     private int _segmentIndex;
     private SegmentManifest? _segment;
@@ -178,15 +181,31 @@ internal sealed class RecordingController : IDisposable
     public void StartListening(Func<string?> userId, UiaProbeSupervisor? uia)
     {
         _availability = new SystemAvailabilityEvents();
-        _availability.SessionBecameInactive += reason => _ = StopAsync(reason switch
+        _availability.SessionBecameInactive += reason =>
         {
-            SessionInactiveReason.Lock => "screen_lock",
-            SessionInactiveReason.Logoff => "session_logoff",
-            _ => "session_disconnect",
-        });
+            if (reason is SessionInactiveReason.ConsoleDisconnect or SessionInactiveReason.RemoteDisconnect)
+                _connectState = SessionConnectState.Disconnected;
+            _ = StopAsync(reason switch
+            {
+                SessionInactiveReason.Lock => "screen_lock",
+                SessionInactiveReason.Logoff => "session_logoff",
+                _ => "session_disconnect",
+            });
+        };
         _availability.Suspending += () => _ = StopAsync("system_sleep");
-        _availability.SessionBecameActive += reason => _ = EvaluateAsync("session_active");
-        _availability.Resumed += automatic => _ = EvaluateAsync("resumed");
+        _availability.SessionBecameActive += reason =>
+        {
+            _connectState = SessionConnectState.Attached;
+            _ = EvaluateAsync("session_active");
+        };
+        // On wake the recording clock is latched to the wall clock again before anything resumes.
+        _availability.ResumedGate += automatic => RecordingClock.Shared.Relatch("wake");
+        _availability.Resumed += automatic =>
+        {
+            AppUpdates.NotifyWake();
+            _ = EvaluateAsync("resumed");
+        };
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         _camera = new CameraMonitor { ActiveChanged = Privacy.CameraActiveChanged };
         _camera.SetEventSink(Input.Events);
         _camera.Start();
@@ -257,7 +276,10 @@ internal sealed class RecordingController : IDisposable
     /// <summary>The contention monitor scans while the settings want recording (and the user is signed in), parked or not.</summary>
     private void ArmContention() => Contention.SetRecordingArmed(CaptureContentionMonitor.ArmedBySettings);
 
-    /// <summary>The first closed gate, in order: sign-in, the user's pause, the account's pause, the version floor, disk, an install.</summary>
+    /// <summary>
+    /// The first closed gate, in order: sign-in, the user's pause, the account's pause, the version floor, disk, an install.
+    /// Low disk is reported once per block.
+    /// </summary>
     private (SessionState State, string Reason)? Refusal()
     {
         if (!_signedIn()) return (SessionState.Idle, "auth_signed_out");
@@ -267,22 +289,23 @@ internal sealed class RecordingController : IDisposable
         if (AppUpdates.IsBelowFloor) return (SessionState.UpdateRequired, "force_update");
         if (_installHold) return (SessionState.Idle, "force_update");
         if (_availability is { SessionInteractive: false }) return (SessionState.Idle, "screen_lock");
-        if (DiskLow(_policy?.LogicalDisplayCount ?? 1)) return (SessionState.LowDisk, "low_disk");
-        return null;
+        var (low, free, needed) = DiskLow(_policy?.LogicalDisplayCount ?? 1);
+        if (low && !_diskBlocked) Telemetry.Emit(Ev.DiskLow(free, needed, DiskAction.BlockedStart));
+        _diskBlocked = low;
+        return low ? (SessionState.LowDisk, "low_disk") : null;
     }
 
-    /// <summary>Free space below what this many displays need; reported when so.</summary>
-    private bool DiskLow(int displayCount)
+    /// <summary>Whether the free space is below what this many displays need.</summary>
+    private (bool Low, long Free, long Needed) DiskLow(int displayCount)
     {
         var free = _availableDisk();
         var needed = AppConfig.MinimumDiskSpaceBytesForDisplayCount(Math.Max(1, displayCount));
-        if (free >= needed) return false;
-        Telemetry.Emit(Ev.DiskLow(free, needed, DiskAction.BlockedStart));
-        return true;
+        return (free < needed, free, needed);
     }
 
     private async Task StartAsync(string trigger)
     {
+        Interlocked.Exchange(ref _retryWait, null)?.Cancel();
         var fresh = _sessionDir is null;
         _sessionDir ??= _storage.CreateSessionDirectory();
         var recordingId = Path.GetFileName(_sessionDir);
@@ -387,11 +410,14 @@ internal sealed class RecordingController : IDisposable
         Telemetry.Emit(Ev.CaptureRecoveryScheduled(JsonNamingPolicy.SnakeCaseLower.ConvertName(failureClass.ToString()), _retryAttempt, delay, State.ToString()));
         IxvetoLog.Recording($"capture failed source={source} attempt={_retryAttempt} retry_in_s={delay}: {IxvetoLog.ExceptionSummary(ex)}");
         SetState(SessionState.Idle, "capture_failure");
+        // A stop or a new start ends this wait.
+        var wait = new CancellationTokenSource();
+        Interlocked.Exchange(ref _retryWait, wait)?.Cancel();
         _ = Task.Run(async () =>
         {
             try
             {
-                await _delay(TimeSpan.FromSeconds(delay), _life.Token).ConfigureAwait(false);
+                await _delay(TimeSpan.FromSeconds(delay), wait.Token).ConfigureAwait(false);
                 await EvaluateAsync("capture_retry").ConfigureAwait(false);
             }
             catch (OperationCanceledException) { }
@@ -417,6 +443,7 @@ internal sealed class RecordingController : IDisposable
 
     private async Task StopCoreAsync(string reason)
     {
+        Interlocked.Exchange(ref _retryWait, null)?.Cancel();
         await EndSegmentAsync(reason, null).ConfigureAwait(false);
         if (_sessionDir is not null)
         {
@@ -470,7 +497,16 @@ internal sealed class RecordingController : IDisposable
         }
         _displays.Clear();
         if (_input is not null && _policy is not null && manifest.Displays.Count > 0)
-            manifest.SessionFacts = new SegmentSessionFacts { Input = _input.SealSegment(reason), Displays = [] };
+            manifest.SessionFacts = new SegmentSessionFacts
+            {
+                Input = _input.SealSegment(reason),
+                // Remote tools are not recorded.
+                Session = new SegmentSessionEnvironment
+                {
+                    Remote = RemoteSessionProbe.LogValue == "true", ConnectState = _connectState.ToString().ToLowerInvariant(),
+                },
+                Displays = _policy.Displays.Select(d => DxgiDisplayResolver.DisplayFactFor(d.Screen)).ToList(),
+            };
         if (audioSeal is not null && audioSeal.Wait(TimeSpan.FromSeconds(PipelineStallPolicy.AudioSealBudgetSeconds)) && audioSeal.Facts is { } audio)
         {
             manifest.Audio = JsonSerializer.SerializeToElement(audio, SnakeCase).Deserialize<SegmentAudioFacts>();
@@ -518,18 +554,34 @@ internal sealed class RecordingController : IDisposable
             try
             {
                 await _delay(TimeSpan.FromSeconds(AppConfig.ClipDurationSeconds), timer.Token).ConfigureAwait(false);
-                await RunAsync(async () =>
-                {
-                    if (timer.IsCancellationRequested || _segment is null) return;
-                    await EndSegmentAsync("rotation", null).ConfigureAwait(false);
-                    // A gate that closed during the segment (an install waiting for its boundary) ends the session here.
-                    if (Refusal() is { } refusal) await StopCoreAsync(refusal.Reason).ConfigureAwait(false);
-                    else await StartAsync("rotation").ConfigureAwait(false);
-                }).ConfigureAwait(false);
+                await RunAsync(() => timer.IsCancellationRequested ? Task.CompletedTask : NextSegmentAsync("rotation")).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { }
         });
     }
+
+    /// <summary>Ends the open segment for the reason given and opens the next in the same session.</summary>
+    private async Task NextSegmentAsync(string reason)
+    {
+        if (_segment is null) return;
+        await EndSegmentAsync(reason, null).ConfigureAwait(false);
+        // A gate that closed during the segment (an install waiting for its boundary) ends the session here.
+        if (Refusal() is { } refusal) await StopCoreAsync(refusal.Reason).ConfigureAwait(false);
+        else await StartAsync(reason).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A display was added, removed or resized: the screen map is rebuilt, and the open segment ends with
+    /// topology_change for the next, which opens with the new layout.
+    /// </summary>
+    private void OnDisplaySettingsChanged(object? sender, EventArgs e)
+    {
+        MonitorTable.Invalidate();
+        _ = RunAsync(() => NextSegmentAsync("topology_change"));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void StopFollowingDisplays() => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
 
     /// <summary>Every DiskCheckIntervalSeconds: recording ends when the free space falls below what its displays need.</summary>
     private async Task DiskWatchAsync()
@@ -539,7 +591,7 @@ internal sealed class RecordingController : IDisposable
             while (!_life.IsCancellationRequested)
             {
                 await _delay(TimeSpan.FromSeconds(AppConfig.DiskCheckIntervalSeconds), _life.Token).ConfigureAwait(false);
-                if (_segment is not null && DiskLow(_displays.Count)) await StopAsync("low_disk").ConfigureAwait(false);
+                if (_segment is not null && DiskLow(_displays.Count).Low) await StopAsync("low_disk").ConfigureAwait(false);
                 else if (State == SessionState.LowDisk) await EvaluateAsync("disk").ConfigureAwait(false);
                 Changed?.Invoke(); // the free space the window shows
             }
@@ -594,9 +646,11 @@ internal sealed class RecordingController : IDisposable
         StopAsync("app_quit").Wait(TimeSpan.FromSeconds(PipelineStallPolicy.FinalizeTimeoutSeconds + PipelineStallPolicy.AudioSealBudgetSeconds));
         _life.Cancel();
         _linger?.Cancel();
+        _retryWait?.Cancel();
         _tracker?.Dispose();
         _camera?.Dispose();
         Contention.Dispose();
+        if (_availability is not null) StopFollowingDisplays();
         _availability?.Dispose();
         _input?.Dispose();
         Privacy.Dispose();

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using TorvoTec.RecorderCore.Segments;
 using Vortice.DXGI;
 
 namespace TorvoTec.Capture;
@@ -87,8 +88,34 @@ internal static class DxgiDisplayResolver
     /// Returns null when the buffer size query or the config query fails, when no active path has a
     /// source mode at exactly the screen bounds, or when any exception occurs, which is logged.
     /// </summary>
-    public static long? TryGetDisplayConfigAdapterLuid(Screen screen)
+    public static long? TryGetDisplayConfigAdapterLuid(Screen screen) =>
+        TryFindActivePath(screen, out var path) ? AdapterLuidToInt64(path.sourceInfo.adapterId.LowPart, path.sourceInfo.adapterId.HighPart) : null;
+
+    /// <summary>
+    /// The display facts DisplayConfig gives for the screen's active path: its output technology (and
+    /// whether that is built in) and its adapter; the rest stays at its default.
+    /// </summary>
+    public static SegmentDisplayFact DisplayFactFor(Screen screen)
     {
+        if (!TryFindActivePath(screen, out var path)) return new SegmentDisplayFact();
+        var tech = path.targetInfo.outputTechnology;
+        return new SegmentDisplayFact
+        {
+            Tech = tech switch
+            {
+                0 => "vga", 4 => "dvi", 5 => "hdmi", 6 => "lvds", 10 or 11 => "displayport", 12 or 13 => "udi",
+                15 => "miracast", 16 or 17 => "indirect", unchecked((int)0x80000000) => "internal", _ => "other",
+            },
+            // LVDS, embedded DisplayPort, embedded UDI and internal outputs are panels built into the machine.
+            Builtin = tech is 6 or 11 or 13 or unchecked((int)0x80000000),
+            Adapter = AdapterLuidToInt64(path.targetInfo.adapterId.LowPart, path.targetInfo.adapterId.HighPart).ToString("x"),
+        };
+    }
+
+    /// <summary>The active path whose source mode sits exactly at the screen's bounds.</summary>
+    private static bool TryFindActivePath(Screen screen, out DisplayConfigPathInfo path)
+    {
+        path = default;
         try
         {
             // Both calls must pass the same flags, or the counts from the size query may not fit
@@ -100,7 +127,7 @@ internal static class DxgiDisplayResolver
             // A zero count would allocate empty arrays that cannot contain a match.
             if (rc != 0 || pathCount == 0 || modeCount == 0)
             {
-                return null;
+                return false;
             }
 
             var paths = new DisplayConfigPathInfo[pathCount];
@@ -116,7 +143,7 @@ internal static class DxgiDisplayResolver
                 IntPtr.Zero);
             if (rc != 0)
             {
-                return null;
+                return false;
             }
 
             var bounds = screen.Bounds;
@@ -129,7 +156,7 @@ internal static class DxgiDisplayResolver
                 }
 
                 // The checked casts throw on widths above int.MaxValue; the catch below turns that
-                // into a null result.
+                // into no path.
                 var sourceBounds = new Rectangle(
                     sourceMode.position.x,
                     sourceMode.position.y,
@@ -142,7 +169,8 @@ internal static class DxgiDisplayResolver
                     sourceBounds.Right == bounds.Right &&
                     sourceBounds.Bottom == bounds.Bottom)
                 {
-                    return AdapterLuidToInt64(source.adapterId.LowPart, source.adapterId.HighPart);
+                    path = paths[i];
+                    return true;
                 }
             }
         }
@@ -152,7 +180,7 @@ internal static class DxgiDisplayResolver
                 $"QueryDisplayConfig LUID probe skipped for {screen.DeviceName}: {ex.GetType().Name}");
         }
 
-        return null;
+        return false;
     }
 
     private static bool BoundsMatch(Rectangle screenBounds, Rectangle desktopBounds)

@@ -168,20 +168,23 @@ internal static unsafe class HidInterop
         return buffer;
     }
 
-    /// <summary>The header and payload of one WM_INPUT; false when it could not be read.</summary>
-    public static bool TryReadInput(nint hRawInput, out RAWINPUTHEADER header, out byte[] payload)
+    /// <summary>
+    /// The header and payload of one WM_INPUT, read through the caller's buffer, which grows when a
+    /// packet outsizes it; false when it could not be read.
+    /// </summary>
+    public static bool TryReadInput(nint hRawInput, ref byte[] buffer, out bool grew, out RAWINPUTHEADER header, out byte[] payload)
     {
-        (header, payload) = (default, []);
+        (header, payload, grew) = (default, [], false);
         uint size = 0;
         var headerSize = (uint)sizeof(RAWINPUTHEADER);
         if (GetRawInputData(hRawInput, RID_INPUT, null, ref size, headerSize) != 0 || size < headerSize) return false;
-        var buffer = new byte[size];
+        if (buffer.Length < size) (buffer, grew) = (new byte[size], true);
         fixed (byte* p = buffer)
         {
             if (GetRawInputData(hRawInput, RID_INPUT, p, ref size, headerSize) != size) return false;
             header = *(RAWINPUTHEADER*)p;
         }
-        payload = buffer[(int)headerSize..];
+        payload = buffer[(int)headerSize..(int)size];
         return true;
     }
 

@@ -20,6 +20,8 @@ internal sealed class InputRecorder : IDisposable
     private const ushort MouseMoveAbsolute = 0x01;
     private const ushort RiKeyBreak = 0x01, RiKeyE0 = 0x02;
     private const ushort WheelFlag = 0x0400, HWheelFlag = 0x0800;
+    private const ushort GenericDesktopPage = 0x01, JoystickUsage = 0x04, GamepadUsage = 0x05;
+    private const uint WmClose = 0x0010;
     private static readonly (ushort Down, ushort Up, MouseButton Button)[] Buttons =
         [(0x0001, 0x0002, MouseButton.Left), (0x0004, 0x0008, MouseButton.Right), (0x0010, 0x0020, MouseButton.Middle),
          (0x0040, 0x0080, MouseButton.Other3), (0x0100, 0x0200, MouseButton.Other4)];
@@ -32,6 +34,9 @@ internal sealed class InputRecorder : IDisposable
     private IReadOnlyDictionary<int, int> _displayOfScreen = new Dictionary<int, int>();
     private Thread? _thread;
     private RawInputWindow? _window;
+    private volatile bool _registered;
+    private byte[] _readBuffer = new byte[128];
+    private long _lateAtSeal;
     private long _lastEventWallMs;
     private long _lastMoveWallMs;
     private int _gestureIds;
@@ -76,8 +81,17 @@ internal sealed class InputRecorder : IDisposable
             RawPackets = s.RawPackets, RawNullDevice = s.RawNullDevice, RawAbsolute = s.RawAbsolute,
             Devices = s.Devices.Select(d => new SegmentInputDevice { Vid = d.Vid ?? "", Pid = d.Pid ?? "", Kind = d.Kind, Name = d.Name ?? "" }).ToList(),
             RawKeyboard = s.RawKeyboard, RawFailures = s.RawFailures, GamepadPackets = Interlocked.Exchange(ref _touch.GamepadPackets, 0),
-            Rearms = s.Rearms, GapMs = s.GapMs, Late = Events.LateRows, Touchpad = TouchpadFacts(),
+            Rearms = s.Rearms, GapMs = s.GapMs, Late = LateSinceLastSeal(), Touchpad = TouchpadFacts(),
         };
+    }
+
+    /// <summary>Rows that arrived with no segment open since the last seal: this segment's share of the store's total.</summary>
+    private long LateSinceLastSeal()
+    {
+        var total = Events.LateRows;
+        var late = total - _lateAtSeal;
+        _lateAtSeal = total;
+        return late;
     }
 
     private SegmentTouchpadFacts TouchpadFacts()
@@ -85,7 +99,7 @@ internal sealed class InputRecorder : IDisposable
         long Take(ref long counter) => Interlocked.Exchange(ref counter, 0);
         return new SegmentTouchpadFacts
         {
-            Devices = _touchpads.Count, Registered = _window?.Registered == true, Reregisters = (int)Take(ref _touch.Reregisters),
+            Devices = _touchpads.Count, Registered = _registered, Reregisters = (int)Take(ref _touch.Reregisters),
             RegisterFail = (int)Take(ref _touch.RegisterFail), Frames = Take(ref _touch.Frames), Reports = Take(ref _touch.Reports),
             Partial = Take(ref _touch.Partial), Timeouts = Take(ref _touch.Timeouts), DupIds = Take(ref _touch.DupIds),
             UnknownReportId = Take(ref _touch.UnknownReportId), UnknownDevice = Take(ref _touch.UnknownDevice),
@@ -103,11 +117,12 @@ internal sealed class InputRecorder : IDisposable
     /// <summary>One WM_INPUT packet, on the window's thread.</summary>
     private void OnInput(nint hRawInput)
     {
-        if (!HidInterop.TryReadInput(hRawInput, out var header, out var payload))
+        if (!HidInterop.TryReadInput(hRawInput, ref _readBuffer, out var grew, out var header, out var payload))
         {
             _facts.NoteRawFailure();
             return;
         }
+        if (grew) Interlocked.Increment(ref _touch.BufferGrow);
         var now = (long)RecordingClock.Shared.NowMs();
         if (_lastEventWallMs > 0) _facts.NoteGap(now - _lastEventWallMs);
         _lastEventWallMs = now;
@@ -132,6 +147,10 @@ internal sealed class InputRecorder : IDisposable
                         Events.Enqueue(row with { Kind = RowKind.Click, Button = button, Flags = row.Flags | ((mouse.ButtonFlags & down) != 0 ? RowFlags.IsDown : 0) });
                 if ((mouse.ButtonFlags & (WheelFlag | HWheelFlag)) != 0)
                 {
+                    // A wheel while a touchpad's contacts are down is the system's own row for that scroll; one with
+                    // no device behind it otherwise is an orphan.
+                    if (_touchpads.Values.Any(p => p.Assembler.ContactsDown)) Interlocked.Increment(ref _touch.OsRows);
+                    else if (injected) Interlocked.Increment(ref _touch.OrphanWheels);
                     var delta = (short)mouse.ButtonData;
                     Events.Enqueue(row with { Kind = RowKind.Scroll, Channel = ScrollChannel.Wheel, Dx = (mouse.ButtonFlags & HWheelFlag) != 0 ? delta : 0, Dy = (mouse.ButtonFlags & WheelFlag) != 0 ? delta : 0 });
                 }
@@ -168,7 +187,17 @@ internal sealed class InputRecorder : IDisposable
         Interlocked.Increment(ref _touch.Reports);
         if (!_touchpads.TryGetValue(device, out var pad))
         {
-            if (!HidInterop.TryDeviceInfo(device, out var info) || PtpDevicePlan.TryBuild(device, info) is not { } plan)
+            if (!HidInterop.TryDeviceInfo(device, out var info))
+            {
+                Interlocked.Increment(ref _touch.RawFail);
+                return;
+            }
+            if (info.UsagePage == GenericDesktopPage && info.Usage is JoystickUsage or GamepadUsage)
+            {
+                Interlocked.Increment(ref _touch.GamepadPackets);
+                return;
+            }
+            if (PtpDevicePlan.TryBuild(device, info) is not { } plan)
             {
                 Interlocked.Increment(ref _touch.UnknownDevice);
                 return;
@@ -220,13 +249,24 @@ internal sealed class InputRecorder : IDisposable
 
     public void Dispose()
     {
-        _window?.Close();
+        if (_thread is not null) CloseWindow();
         Events.Dispose();
         foreach (var pad in _touchpads.Values) pad.Plan.Dispose();
         _touchpads.Clear();
     }
 
+    /// <summary>The window is destroyed on the thread that made it, whose message loop then ends.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void CloseWindow()
+    {
+        if (_window is { Handle: not 0 } window) PostMessage(window.Handle, WmClose, 0, 0);
+        _thread?.Join(TimeSpan.FromSeconds(2));
+    }
+
     private sealed record Touchpad(PtpDevicePlan Plan, PtpReportParser Parser, PtpFrameAssembler Assembler);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool PostMessage(nint window, uint message, nint wParam, nint lParam);
 
     /// <summary>The message-only window Raw Input is delivered to.</summary>
     private sealed class RawInputWindow : System.Windows.Forms.NativeWindow
@@ -244,7 +284,8 @@ internal sealed class InputRecorder : IDisposable
             _timer.Start();
         }
 
-        public bool Registered { get; private set; }
+        /// <summary>Kept on the recorder, so its facts read it without touching the window.</summary>
+        public bool Registered { get => _owner._registered; private set => _owner._registered = value; }
 
         private bool Register() => HidInterop.Register(
         [
@@ -261,6 +302,12 @@ internal sealed class InputRecorder : IDisposable
 
         protected override void WndProc(ref System.Windows.Forms.Message m)
         {
+            if (m.Msg == WmClose)
+            {
+                Close();
+                System.Windows.Forms.Application.ExitThread();
+                return;
+            }
             try
             {
                 if (m.Msg == HidInterop.WM_INPUT) _owner.OnInput(m.LParam);

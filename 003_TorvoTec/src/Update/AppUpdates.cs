@@ -56,4 +56,7 @@ internal static class AppUpdates
     /// Before any service exists, this reports not below the floor.
     /// </summary>
     public static bool IsBelowFloor => _service?.Floor.IsBelowFloor ?? false;
+
+    /// <summary>The machine woke: the current service's pass contacts the feed again.</summary>
+    public static void NotifyWake() => _service?.NotifyWake();
 }

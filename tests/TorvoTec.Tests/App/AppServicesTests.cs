@@ -282,17 +282,10 @@ public sealed class AppServicesTests : IDisposable
     }
 
     [Fact]
-    public void Crash_recorded_by_the_run_state_tracker_is_reported_on_the_next_start()
+    public async Task Crash_recorded_by_the_run_state_tracker_is_reported_on_the_next_start()
     {
-        var sent = new List<string>();
-        Telemetry.ApplyConfig(new TelemetryConfigWire { Level = "standard" }, loggingEnabled: true);
-        Telemetry.Start(new TelemetryHost("torvotec", "1.0.0", "windows", TempDir.New(), new Uri("http://ingest.test/v1/batches"), _ => ValueTask.FromResult<string?>("tok"))
+        var events = await TelemetryCapture.EventsOf(() =>
         {
-            HttpHandler = new CapturingHandler(sent),
-        });
-        try
-        {
-            Telemetry.SetIdentity("user-1", "device-1");
             IxvetoRunStateTracker.MarkStarted(["--background"]);
             IxvetoLog.App("prior run line");
             IxvetoRunStateTracker.MarkMilestone("recording");
@@ -304,30 +297,14 @@ public sealed class AppServicesTests : IDisposable
             IxvetoLog.App("this run line");
 
             PostCrashReporter.ReportPreviousCrashIfAny(thisRunStartedAt);
-            Telemetry.Drain(TimeSpan.FromSeconds(10));
-        }
-        finally
-        {
-            Telemetry.Stop();
-        }
-        var crash = sent.Select(b => JsonDocument.Parse(b).RootElement).SelectMany(b => b.GetProperty("events").EnumerateArray())
-            .Single(e => e.GetProperty("name").GetString() == "app.crashed");
+            return Task.CompletedTask;
+        });
+        var crash = events.Single(e => e.GetProperty("name").GetString() == "app.crashed");
         Assert.Equal("unhandled_exception", crash.GetProperty("attrs").GetProperty("crash_kind").GetString());
         Assert.Equal("System.InvalidOperationException", crash.GetProperty("attrs").GetProperty("exception_type").GetString());
         Assert.Equal("recording", crash.GetProperty("attrs").GetProperty("milestone").GetString());
         var breadcrumbs = crash.GetProperty("attrs").GetProperty("breadcrumbs").GetString();
         Assert.Contains("prior run line", breadcrumbs);
         Assert.DoesNotContain("this run line", breadcrumbs);
-    }
-
-    private sealed class CapturingHandler(List<string> sent) : HttpMessageHandler
-    {
-        protected override HttpResponseMessage Send(HttpRequestMessage request, CancellationToken ct)
-        {
-            sent.Add(request.Content!.ReadAsStringAsync(ct).GetAwaiter().GetResult());
-            return new HttpResponseMessage(HttpStatusCode.OK);
-        }
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => Task.FromResult(Send(request, ct));
     }
 }

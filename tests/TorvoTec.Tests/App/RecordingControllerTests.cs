@@ -15,6 +15,7 @@ public sealed class RecordingControllerTests : IDisposable
 {
     private readonly StorageManager _storage = new();
     private readonly List<TimeSpan> _delays = new();
+    private readonly List<CancellationToken> _waits = new();
     private readonly SemaphoreSlim _retry = new(0);
 
     public RecordingControllerTests()
@@ -28,10 +29,14 @@ public sealed class RecordingControllerTests : IDisposable
 
     public void Dispose() => RecordingPause.OnAccountChanged();
 
-    private RecordingController Controller(bool signedIn = true, long freeBytes = long.MaxValue) =>
-        new(_storage, () => signedIn, () => freeBytes, async (delay, ct) =>
+    private RecordingController Controller(bool signedIn = true, Func<long>? freeBytes = null) =>
+        new(_storage, () => signedIn, freeBytes ?? (() => long.MaxValue), async (delay, ct) =>
         {
-            lock (_delays) _delays.Add(delay);
+            lock (_delays)
+            {
+                _delays.Add(delay);
+                _waits.Add(ct);
+            }
             await _retry.WaitAsync(ct);
         });
 
@@ -48,7 +53,7 @@ public sealed class RecordingControllerTests : IDisposable
         await signedOut.EvaluateAsync("test");
         Assert.Equal((SessionState.Idle, SessionEndReason.Policy), (signedOut.State, TelemetryMap.SessionEndReasonFor(signedOut.Reason)));
 
-        using var lowDisk = Controller(freeBytes: 1_000);
+        using var lowDisk = Controller(freeBytes: () => 1_000);
         await lowDisk.EvaluateAsync("test");
         Assert.Equal((SessionState.LowDisk, SessionEndReason.LowDisk), (lowDisk.State, TelemetryMap.SessionEndReasonFor(lowDisk.Reason)));
 
@@ -83,6 +88,40 @@ public sealed class RecordingControllerTests : IDisposable
         Assert.Null(StorageManager.TryReadActiveSessionMarker(session));
         // The upload discovery finds it and leaves it alone.
         Assert.Equal(UploadEligibilityKind.Withheld, SegmentFate.UploadEligibilityFor(session, load, DateTime.UtcNow).Kind);
+    }
+
+    [Fact]
+    public async Task A_start_blocked_by_low_disk_is_reported_once_per_block()
+    {
+        var free = 1_000L;
+        var events = await TelemetryCapture.EventsOf(async () =>
+        {
+            using var controller = Controller(freeBytes: () => free);
+            await controller.EvaluateAsync("test");
+            await controller.EvaluateAsync("disk");
+            // Space frees up and a start goes ahead (to end at the capture here); then it runs low again.
+            free = long.MaxValue;
+            await controller.EvaluateAsync("disk");
+            free = 1_000;
+            await controller.EvaluateAsync("disk");
+            Assert.Equal(SessionState.LowDisk, controller.State);
+        });
+        Assert.Equal(2, events.Count(e => e.GetProperty("name").GetString() == "disk.low"));
+    }
+
+    [Fact]
+    public async Task A_stop_or_a_new_start_ends_the_pending_capture_retry()
+    {
+        using var controller = Controller();
+        await controller.EvaluateAsync("test");
+        await Until(() => _waits.Count == 1);
+        await controller.StopAsync("screen_lock");
+        await controller.EvaluateAsync("test");
+        await Until(() => _waits.Count == 2);
+        await controller.EvaluateAsync("test");
+        await Until(() => _waits.Count == 3);
+
+        Assert.Equal(new[] { true, true, false }, _waits.Select(wait => wait.IsCancellationRequested));
     }
 
     [Fact]

@@ -230,8 +230,12 @@ internal sealed class PtpFrameAssembler
                 Interlocked.Increment(ref _counters.DupIds);
                 continue;
             }
-            // Slots past MaxContacts are silently discarded; Count stays at 16.
-            if (_frame.Count >= PtpFrame.MaxContacts) continue;
+            // Slots past MaxContacts are discarded and counted; Count stays at 16.
+            if (_frame.Count >= PtpFrame.MaxContacts)
+            {
+                Interlocked.Increment(ref _counters.ContactsTruncated);
+                continue;
+            }
             _frame.Contacts[_frame.Count++] =
                 new PtpContact { Id = s.Id, X = s.X, Y = s.Y, Tip = s.Tip, Conf = s.Conf };
         }
