@@ -136,7 +136,7 @@ public partial class App : Application
         if (_signedIn is not null) return;
         _signedIn = new CancellationTokenSource();
         _sync = new DesktopSyncClient(ct => AuthManager.Instance.GetValidTokenAsync(ct), () => AuthManager.Instance.Session?.UserId,
-            () => AuthManager.Instance.DeviceId, new DesktopConfigCache(null));
+            () => AuthManager.Instance.DeviceId, new DesktopConfigCache(null), AuthManager.Instance.ReregisterDeviceAsync);
         _sync.Synced += _ => OnStateChanged();
         var ct = _signedIn.Token;
         _ = Task.Run(async () =>

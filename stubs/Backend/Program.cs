@@ -236,6 +236,10 @@ app.MapPost("/functions/v1/desktop-v2-upload-complete", (HttpRequest req) => sta
 {
     if (state.Fault("upload-complete") is { } fault) return fault;
     var body = (await JsonDocument.ParseAsync(req.Body)).RootElement;
+    // A segment recorded while a pause (lifted since) was on is not taken.
+    var started = DateTimeOffset.FromUnixTimeMilliseconds(body.GetProperty("started_wall_ms").GetInt64());
+    if (state.PastPauses.Any(p => started >= p.Since && started < p.Until))
+        return Results.Json(new { error = new { code = "recorded_before_resume" } }, statusCode: 409);
     foreach (var file in body.GetProperty("files").EnumerateArray())
     {
         var key = Str(file, "key")!;
@@ -265,7 +269,7 @@ app.MapPost("/test/browser-user", (TestUser u) => { state.BrowserUser = state.Us
 app.MapPost("/test/ban-profile", (TestUser u) => { state.ProfileBans.Add(u.Email); return Results.Ok(); });
 app.MapPost("/test/ban-device", (TestDevice d) => { state.DeviceBans.Add(d.Hardware); return Results.Ok(); });
 app.MapPost("/test/version-floor", (TestFloor f) => { state.MinVersion = f.MinVersion; return Results.Ok(); });
-app.MapPost("/test/recording-pause", (TestPause p) => { state.Pause = p.Paused ? new Pause(p.PauseId, DateTimeOffset.UtcNow) : null; return Results.Ok(); });
+app.MapPost("/test/recording-pause", (TestPause p) => { state.SetPause(p.Paused, p.PauseId); return Results.Ok(); });
 app.MapPost("/test/config", async (HttpRequest req) =>
 {
     using var body = await JsonDocument.ParseAsync(req.Body);
@@ -417,7 +421,15 @@ sealed class BackendState
     public Envelope EnvelopeOf(User user) => new(user.Id, GuardNotices.GetValueOrDefault(user.Email));
     public ConcurrentDictionary<string, string> Dns { get; } = new(StringComparer.OrdinalIgnoreCase);
     public string? MinVersion { get; set; }
-    public Pause? Pause { get; set; }
+    public Pause? Pause { get; private set; }
+    public ConcurrentBag<(DateTimeOffset Since, DateTimeOffset Until)> PastPauses { get; } = new();
+
+    /// <summary>A pause starts now, or the one on is lifted now and kept as a past pause.</summary>
+    public void SetPause(bool paused, long pauseId)
+    {
+        if (!paused && Pause is { } lifted) PastPauses.Add((lifted.Since, DateTimeOffset.UtcNow));
+        Pause = paused ? new Pause(pauseId, DateTimeOffset.UtcNow) : null;
+    }
     public long ConfigVersion { get; set; } = 1;
     public JsonElement Config { get; set; } = JsonDocument.Parse("""
         {"video":{"bits_per_pixel_per_second":0.1,"min_mbps":1.0,"max_mbps":8.0},"video_source":"served",

@@ -96,8 +96,9 @@ public sealed class DesktopConfigCache
 
 /// <summary>
 /// desktop-v2-sync: posts this device's state, applies the served configuration to the policies the
-/// program seeds from the cache, caches it, and applies the recording-pause block. The app runs
-/// <see cref="RunAsync"/> while signed in.
+/// program seeds from the cache, caches it, and applies the recording-pause block. A device the sync
+/// finds unknown or blocked is registered again (operation "sync"). The app runs <see cref="RunAsync"/>
+/// while signed in.
 /// </summary>
 internal sealed class DesktopSyncClient
 {
@@ -105,14 +106,18 @@ internal sealed class DesktopSyncClient
     private readonly Func<string?> _userId;
     private readonly Func<string?> _deviceId;
     private readonly DesktopConfigCache _cache;
+    private readonly Func<string, string, CancellationToken, Task<bool>> _reregister;
 
     /// <param name="token">The signed-in session's access token for each sync (the app's AuthManager).</param>
-    public DesktopSyncClient(Func<CancellationToken, Task<string>> token, Func<string?> userId, Func<string?> deviceId, DesktopConfigCache cache)
+    /// <param name="reregister">Registers the device again for a trigger code and operation (the app's AuthManager).</param>
+    public DesktopSyncClient(Func<CancellationToken, Task<string>> token, Func<string?> userId, Func<string?> deviceId, DesktopConfigCache cache,
+        Func<string, string, CancellationToken, Task<bool>> reregister)
     {
         _token = token;
         _userId = userId;
         _deviceId = deviceId;
         _cache = cache;
+        _reregister = reregister;
     }
 
     public DesktopSyncSnapshot Last { get; private set; } = new();
@@ -157,6 +162,8 @@ internal sealed class DesktopSyncClient
         catch (APIClientException ex) when (ex.IsDeviceOrProfileBlocked || ex.StatusCode == 403)
         {
             snapshot = Last with { Status = DesktopSyncStatuses.AccessDenied, LastError = ex.Code ?? ex.Message };
+            // Registering again gets the server's answer for this device (a ban is shown from there).
+            await _reregister(ex.Code ?? DesktopSyncStatuses.AccessDenied, "sync", ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is APIClientException or HttpRequestException or JsonException or IOException
             or InvalidOperationException || (ex is OperationCanceledException && !ct.IsCancellationRequested))

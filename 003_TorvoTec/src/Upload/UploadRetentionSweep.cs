@@ -8,7 +8,8 @@ namespace TorvoTec.Upload;
 /// opportunity clock's reading the first time the sweep sees it; once it has been owed for
 /// <see cref="UploadRetentionPolicy.BacklogPurgeAge"/> of upload opportunity it is purged from the
 /// backlog. A quarantined segment is deleted once its manifest is older than
-/// <see cref="SegmentFate.QuarantinedRetention"/>.
+/// <see cref="SegmentFate.QuarantinedRetention"/>. A segment its upload ledger shows uploaded (whose local
+/// delete did not finish) is deleted.
 /// </summary>
 internal static class UploadRetentionSweep
 {
@@ -26,6 +27,11 @@ internal static class UploadRetentionSweep
                     var load = SegmentManifestStore.TryLoadDetailed(file);
                     if (load.Manifest is not { } manifest || SegmentManifestStore.IsInterruptedState(manifest.State)) continue;
                     var ledger = UploadManifestStore.TryLoad(UploadManifestStore.ManifestPath(sessionDir, index));
+                    if (ledger?.State == UploadManifestState.Complete)
+                    {
+                        deleted |= SegmentFate.Delete(sessionDir, index, ClientTelemetry.DeleteCause.AlreadyUploadedCollision, manifest, ledger) is not null;
+                        continue;
+                    }
                     if (manifest.State == SegmentManifestState.Quarantined)
                     {
                         var age = DateTime.UtcNow - load.LastWriteUtc;

@@ -102,6 +102,10 @@ internal sealed class UploadSegmentDiscovery
                 continue;
             }
 
+            // An uploaded segment whose local delete did not finish is the retention sweep's to delete.
+            if (UploadManifestStore.TryLoad(UploadManifestStore.ManifestPath(sessionDir, index))?.State == UploadManifestState.Complete)
+                continue;
+
             var load = SegmentManifestStore.TryLoadDetailed(SegmentManifestStore.ManifestPath(sessionDir, index));
             var segmentManifest = load.Manifest;
             var verdict = SegmentFate.UploadEligibilityFor(sessionDir, load, now);

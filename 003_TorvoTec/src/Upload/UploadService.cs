@@ -38,7 +38,7 @@ internal sealed class UploadService : IDisposable
     private CancellationTokenSource? _cts;
     private string? _accessToken;
 
-    private enum Reaction { Retry, Defer, Quarantined, Stop }
+    private enum Reaction { Retry, Defer, Quarantined, Deleted, Stop }
 
     /// <param name="token">The signed-in session's access token, taken once per pass.</param>
     /// <param name="tokenAfterRejection">A token to retry with after the backend refused the given one; null signs the pass off.</param>
@@ -72,6 +72,7 @@ internal sealed class UploadService : IDisposable
         _cts = new CancellationTokenSource();
         _clock.Start();
         _retries.Start();
+        RecordingPause.Changed += OnRecordingPauseChanged;
         var ct = _cts.Token;
         _ = Task.Run(async () =>
         {
@@ -89,8 +90,15 @@ internal sealed class UploadService : IDisposable
     /// <summary>Runs the next pass now (a sealed segment, a due retry, a sign-in).</summary>
     public void Trigger() => _wake.Release();
 
+    /// <summary>A lifted recording pause lets uploads go again: the next pass runs now.</summary>
+    private void OnRecordingPauseChanged()
+    {
+        if (!RecordingPause.IsPaused) Trigger();
+    }
+
     public void Stop()
     {
+        RecordingPause.Changed -= OnRecordingPauseChanged;
         _cts?.Cancel();
         _cts = null;
         _retries.Stop();
@@ -203,7 +211,7 @@ internal sealed class UploadService : IDisposable
                     _retries.Schedule(key, TimeSpan.FromSeconds(retryIn.Value), $"Upload retry {key}");
                 }
                 Failed(segment, ledger, failure, ex, retryIn);
-                if (reaction != Reaction.Quarantined) store.Save(ledger);
+                if (reaction is not (Reaction.Quarantined or Reaction.Deleted)) store.Save(ledger);
                 return reaction;
             }
         }
@@ -219,6 +227,14 @@ internal sealed class UploadService : IDisposable
             {
                 RecordingPause.ApplyUploadRefusal(_userId());
                 return (Blocked(BlockReason.ServerBlocked, segment, api), failure);
+            }
+            if (api.IsRecordedBeforeResume)
+            {
+                // Recorded while the account's pause was on: the backend will never take it.
+                SegmentFate.Delete(segment.SessionDir, segment.SegmentIndex, DeleteCause.RecordingPaused,
+                    SegmentManifestStore.TryLoad(SegmentManifestStore.ManifestPath(segment.SessionDir, segment.SegmentIndex)), ledger, detail: api.Code);
+                SegmentFate.RemoveSessionDirIfEmpty(segment.SessionDir);
+                return (Reaction.Deleted, failure);
             }
             if (api.IsUpdateRequired) return (Blocked(BlockReason.UpdateRequired, segment, api), failure);
             if (api.IsDeviceOrProfileBlocked) return (Blocked(BlockReason.DeviceBanned, segment, api), failure);
@@ -278,7 +294,7 @@ internal sealed class UploadService : IDisposable
             ?? throw new InvalidOperationException($"segment manifest of seg={index} is gone");
         var names = new List<string> { SegmentManifestStore.ManifestFileName(index), manifest.AudioFile ?? "" };
         foreach (var display in manifest.Displays) names.AddRange([display.VideoFile, display.EventsFile, display.FrameSidecarFile ?? ""]);
-        names.AddRange(UploadSessionMetadataWriter.Write(dir, manifest));
+        names.AddRange(UploadSessionMetadataWriter.Write(dir, manifest, name => ledger.Files.Any(f => f.Name == name)));
 
         // The ledger keeps what already went up, as long as the file is the one that went up.
         var files = new List<UploadFileManifest>();

@@ -302,17 +302,19 @@ internal static class UploadSessionMetadataWriter
     public static string FileName(int displayIndex, int segmentIndex) => $"metadata_{displayIndex}_{segmentIndex}.json";
 
     /// <summary>
-    /// Writes each display's metadata file once: a file already written stays as it is, so the
-    /// digest a retried upload declares is the one it declared before. Returns the file names.
+    /// Writes each display's metadata file, its uploaded_at the time of writing. A file an upload has
+    /// already declared (<paramref name="declared"/>) stays as it is, so the digest a retried upload
+    /// declares is the one it declared before; one not yet declared is written again, so it carries
+    /// the time the upload sends it. Returns the file names.
     /// </summary>
-    public static IReadOnlyList<string> Write(string sessionDir, RecorderCore.Segments.SegmentManifest manifest)
+    public static IReadOnlyList<string> Write(string sessionDir, RecorderCore.Segments.SegmentManifest manifest, Func<string, bool>? declared = null)
     {
         var names = new List<string>();
         foreach (var display in manifest.Displays)
         {
             var name = FileName(display.DisplayIndex, manifest.SegmentIndex);
             var path = Path.Combine(sessionDir, name);
-            if (!File.Exists(path))
+            if (!File.Exists(path) || declared?.Invoke(name) == false)
             {
                 var tmp = $"{path}.{Environment.ProcessId}.tmp";
                 File.WriteAllText(tmp, JsonSerializer.Serialize(Build(sessionDir, manifest, display), Json));

@@ -159,7 +159,8 @@ public sealed class AppServicesTests : IDisposable
         });
         await Post("/test/recording-pause", new { paused = true, pauseId = 7 });
         var cachePath = Path.Combine(_dir, "desktop_config.json");
-        var sync = new DesktopSyncClient(_ => Task.FromResult(session.AccessToken), () => session.User!.Id, () => null, new DesktopConfigCache(cachePath));
+        var sync = new DesktopSyncClient(_ => Task.FromResult(session.AccessToken), () => session.User!.Id, () => null, new DesktopConfigCache(cachePath),
+            (_, _, _) => Task.FromResult(false));
         RecordingPause.Initialize(() => session.User!.Id, Path.Combine(_dir, "recording_pause.json"));
 
         var snapshot = await sync.SyncOnceAsync(CancellationToken.None);
@@ -184,13 +185,18 @@ public sealed class AppServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Sync_of_a_banned_device_is_access_denied_and_keeps_the_applied_config()
+    public async Task Sync_of_a_banned_device_is_access_denied_keeps_the_applied_config_and_registers_again()
     {
         var (api, session) = await SignedInClient("grace@example.test");
         DeviceIdentity.DeviceIdentityRuntime.Configure(AppConfig.DeviceIdentity, (_, _, _, _) => { });
         var device = await api.RegisterDeviceAsync("hw-grace", "windows", "model", "os", "host", null, session.User!.Id!, null, null, null, null);
+        var reregistered = new List<(string Code, string Operation)>();
         var sync = new DesktopSyncClient(_ => Task.FromResult(session.AccessToken), () => session.User!.Id, () => device.DeviceId,
-            new DesktopConfigCache(Path.Combine(_dir, "desktop_config.json")));
+            new DesktopConfigCache(Path.Combine(_dir, "desktop_config.json")), (code, operation, _) =>
+            {
+                reregistered.Add((code, operation));
+                return Task.FromResult(true);
+            });
         var synced = await sync.SyncOnceAsync(CancellationToken.None);
         await Post("/test/ban-device", new { hardware = "hw-grace" });
 
@@ -199,6 +205,7 @@ public sealed class AppServicesTests : IDisposable
         Assert.Equal(DesktopSyncStatuses.AccessDenied, denied.Status);
         Assert.Equal("device_banned", denied.LastError);
         Assert.Equal(synced.ConfigVersion, denied.ConfigVersion);
+        Assert.Equal(new[] { ("device_banned", "sync") }, reregistered);
     }
 
     [Fact]

@@ -104,6 +104,12 @@ public sealed class UploadTests : IDisposable
     {
         var dir = Session("2026-12-01_10-00-00", 0, 1);
         var clip = await File.ReadAllBytesAsync(Path.Combine(dir, "clip_0_1.mp4"));
+        // The recorder wrote segment 1's metadata when it sealed it, a while before this upload.
+        var sealedMetadata = Path.Combine(dir, "metadata_0_1.json");
+        UploadSessionMetadataWriter.Write(dir, SegmentManifestStore.TryLoad(SegmentManifestStore.ManifestPath(dir, 1))!);
+        File.WriteAllText(sealedMetadata, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(sealedMetadata),
+            "\"uploaded_at\":\"[^\"]+\"", "\"uploaded_at\":\"2026-12-01T10:05:00Z\""));
+        var sending = DateTimeOffset.UtcNow.AddSeconds(-1);
         var service = await Service();
 
         Assert.Equal(2, await service.RunPassAsync(CancellationToken.None));
@@ -120,6 +126,59 @@ public sealed class UploadTests : IDisposable
         Assert.Equal(1, metadata.GetProperty("activity").GetProperty("total_keystrokes").GetInt32());
         Assert.Equal(1, metadata.GetProperty("integrity").GetProperty("synthetic_event_count").GetInt32());
         Assert.Equal(30, metadata.GetProperty("integrity").GetProperty("timing_validation").GetProperty("encoded_frame_count").GetInt64());
+        Assert.True(metadata.GetProperty("session").GetProperty("uploaded_at").GetDateTimeOffset() >= sending);
+    }
+
+    [Fact]
+    public async Task Uploaded_segment_left_on_disk_is_deleted_rather_than_reported_lost()
+    {
+        var dir = Session("2026-12-06_10-00-00", 0);
+        // Its upload completed, but the local delete stopped after the clip; the manifest is past the missing-file grace.
+        new UploadManifestStore(dir, 0).Save(new UploadManifest { State = UploadManifestState.Complete, SessionId = "2026-12-06_10-00-00", Attempts = 1 });
+        File.Delete(Path.Combine(dir, "clip_0_0.mp4"));
+        File.SetLastWriteTimeUtc(SegmentManifestStore.ManifestPath(dir, 0), DateTime.UtcNow - TimeSpan.FromHours(1));
+
+        Assert.Equal(0, await (await Service()).RunPassAsync(CancellationToken.None));
+
+        Assert.False(Directory.Exists(dir));
+        Assert.Empty(await Uploaded("2026-12-06_10-00-00"));
+    }
+
+    [Fact]
+    public async Task A_lifted_recording_pause_wakes_the_uploads()
+    {
+        var dir = Session("2026-12-07_10-00-00", 0);
+        RecordingPause.Initialize(() => _session.User!.Id, Path.Combine(TempDir.New(), "recording_pause.json"));
+        await _backend.Post("/test/recording-pause", new { paused = true, pauseId = 5 });
+        using var service = await Service();
+        service.Start();
+        for (var i = 0; i < 100 && !RecordingPause.IsPaused; i++) await Task.Delay(100);
+        Assert.True(RecordingPause.IsPaused);
+
+        // The pause is lifted, and the next desktop sync says so.
+        await _backend.Post("/test/recording-pause", new { paused = false, pauseId = 5 });
+        await new DesktopSyncClient(_ => Task.FromResult(_session.AccessToken), () => _session.User!.Id, () => null,
+            new DesktopConfigCache(Path.Combine(TempDir.New(), "desktop_config.json")), (_, _, _) => Task.FromResult(false)).SyncOnceAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && Directory.Exists(dir); i++) await Task.Delay(100);
+
+        Assert.False(Directory.Exists(dir));
+        Assert.Single(await Uploaded("2026-12-07_10-00-00"));
+    }
+
+    [Fact]
+    public async Task A_segment_recorded_while_the_account_was_paused_is_deleted_when_the_backend_refuses_it()
+    {
+        await _backend.Post("/test/recording-pause", new { paused = true, pauseId = 6 });
+        var dir = Session("2026-12-08_10-00-00");
+        var manifest = Segment(dir, 0);
+        manifest.StartedWallMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        new SegmentManifestStore(dir, 0).Save(manifest);
+        await _backend.Post("/test/recording-pause", new { paused = false, pauseId = 6 });
+
+        Assert.Equal(0, await (await Service()).RunPassAsync(CancellationToken.None));
+
+        Assert.False(Directory.Exists(dir));
+        Assert.Empty(await Uploaded("2026-12-08_10-00-00"));
     }
 
     [Fact]
