@@ -131,17 +131,8 @@ internal static class H264EncoderConfig
         try
         {
             using var sinkEx = writer.QueryInterface<IMFSinkWriterEx>();
-            // No upper bound: the loop ends only when GetTransformForStream throws for an index
-            // past the last transform.
-            for (int i = 0; ; i++)
+            foreach (var (_, transform) in TransformChain(sinkEx, streamIndex))
             {
-                Guid category;
-                IMFTransform transform;
-                // Any SharpGen failure is treated as the end of the chain, so a real error
-                // mid-chain also stops the walk silently.
-                try { sinkEx.GetTransformForStream(streamIndex, i, out category, out transform); }
-                catch (SharpGenException) { break; }
-
                 // Each transform is released every iteration, including ones whose attributes are
                 // null.
                 using (transform)
@@ -163,6 +154,24 @@ internal static class H264EncoderConfig
     }
 
     /// <summary>
+    /// The stream's transforms in order, each with its category and the caller's to release. No upper
+    /// bound: the walk ends only when GetTransformForStream throws for an index past the last transform.
+    /// Any SharpGen failure is treated as the end of the chain, so a real error mid-chain also stops the
+    /// walk silently.
+    /// </summary>
+    private static IEnumerable<(Guid Category, IMFTransform Transform)> TransformChain(IMFSinkWriterEx sinkEx, int streamIndex)
+    {
+        for (int i = 0; ; i++)
+        {
+            Guid category;
+            IMFTransform transform;
+            try { sinkEx.GetTransformForStream(streamIndex, i, out category, out transform); }
+            catch (SharpGenException) { yield break; }
+            yield return (category, transform);
+        }
+    }
+
+    /// <summary>
     /// Never throws; every field keeps its default when the chain cannot be walked, so callers must
     /// treat nulls and false as unknown.
     /// </summary>
@@ -177,13 +186,8 @@ internal static class H264EncoderConfig
         try
         {
             using var sinkEx = writer.QueryInterface<IMFSinkWriterEx>();
-            for (int i = 0; ; i++)
+            foreach (var (category, transform) in TransformChain(sinkEx, streamIndex))
             {
-                Guid category;
-                IMFTransform transform;
-                try { sinkEx.GetTransformForStream(streamIndex, i, out category, out transform); }
-                catch (SharpGenException) { break; }
-
                 using (transform)
                 {
                     // Counts every transform in the chain, encoders or not.
@@ -322,12 +326,8 @@ internal static class H264EncoderConfig
         try
         {
             using var sinkEx = writer.QueryInterface<IMFSinkWriterEx>();
-            for (int i = 0; ; i++)
+            foreach (var (category, transform) in TransformChain(sinkEx, streamIndex))
             {
-                Guid category;
-                IMFTransform transform;
-                try { sinkEx.GetTransformForStream(streamIndex, i, out category, out transform); }
-                catch (SharpGenException) { break; }
                 using (transform)
                 {
                     if (category != TransformCategoryGuids.VideoEncoder) continue;
