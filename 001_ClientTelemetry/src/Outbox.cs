@@ -78,10 +78,12 @@ internal sealed class Outbox
         foreach (var f in SafeList(_pending, "*.json").OrderBy(x => x, StringComparer.Ordinal))
         {
             var claimed = Path.Combine(_inflight, Path.GetFileName(f));
+            var moved = false;
             try
             {
                 // The rename is the claim; the file is read only after it sits in inflight.
                 File.Move(f, claimed, true);
+                moved = true;
                 var item = Read(claimed);
                 if (item is null)
                 {
@@ -94,9 +96,12 @@ internal sealed class Outbox
             catch (Exception e)
             {
                 _log?.Invoke("outbox take failed: " + e.GetType().Name);
+                // A failed rename means this worker does not own the file, so it is left alone.
+                if (!moved)
+                    continue;
                 corruptDeleted++;
                 TryDelete(claimed);
-                // Both paths are tried since the failure may come before or after the rename.
+                // The pending path is tried as well in case the file is still there.
                 TryDelete(f);
             }
         }
