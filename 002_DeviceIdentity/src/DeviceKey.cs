@@ -505,6 +505,10 @@ internal static partial class DeviceKey
                 snapshot = raced;
                 alreadyExisted = true;
             }
+            catch (ProviderNotReadyException)
+            {
+                throw;
+            }
             catch (Exception ex) when (IsProviderNotReady(rung, ex))
             {
                 throw new ProviderNotReadyException(rung, phase: "create", ex);
