@@ -143,7 +143,15 @@ public sealed class AuthManager
                     // The refreshed pair is persisted before the device check. The old refresh
                     // token may no longer be accepted once rotated, so a later failure must not
                     // leave only the old one stored.
-                    Persist(session);
+                    lock (_stateLock)
+                    {
+                        if (!IsCurrentOperation(operationId))
+                        {
+                            Log($"op={operationId} restore: refreshed session discarded because a newer auth operation exists");
+                            return;
+                        }
+                        Persist(session);
+                    }
                     Log($"op={operationId} restore: refresh succeeded, new expiry={session.ExpiresAt:O}");
                 }
                 catch (Exception ex)
