@@ -12,7 +12,7 @@ internal static class BgraFrameScaler
         int destinationHeight,
         int destinationStride)
     {
-        if (sourceWidth == destinationWidth && sourceHeight == destinationHeight)
+        if (sourceWidth == destinationWidth && sourceHeight == destinationHeight && sourceStride == destinationStride)
         {
             Buffer.BlockCopy(source, 0, destination, 0, Math.Min(source.Length, destination.Length));
             return;
