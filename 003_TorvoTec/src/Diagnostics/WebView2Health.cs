@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using Microsoft.Web.WebView2.Core;
@@ -206,11 +207,22 @@ internal static class WebView2Health
         using var Deadline = new CancellationTokenSource(TimeSpan.FromMinutes(8));
         try
         {
+            byte[] DownloadedHash;
             using (var Http = new HttpClient())
             {
                 await using var Download = await Http.GetStreamAsync(BootstrapperUrl, Deadline.Token).ConfigureAwait(false);
                 await using var File = System.IO.File.Create(SetupPath);
                 await Download.CopyToAsync(File, Deadline.Token).ConfigureAwait(false);
+                File.Position = 0;
+                DownloadedHash = SHA256.HashData(File);
+            }
+
+            // Held open until the bootstrapper has exited so the file cannot be rewritten or
+            // replaced, and checked against the bytes that were downloaded.
+            using var SetupLock = new FileStream(SetupPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            if (!SHA256.HashData(SetupLock).AsSpan().SequenceEqual(DownloadedHash))
+            {
+                throw new InvalidDataException("downloaded bootstrapper changed on disk before launch");
             }
 
             // Marker is written after the download succeeds but before the installer runs, so a
