@@ -231,10 +231,10 @@ internal sealed class PtpGestureMachine
         // Once a finger has moved ThumbMm, a near-still second finger no longer blocks the scroll.
         if (Math.Max(ma, mb) >= ThumbMm)
         {
-            // The finger with the larger Y is treated as the moving one, the other as the possible
+            // The finger with the smaller Y is treated as the moving one, the other as the possible
             // resting thumb.
-            var moving = a.Y > b.Y ? ma : mb;
-            var thumb = a.Y > b.Y ? mb : ma;
+            var moving = a.Y < b.Y ? ma : mb;
+            var thumb = a.Y < b.Y ? mb : ma;
             if (moving < DecideMm) return;
             if (thumb < DecideMm) { ToScroll(n, t, scrollRows); return; }
         }
