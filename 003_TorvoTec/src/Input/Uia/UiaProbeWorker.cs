@@ -77,6 +77,10 @@ internal static class UiaProbeWorker
     /// </summary>
     private static void StartParentReaper(int parentPid)
     {
+        if (parentPid <= 0)
+        {
+            return;
+        }
         var reaper = new Thread(() =>
         {
             try
