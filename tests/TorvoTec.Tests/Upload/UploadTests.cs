@@ -286,6 +286,14 @@ public sealed class UploadTests : IDisposable
         _storage.MarkSessionActive(dir, 2);
         InterruptedSessionRecovery.Recover(_storage);
         Assert.Equal("{ not json", File.ReadAllText(SegmentManifestStore.ManifestPath(dir, 2)));
+
+        // The recorder's store and a static save helper writing the same manifest at once both land.
+        var store = new SegmentManifestStore(dir, 0);
+        var copy = SegmentManifestStore.TryLoad(store.Path)!;
+        Parallel.Invoke(
+            () => { for (var i = 0; i < 200; i++) store.Save(sealedOne); },
+            () => { for (var i = 0; i < 200; i++) SegmentManifestStore.SaveSuspect(dir, 0, copy, "test"); });
+        Assert.NotNull(SegmentManifestStore.TryLoad(store.Path));
     }
 
     [Fact]

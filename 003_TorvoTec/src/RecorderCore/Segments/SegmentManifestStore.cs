@@ -27,7 +27,7 @@ public sealed class SegmentManifestStore
     };
 
     private readonly string _path;
-    private readonly object _sync = new();
+    private static readonly object _sync = new();
 
     /// <summary>
     /// Stale-capture detection needs at least this many active input events before the display is
