@@ -136,6 +136,7 @@ public sealed partial class UpdateService
     private async Task RunPassAsync()
     {
         var failures = 0; // the unit's consecutive failures drive the backoff
+        var ended = false; // this pass already ended itself under _sync
         try
         {
             while (!_life.IsCancellationRequested)
@@ -181,6 +182,7 @@ public sealed partial class UpdateService
                                 break;
                             }
                             EndPassLocked();
+                            ended = true;
                         }
                         return;
                 }
@@ -199,7 +201,7 @@ public sealed partial class UpdateService
         {
             // Runs when the pass ends by an exception or by shutdown, so _passRunning can never
             // stay true with no task behind it.
-            lock (_sync) if (_passRunning) EndPassLocked();
+            lock (_sync) if (!ended && _passRunning) EndPassLocked();
         }
     }
 
