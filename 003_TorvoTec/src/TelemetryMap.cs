@@ -214,7 +214,7 @@ internal static class TelemetryMap
         {
             RecorderCore.Capture.CaptureBackendKind.WindowsGraphicsCapture => CaptureSource.Wgc,
             RecorderCore.Capture.CaptureBackendKind.DesktopDuplication => CaptureSource.Dxgi,
-            _ => (CaptureSource?)null,
+            _ => null,
         }, CaptureSource.Mixed);
 
     // Core and encoder are one claim about one implementation, read together

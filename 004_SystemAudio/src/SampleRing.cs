@@ -79,7 +79,7 @@ internal sealed class SampleRing
         var now = _clock.NowIndex;
 
         bool timestampError = (flags & NativeMethods.AUDCLNT_BUFFERFLAGS_TIMESTAMP_ERROR) != 0
-            || stampIndex > now + (long)FeedMarginSamples;
+            || stampIndex > now + FeedMarginSamples;
 
         long expected = _producedUpTo;
         long target;

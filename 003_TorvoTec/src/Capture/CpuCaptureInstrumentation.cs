@@ -339,7 +339,7 @@ internal sealed class CpuCaptureInstrumentation
         double AvgMsFromTicks(long ticksDelta, long countDelta) =>
             countDelta <= 0
                 ? 0
-                : (double)ticksDelta * 1000.0 / Stopwatch.Frequency / countDelta;
+                : ticksDelta * 1000.0 / Stopwatch.Frequency / countDelta;
 
         double MeanAccum(long sumDelta, long countDelta) =>
             countDelta <= 0 ? 0 : (double)sumDelta / countDelta;

@@ -41,7 +41,7 @@ internal static class CursorShapes
         var table = new Dictionary<nint, string>(Stock.Length);
         foreach (var (id, name) in Stock)
         {
-            var handle = LoadCursorW(nint.Zero, (nint)id);
+            var handle = LoadCursorW(nint.Zero, id);
             // IDs that fail to load are skipped. TryAdd keeps the first name if two IDs resolve to
             // the same handle.
             if (handle != nint.Zero)

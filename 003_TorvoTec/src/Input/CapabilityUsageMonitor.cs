@@ -122,7 +122,7 @@ internal abstract class CapabilityUsageMonitor : IDisposable
     // a claim older than the start of this boot cannot be live.
     private static long MinLiveUsageStartFileTime() =>
         DateTime.UtcNow.ToFileTimeUtc()
-        - (long)Environment.TickCount64 * 10000L
+        - Environment.TickCount64 * 10000L
         - 150000000L; // 15 s clock-rate slack
 
     private static bool HasActiveUsage(RegistryKey key, long minLiveStartFileTime)

@@ -369,7 +369,7 @@ namespace TorvoTec.Storage
             if (finalizedDisplays == 0)
             {
                 var reason = quarantine
-                    ?? (QuarantineReason.NoDisplays, (string?)null);
+                    ?? (QuarantineReason.NoDisplays, null);
                 SegmentFate.Quarantine(
                     session.SessionDir,
                     session.SegmentIndex,

@@ -159,7 +159,7 @@ internal sealed class NullableIso8601UtcConverter : JsonConverter<System.DateTim
         // A JSON null becomes a null value; any other token is expected to be a string, and text
         // that fails to parse throws.
         return reader.TokenType == JsonTokenType.Null
-            ? (System.DateTimeOffset?)null
+            ? null
             : System.DateTimeOffset.Parse(reader.GetString()!, System.Globalization.CultureInfo.InvariantCulture);
     }
 

@@ -224,7 +224,7 @@ sealed class GpuEncoderContext : IDisposable
                 description.Luid.LowPart,
                 description.Luid.HighPart);
             for (uint outputIndex = 0;
-                 ((IDXGIAdapter)adapter).EnumOutputs(outputIndex, out var output).Success;
+                 adapter.EnumOutputs(outputIndex, out var output).Success;
                  outputIndex++)
             {
                 using (output)

@@ -403,7 +403,7 @@ public sealed class SegmentManifestStore
         }
 
         if (display.CaptureFps <= 0) return 0;
-        return (long)display.EncodedFrameCount * 1000 / display.CaptureFps;
+        return display.EncodedFrameCount * 1000 / display.CaptureFps;
     }
 
     /// <summary>
