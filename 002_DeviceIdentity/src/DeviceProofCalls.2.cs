@@ -61,7 +61,6 @@ internal sealed class DeviceProofCalls
         CancellationToken cancellationToken
     )
     {
-        ProofSent retried = default;
         bool signable = signedBytes is not null && !string.IsNullOrWhiteSpace(userId);
         DeviceKey.Snapshot? key = signable ? _key() : null;
         bool signingAllowed =
@@ -119,7 +118,7 @@ internal sealed class DeviceProofCalls
         {
             if (call == ProofCall.Upload && verdict.Code == "device_key_mismatch")
             {
-                bool retriedAfterReregistration =
+                if (
                     await ResendAfterReregistrationAsync(
                         sent,
                         verdict.Code!,
@@ -131,11 +130,9 @@ internal sealed class DeviceProofCalls
                         cancellationToken
                     ).ConfigureAwait(false)
                     is { } reRecorded
-                        ? (retried = reRecorded) is { } _
-                        : false;
-                if (retriedAfterReregistration)
+                )
                 {
-                    return retried;
+                    return reRecorded;
                 }
             }
             // Unsigned resend is allowed for a remint always, and for other calls only while no
@@ -208,8 +205,7 @@ internal sealed class DeviceProofCalls
                     is { } reRecorded
                 )
                 {
-                    retried = reRecorded;
-                    return retried;
+                    return reRecorded;
                 }
             }
             return sent;

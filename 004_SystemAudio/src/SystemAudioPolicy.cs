@@ -221,8 +221,7 @@ public static class SystemAudioPolicy
             }
 
             _failures = failures;
-            var stored = succeeded ? null : reason;
-            _lastReason = stored;
+            _lastReason = succeeded ? null : reason;
             // Persist swallows I/O errors, so a write failure leaves the latch in memory for this
             // process only.
             Persist();
