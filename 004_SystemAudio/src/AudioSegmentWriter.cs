@@ -429,7 +429,7 @@ internal sealed class AudioSegmentWriter
             if (Math.Abs((int)_pcm[2 * s]) <= SoundThreshold && Math.Abs((int)_pcm[2 * s + 1]) <= SoundThreshold) continue;
             // Seconds are counted on the segment's own 48 kHz sample timeline from the anchor, not
             // on wall time. Sample 96_000 is second 2.
-            var second = (samplesIntoSegment + s) / 48_000;
+            var second = (samplesIntoSegment + s) / AacEncoder.SampleRate;
             if (second != _lastSoundSecond)
             {
                 _lastSoundSecond = second;
@@ -438,7 +438,7 @@ internal sealed class AudioSegmentWriter
             // Skip to the last sample of the current second, since one audible sample is enough to
             // count that second. With samplesIntoSegment = 47_500 and second 0, s jumps to 499,
             // and the loop's increment lands on the first sample of second 1.
-            s = (int)Math.Min(FrameLength, (second + 1) * 48_000 - samplesIntoSegment) - 1;
+            s = (int)Math.Min(FrameLength, (second + 1) * AacEncoder.SampleRate - samplesIntoSegment) - 1;
         }
     }
 
@@ -447,7 +447,7 @@ internal sealed class AudioSegmentWriter
     /// 1024 * 10⁷ / 48000 is not integral; rounding half up keeps the clock true
     /// over hours.</summary>
     private static long SampleTimeHns(long accessUnit) =>
-        (accessUnit * FrameLength * 10_000_000L + 48_000 / 2) / 48_000;
+        (accessUnit * FrameLength * 10_000_000L + AacEncoder.SampleRate / 2) / AacEncoder.SampleRate;
 
     private SystemAudioFacts Snapshot(string state, string? reason)
     {
@@ -466,10 +466,10 @@ internal sealed class AudioSegmentWriter
             Source = "endpoint_loopback",
             Codec = "aac_lc",
             Encoder = _encoderVersion,
-            SampleRate = 48_000,
-            Channels = 2,
-            Bitrate = 256_000,
-            BandwidthHz = 20_000,
+            SampleRate = AacEncoder.SampleRate,
+            Channels = AacEncoder.Channels,
+            Bitrate = AacEncoder.Bitrate,
+            BandwidthHz = AacEncoder.BandwidthHz,
             Frames = Interlocked.Read(ref _frames),
             // In milliseconds, capped by the samples actually written.
             SoundMs = Math.Min(
@@ -536,7 +536,7 @@ internal sealed class AudioSegmentWriter
         var t = MediaFactory.MFCreateMediaType();
         t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Audio);
         t.Set(MediaTypeAttributeKeys.Subtype, AudioFormatGuids.Aac);
-        SetUInt32(t, MediaTypeAttributeKeys.AudioSamplesPerSecond, 48_000);
+        SetUInt32(t, MediaTypeAttributeKeys.AudioSamplesPerSecond, AacEncoder.SampleRate);
         SetUInt32(t, MediaTypeAttributeKeys.AudioNumChannels, 2);
         SetUInt32(t, MediaTypeAttributeKeys.AudioBitsPerSample, 16);
         // 32_000 bytes per second is the 256 kb/s bitrate.

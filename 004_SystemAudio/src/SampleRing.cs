@@ -319,7 +319,7 @@ internal sealed class SampleRing
     void RecordMaxError(long absErrFrames)
     {
         // Frames are converted to microseconds at 48kHz. For example, 96 frames is 2000us.
-        long us = absErrFrames * 1_000_000 / 48_000;
+        long us = absErrFrames * 1_000_000 / AudioClock.SampleRate;
         long prev;
         // A compare-and-swap loop keeps the maximum correct if a reset or another writer races
         // with this update.

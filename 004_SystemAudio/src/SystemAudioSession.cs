@@ -641,7 +641,7 @@ public sealed class SystemAudioSession : ISystemAudio, IDisposable
     {
         // Writers are fed up to 12000 frames behind now; with no writers, the consumer still
         // advances to that point so the ring does not fill.
-        long activeTarget = _clock.NowIndex - 12000;
+        long activeTarget = _clock.NowIndex - SampleRing.FeedMarginSamples;
         if (_openWriters.Count == 0)
         {
             if (_capture is not null)

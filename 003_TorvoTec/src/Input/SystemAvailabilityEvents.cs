@@ -344,8 +344,7 @@ public sealed class SystemAvailabilityEvents : IDisposable
         internal void Create() => CreateHandle(new System.Windows.Forms.CreateParams { Parent = new nint(-3) /* HWND_MESSAGE */ });
         protected override void WndProc(ref System.Windows.Forms.Message m)
         {
-            // Same value as WM_POWERBROADCAST below.
-            if (m.Msg == 536 /* WM_POWERBROADCAST */)
+            if (m.Msg == WM_POWERBROADCAST)
             {
                 try
                 {
