@@ -651,7 +651,7 @@ public sealed class SystemAudioSession : ISystemAudio, IDisposable
             return;
         }
         if (!_ring.HasProducedAny
-            && Environment.TickCount64 - _firstWriterAt < 1000)
+            && Environment.TickCount64 - _firstWriterAt < FirstPacketGraceMs)
         {
             return;                          // <=1s grace for capture to start
         }

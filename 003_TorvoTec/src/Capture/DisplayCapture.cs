@@ -393,7 +393,7 @@ public sealed class DisplayCapture : IDisposable
             $"{taskName} task stop wedged display={DisplayIndex} " +
             $"in_commit={(_inCommit ? "true" : "false")}; waiting {InitialFrameWatchdogSeconds}s more before abandoning");
         if (await Task.WhenAny(
-                task, Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false) == task)
+                task, Task.Delay(TimeSpan.FromSeconds(InitialFrameWatchdogSeconds))).ConfigureAwait(false) == task)
         {
             await task.ConfigureAwait(false);
             return;
