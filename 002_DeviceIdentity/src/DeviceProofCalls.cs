@@ -1,221 +1,389 @@
-using System.Diagnostics;
-using System.Net.Http;
-
 namespace DeviceIdentity;
 
-// What a caller learns from a call it owns: the raw answer, plus whether
-// this call asked the device key to sign.
-internal readonly record struct ProofSent(
-    HttpResponseMessage Response, bool Signed, string? KeyId = null);
+using System.Net;
+using System.Net.Http;
+using System.Diagnostics;
 
-internal sealed class ProofUnavailableException : Exception
+/// <summary>
+/// Centralized access to the proof sends of one call site. Every event call
+/// goes through this type so the refusal stories are written once instead of
+/// per call.
+/// </summary>
+/// <remarks>
+/// The loop body is shared through <see cref="ProofTransport"/>, so every
+/// transport follows the same refusal actions.
+/// </remarks>
+internal sealed class DeviceProofCalls
 {
-    public ProofUnavailableException() : base(
-        "the device proof is required and the device key cannot sign now")
-    {
-    }
-}
-
-// Uploads are signed once the device key was acknowledged at registration,
-// or once a proof was demanded.
-internal static class DeviceProofState
-{
-    private static string? _acknowledgedKeyId;
-    private static int _demanded;
-
-    public static string? AcknowledgedKeyId => Volatile.Read(ref _acknowledgedKeyId);
-
-    public static bool Demanded => Volatile.Read(ref _demanded) == 1;
-
-    public static bool IsAcknowledged(DeviceKey.Snapshot? key) =>
-        key is not null && key.KeyId == AcknowledgedKeyId;
-
-    public static bool SignsUploads(DeviceKey.Snapshot? key) =>
-        key is not null && (IsAcknowledged(key) || Demanded);
-
-    /// <summary>
-    /// Only an acknowledged status with a signed registration sets the key; "absent" clears it; any
-    /// other status leaves the previous acknowledgement as it was.
-    /// </summary>
-    public static void NoteRegistration(string? signedKeyId, string? keyStatus)
-    {
-        string outcome;
-        if (signedKeyId is not null &&
-            keyStatus is not null &&
-            Settings.DeviceKeyAcknowledgedStatuses.Contains(keyStatus))
-        {
-            Interlocked.Exchange(ref _acknowledgedKeyId, signedKeyId);
-            outcome = "set";
-        }
-        else if (keyStatus == "absent")
-        {
-            // The key row is gone, whatever this registration was signed with.
-            Interlocked.Exchange(ref _acknowledgedKeyId, null);
-            outcome = "cleared";
-        }
-        else
-        {
-            outcome = "unchanged";
-        }
-        Log.Auth($"device proof acknowledgement {outcome} " +
-            $"key_id={AcknowledgedKeyId ?? "-"} " +
-            $"after registration signed={signedKeyId is not null} " +
-            $"key_status={keyStatus ?? "-"}");
-    }
-
-    // A poll that learned the device is gone, or a sign that refused an
-    // acknowledged key, must not leave that key acknowledged.
-    public static void ForgetAcknowledgement(string keyId) =>
-        Interlocked.CompareExchange(ref _acknowledgedKeyId, null, keyId);
-
-    // True only for the call that wins the transition — lets the caller log the
-    // demand once instead of once per upload that later trips on it.
-    public static bool NoteDemand() => Interlocked.Exchange(ref _demanded, 1) == 0;
-
-    internal static void ResetForTests()
-    {
-        Interlocked.Exchange(ref _acknowledgedKeyId, null);
-        Interlocked.Exchange(ref _demanded, 0);
-    }
-}
-
-// One proof per request, built from the device key, the user, the clock and
-// the exact bytes sent.
-internal sealed class ProofContext
-{
-    private static readonly TimeSpan SigningFailureLogInterval =
-        TimeSpan.FromMinutes(10);
-
-    // A signing failure logs at most one line per interval.
-    private static long _signingFailureLoggedAt;
-
+    private readonly Func<DeviceKey.Snapshot> _key;
+    private readonly Func<string, string, CancellationToken, Task<bool>> _reregister;
     private readonly Func<DeviceKey.Snapshot, Exception, DeviceKey.Snapshot> _reopen;
     private readonly Action<DeviceKey.Snapshot, Exception> _recover;
-    private readonly bool _bodyNamesKey;
-    private readonly bool _holdable;
-    private DeviceProof.Headers? _prepared;
-
-    // bodyNamesKey: the caller sends the key_id in the request body, so a
-    // reopen onto a different key cannot be re-signed.
-    //
-    // holdable: false for a caller that holds the proof across two sends.
-    internal ProofContext(DeviceKey.Snapshot key, string userId, byte[] signedBody, string operation,
-        Func<DeviceKey.Snapshot, Exception, DeviceKey.Snapshot> reopen,
-        Action<DeviceKey.Snapshot, Exception> recover, bool bodyNamesKey = false,
-        bool holdable = true)
-    {
-        _bodyNamesKey = bodyNamesKey;
-        _holdable = holdable;
-        Key = key;
-        UserId = userId;
-        SignedBody = signedBody;
-        BodySha256Hex = DeviceProof.BodyDigestHex(signedBody);
-        Operation = operation;
-        _reopen = reopen;
-        _recover = recover;
-    }
-
-    // The snapshot the last signature was made with.
-    public DeviceKey.Snapshot Key { get; private set; }
-
-    public string UserId { get; }
-
-    public byte[] SignedBody { get; }
-
-    // The digest Sign builds over.
-    public string BodySha256Hex { get; }
-    public string Operation { get; }
 
     /// <summary>
-    /// A non-holdable caller never reports MustSign, even after a demand.
+    /// The key to open and refresh, the re-registration action and the
+    /// verified-key recovery the client owns. When <paramref name="reopen"/> or
+    /// <paramref name="recover"/> is not given, the <see cref="DeviceKey"/>
+    /// statics are used.
     /// </summary>
-    public bool MustSign => _holdable && DeviceProofState.Demanded;
-
-    // Compute the proof before the connection is borrowed. False is "cannot
-    // sign now", and the caller decides. A sign-attempt failure is the
-    // caller's to log.
-    internal bool Prepare()
+    internal DeviceProofCalls(
+        Func<DeviceKey.Snapshot> key,
+        Func<string, string, CancellationToken, Task<bool>> reregister,
+        Func<DeviceKey.Snapshot, Exception, DeviceKey.Snapshot>? reopen = null,
+        Action<DeviceKey.Snapshot, Exception>? recover = null
+    )
     {
-        if (!TrySignNow(out var headers))
-        {
-            return false;
-        }
-        _prepared = headers;
-        return true;
+        _key = key;
+        _reregister = reregister;
+        _reopen = reopen ?? DeviceKey.Reopen;
+        _recover = recover ?? DeviceKey.Recover;
     }
 
-    // A prepared proof is used once; otherwise a proof is signed now.
-    public bool TrySign(out DeviceProof.Headers headers)
+    /// <summary>
+    /// How often a held call restates that it is waiting for the demand: one
+    /// line per ten minutes per process.
+    /// </summary>
+    private static readonly TimeSpan HeldLogInterval = TimeSpan.FromMinutes(10);
+    private static long _heldLoggedAt;
+
+    /// <summary>
+    /// Sends the call through <paramref name="send"/>, signed when a key can
+    /// sign it, and resends it once on a clock refusal, a key mismatch, a
+    /// refused proof or a demand.
+    /// </summary>
+    public async Task<ProofSent> SendAsync(
+        ProofCall call,
+        string operation,
+        string? userId,
+        byte[] unsignedBytes,
+        byte[]? signedBytes,
+        ProofTransport send,
+        CancellationToken cancellationToken
+    )
     {
-        if (_prepared is { } prepared)
+        bool signable = signedBytes is not null && !string.IsNullOrWhiteSpace(userId);
+        DeviceKey.Snapshot? key = signable ? _key() : null;
+        bool signingAllowed =
+            call != ProofCall.Upload
+            || DeviceProofState.IsAcknowledged(key)
+            || DeviceProofState.Demanded;
+        ProofContext? proof =
+            key is not null && signingAllowed ? Prepared(key, userId!, signedBytes!, operation, call) : null;
+        // Holding only applies to a signable call under a standing demand; sending it unsigned
+        // would meet the same demand again. A remint is never held.
+        if (proof is null && Holds(call, signable))
         {
-            // One-shot even if the caller never sends it: the proof's
-            // timestamp is the attempt's clock.
-            _prepared = null;
-            headers = prepared;
-            return true;
+            return Held(operation);
         }
-        return TrySignNow(out headers);
+        // A null result means the transport found no key able to sign at send time, which is
+        // answered the same way as a hold.
+        if (
+            await GuardedAsync(send, unsignedBytes, proof, operation, cancellationToken).ConfigureAwait(false)
+            is not { } sent
+        )
+        {
+            return Held(operation);
+        }
+        // No verdict means the response carries nothing this loop acts on, so it is returned as it
+        // stands.
+        ProofVerdict? verdict = await ProofVerdict.ReadAsync(sent.Response).ConfigureAwait(false);
+        if (verdict is null)
+        {
+            return sent;
+        }
+
+        // Clock drift: a signed refusal carrying the server's clock teaches
+        // the offset, and the request goes out once more.
+        if (sent.Signed && verdict.IsClockRefusalWithServerTime)
+        {
+            LearnClock(verdict);
+            sent.Response.Dispose();
+            if (
+                await GuardedAsync(send, unsignedBytes, proof, operation, cancellationToken).ConfigureAwait(false)
+                is not { } resent
+            )
+            {
+                return Held(operation);
+            }
+            sent = resent;
+            verdict = await ProofVerdict.ReadAsync(sent.Response).ConfigureAwait(false);
+            if (verdict is null)
+            {
+                return sent;
+            }
+        }
+        // The mismatch path runs first; when re-registration cannot resend, the refusal falls
+        // through to the unsigned resend below.
+        if (sent.Signed && verdict.IsRefusal)
+        {
+            if (call == ProofCall.Upload && verdict.Code == "device_key_mismatch")
+            {
+                if (
+                    await ResendAfterReregistrationAsync(
+                        sent,
+                        verdict.Code!,
+                        operation,
+                        userId!,
+                        unsignedBytes,
+                        signedBytes!,
+                        send,
+                        cancellationToken
+                    ).ConfigureAwait(false)
+                    is { } reRecorded
+                )
+                {
+                    return reRecorded;
+                }
+            }
+            // Unsigned resend is allowed for a remint always, and for other calls only while no
+            // demand stands; under a demand the signed refusal is returned as it is.
+            if (call == ProofCall.Remint || !DeviceProofState.Demanded)
+            {
+                Log.Auth(
+                    $"{operation} refused the device proof status={(int)sent.Response.StatusCode} code={verdict.Code} reason={verdict.Reason ?? "-"}; re-sending once unsigned"
+                );
+                sent.Response.Dispose();
+                // This resend is not guarded and is not resent again, so the call goes out at most
+                // twice here.
+                ProofSent unsigned = await send(unsignedBytes, null, cancellationToken).ConfigureAwait(false);
+                ProofVerdict? also = await ProofVerdict.ReadAsync(unsigned.Response).ConfigureAwait(false);
+                // A demand seen on the unsigned answer is recorded for the next calls in the
+                // process, but this answer is still returned.
+                if (also is { IsDemand: true })
+                {
+                    NoteDemand(operation);
+                }
+                return unsigned;
+            }
+            return sent;
+        }
+        // An unsigned answer that demands the proof is resent signed once, using a freshly read
+        // key.
+        if (!sent.Signed && verdict.IsDemand)
+        {
+            NoteDemand(operation);
+            key = signable ? _key() : null;
+            ProofContext? demanded = key is not null ? Prepared(key, userId!, signedBytes!, operation, call) : null;
+            // Without a key that prepares a proof, the demand answer itself is returned.
+            if (demanded is null)
+            {
+                return sent;
+            }
+            Log.Auth($"{operation} answered code={verdict.Code}; re-sending once signed");
+            sent.Response.Dispose();
+            if (
+                await GuardedAsync(send, unsignedBytes, demanded, operation, cancellationToken).ConfigureAwait(false)
+                is not { } signedSent
+            )
+            {
+                return Held(operation);
+            }
+            sent = signedSent;
+
+            // Only a signed resend is read again; the clock offset is learned for the next call
+            // and not retried here.
+            ProofVerdict? signedVerdict = sent.Signed
+                ? await ProofVerdict.ReadAsync(sent.Response).ConfigureAwait(false)
+                : null;
+            if (signedVerdict is { IsClockRefusalWithServerTime: true })
+            {
+                LearnClock(signedVerdict);
+            }
+            else if (call == ProofCall.Upload && signedVerdict?.Code == "device_key_mismatch")
+            {
+                if (
+                    await ResendAfterReregistrationAsync(
+                        sent,
+                        signedVerdict.Code,
+                        operation,
+                        userId!,
+                        unsignedBytes,
+                        signedBytes!,
+                        send,
+                        cancellationToken
+                    ).ConfigureAwait(false)
+                    is { } reRecorded
+                )
+                {
+                    return reRecorded;
+                }
+            }
+            return sent;
+        }
+        return sent;
     }
 
-    private bool TrySignNow(out DeviceProof.Headers headers)
+    /// <summary>
+    /// A verified upload met "device_key_mismatch": the acknowledgement of the
+    /// refused key is forgotten, the device is re-registered once, the key is
+    /// re-read, and the upload is sent again, signed when the new key is
+    /// acknowledged and unsigned otherwise unless the proof is demanded. A
+    /// registration that fails, or a demand no key can sign, returns null so
+    /// the caller keeps the original refusal. The refused response is disposed
+    /// on the success path; the caller disposes only the returned one.
+    /// </summary>
+    private async Task<ProofSent?> ResendAfterReregistrationAsync(
+        ProofSent refused,
+        string code,
+        string operation,
+        string userId,
+        byte[] unsignedBytes,
+        byte[] signedBytes,
+        ProofTransport send,
+        CancellationToken cancellationToken
+    )
+    {
+        // The refused key loses its acknowledgement before re-registration, so uploads with it
+        // stop being signed until it is acknowledged again.
+        if (refused.KeyId is not null)
+        {
+            DeviceProofState.ForgetAcknowledgement(refused.KeyId);
+        }
+        bool registered;
+        try
+        {
+            registered = await _reregister(code, operation, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            refused.Response.Dispose();
+            throw;
+        }
+        if (!registered)
+        {
+            // A failed registration leaves the refused response undisposed for the caller to
+            // return.
+            return null;
+        }
+        DeviceKey.Snapshot? key = _key();
+        ProofContext? proof = null;
+        if (DeviceProofState.IsAcknowledged(key))
+        {
+            proof = Prepared(key, userId, signedBytes, operation, ProofCall.Upload);
+        }
+        // An unsigned resend under a demand would only be demanded again, so the original refusal
+        // is kept.
+        if (proof is null && DeviceProofState.Demanded)
+        {
+            return null;
+        }
+        refused.Response.Dispose();
+        // The guarded resend is null only when no key signs now, which then returns the local hold
+        // response.
+        return await GuardedAsync(send, unsignedBytes, proof, operation, cancellationToken).ConfigureAwait(false)
+            ?? Held(operation);
+    }
+
+    private static async Task<ProofSent?> GuardedAsync(
+        ProofTransport send,
+        byte[] unsignedBytes,
+        ProofContext? proof,
+        string operation,
+        CancellationToken cancellationToken
+    )
     {
         try
         {
-            headers = Sign(Key);
-            return true;
+            return await send(unsignedBytes, proof, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (ProofUnavailableException)
         {
-            DeviceKey.Snapshot? reopened = null;
-            string? reopenFailure;
-            try
-            {
-                // The reopened snapshot is adopted only after it signs, so Key stays the last
-                // snapshot that produced a signature.
-                reopened = _reopen(Key, ex);
-                if (_bodyNamesKey && reopened.KeyId != Key.KeyId)
-                {
-                    // The body names a different key than the reopened one:
-                    // refuse cleanly, and do not run recover either.
-                    headers = default;
-                    return false;
-                }
-                headers = Sign(reopened);
-                Key = reopened;
-                return true;
-            }
-            catch (Exception second)
-            {
-                // A null reopened means the reopen itself threw; otherwise the reopen worked and
-                // the second signature failed.
-                reopenFailure = reopened is null
-                    ? $"reopen failed: {DeviceKey.Describe(second)}"
-                    : $"re-sign after reopen failed: {DeviceKey.Describe(second)}";
-            }
-
-            // recover runs once, with whichever snapshot the attempts ended on.
-            _recover(reopened ?? Key, ex);
-            headers = default;
-            var nowTicks = Stopwatch.GetTimestamp();
-            // Zero marks "never logged", so the first failure always logs.
-            var loggedAt = Interlocked.Read(ref _signingFailureLoggedAt);
-            if (loggedAt == 0 || Stopwatch.GetElapsedTime(loggedAt, nowTicks) >= SigningFailureLogInterval)
-            {
-                // Only the thread that swaps its read value in logs, so racing failures in the
-                // same interval write one line.
-                if (Interlocked.CompareExchange(ref _signingFailureLoggedAt, nowTicks, loggedAt) == loggedAt)
-                {
-                    Log.Auth($"device proof signing failed operation={Operation} " +
-                        $"rung={DeviceKey.Name(Key.Rung)}: {DeviceKey.Describe(ex)}; " +
-                        $"{reopenFailure}; key recovery asked");
-                }
-            }
-            return false;
+            // No key signs now: the call holds until its next attempt.
+            return null;
         }
     }
 
-    // Sign over exactly what is sent.
-    private DeviceProof.Headers Sign(DeviceKey.Snapshot key) =>
-        DeviceProof.BuildForDigest(key, UserId, DeviceProof.NowUnixSeconds(), BodySha256Hex);
+    private ProofContext? Prepared(
+        DeviceKey.Snapshot key,
+        string userId,
+        byte[] signedBytes,
+        string operation,
+        ProofCall call
+    )
+    {
+        ProofContext proof = new(
+            key,
+            userId,
+            signedBytes,
+            operation,
+            _reopen,
+            _recover,
+            bodyNamesKey: call == ProofCall.Registration,
+            holdable: call != ProofCall.Remint
+        );
+        return proof.Prepare() ? proof : null;
+    }
+
+    private static bool Holds(ProofCall call, bool signable) => signable && call != ProofCall.Remint && DeviceProofState.Demanded;
+
+    private static ProofSent Held(string operation)
+    {
+        long now = Stopwatch.GetTimestamp();
+        // The compare-exchange lets only one thread win each ten-minute window; zero means never
+        // logged. For example, holds at 0, 4 and 11 minutes after the first log give lines at the
+        // first and the last.
+        long loggedAt = Interlocked.Read(ref _heldLoggedAt);
+        if (
+            (loggedAt == 0L || Stopwatch.GetElapsedTime(loggedAt, now) >= HeldLogInterval)
+            && Interlocked.CompareExchange(ref _heldLoggedAt, now, loggedAt) == loggedAt
+        )
+        {
+            Log.Auth(
+                $"{operation} held: the server requires the device proof and no key signs now; the call waits for its next attempt"
+            );
+        }
+        // The local 403 mirrors a server demand body and is marked local, so callers read it like
+        // any demand; it is unsigned and carries no key.
+        return new ProofSent(
+                new HttpResponseMessage(HttpStatusCode.Forbidden)
+                {
+                    Content = new StringContent(
+                        "{\"error\":{\"code\":\"device_proof_required\",\"message\":\"The device proof is required and the device key cannot sign now.\",\"local\":true}}",
+                        System.Text.Encoding.UTF8,
+                        "application/json"
+                    ),
+                },
+                false,
+                null
+            );
+    }
+
+    private static void NoteDemand(string operation)
+    {
+        // NoteDemand returns true only on the first demand in the process, so the line is written
+        // once.
+        if (DeviceProofState.NoteDemand())
+        {
+            Log.Auth(
+                $"device proof demanded by the server on {operation}; every proof call is signed from now on in this process"
+            );
+        }
+    }
+
+    /// <summary>
+    /// Applies the clock offset learned from the server's time and logs it.
+    /// </summary>
+    private static void LearnClock(ProofVerdict verdict)
+    {
+        long offset = DeviceProof.LearnClockOffset(verdict.ServerTime!.Value);
+        Log.Auth($"device-proof: clock offset={offset} applied");
+    }
+}
+
+/// <summary>
+/// The presentation facts of one display as observed on the device.
+/// </summary>
+internal sealed record DisplayFact(string Tech, string Mfr, string Pid, bool Serial, string Adapter, bool Builtin)
+{
+    /// <summary>The wire body: the record's six fields.</summary>
+    public Dictionary<string, object?> ToWire() =>
+        new()
+        {
+            ["tech"] = Tech,
+            ["mfr"] = Mfr,
+            ["pid"] = Pid,
+            ["serial"] = Serial,
+            ["adapter"] = Adapter,
+            ["builtin"] = Builtin,
+        };
 }
