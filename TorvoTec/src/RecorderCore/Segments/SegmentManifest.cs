@@ -110,7 +110,7 @@ internal enum SegmentArtifactKind
 }
 
 /// <summary>
-/// The manifest's copy of the system-audio facts (004's <c>SystemAudioFacts</c>, snake_case): the
+/// The manifest's copy of the system-audio facts (SystemAudio's <c>SystemAudioFacts</c>, snake_case): the
 /// state ("on", "failed", "interrupted", …) and its reason are read here; the other facts ride along
 /// unchanged into the uploaded metadata.
 /// </summary>

@@ -13,7 +13,7 @@ namespace TorvoTec.Auth;
 /// The app's client for the backend: the auth token endpoints and the desktop functions under
 /// <see cref="AppConfig.SupabaseUrl"/>. Every refusal surfaces as an <see cref="APIClientException"/>;
 /// a version floor (426 / update_required) is also handed to <see cref="AppUpdates.Heard"/>. The device
-/// registration is sent through 002's proof loop, this client being its transport.
+/// registration is sent through DeviceIdentity's proof loop, this client being its transport.
 /// </summary>
 public sealed class APIClient
 {
