@@ -101,8 +101,6 @@ internal sealed class Outbox
                     continue;
                 corruptDeleted++;
                 TryDelete(claimed);
-                // The pending path is tried as well in case the file is still there.
-                TryDelete(f);
             }
         }
         return null;
