@@ -402,15 +402,25 @@ public sealed class PrivacyManager : IDisposable
     {
         // One consumer reads a FIFO queue, so handlers run one at a time off the caller's thread,
         // and start and end events arrive in the order they were decided.
+        // A handler that throws is logged, so later transitions are still dispatched.
         foreach (var transition in _transitions.GetConsumingEnumerable())
         {
-            if (transition.Entering && transition.StartContext is not null)
+            try
             {
-                OnPrivacyStart?.Invoke(transition.StartContext);
+                if (transition.Entering && transition.StartContext is not null)
+                {
+                    OnPrivacyStart?.Invoke(transition.StartContext);
+                }
+                else if (!transition.Entering && transition.EndContext is not null)
+                {
+                    OnPrivacyEnd?.Invoke(transition.EndContext);
+                }
             }
-            else if (!transition.Entering && transition.EndContext is not null)
+            catch (Exception ex)
             {
-                OnPrivacyEnd?.Invoke(transition.EndContext);
+                IxvetoLog.Recording(
+                    "privacy transition handler failed: " + IxvetoLog.ExceptionSummary(ex),
+                    nameof(DispatchTransitions));
             }
         }
     }
