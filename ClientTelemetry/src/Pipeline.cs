@@ -54,6 +54,7 @@ internal sealed class Pipeline
     // Loads pending batches at the first sending start. False under MAUI, which names that load
     // once on its own deferred start and must not read the outbox before sign-in restores the user.
     bool _sendEnabled;
+    bool _outboxRecovered;
 
     // Sealed and not yet confirmed, by cause.
     string? _userId;
@@ -106,12 +107,20 @@ internal sealed class Pipeline
     {
         lock (_sync)
         {
-            // Idempotent: a second caller finds the flag set and returns before the outbox is
-            // recovered a second time.
+            // Idempotent: the outbox is recovered at the first start only, so a batch in flight is
+            // never moved back to pending.
             if (_sendEnabled) return;
             _sendEnabled = true;
+            if (_outboxRecovered) return;
+            _outboxRecovered = true;
             _outbox.Recover();
         }
+    }
+
+    /// <summary>Stops sending; events are still sealed into the outbox and wait there.</summary>
+    public void DisableSending()
+    {
+        lock (_sync) _sendEnabled = false;
     }
 
     // Under _sync. False in the pre-sign-in window and while telemetry is off: drops are

@@ -168,8 +168,8 @@ public static class Telemetry
 
     public static void SetSendEnabled(bool enabled)
     {
-        // Passing false does nothing here.
         if (enabled) _pipeline?.EnableSending();
+        else _pipeline?.DisableSending();
     }
 
     public static void FlushToDisk() => _pipeline?.FlushToDisk();

@@ -166,10 +166,12 @@ public sealed class TelemetryTests : IDisposable
     [InlineData("no-sending")]
     [InlineData("no-user")]
     [InlineData("no-token")]
+    [InlineData("sending-turned-off")]
     public void Nothing_is_sent_without_sending_enabled_a_user_and_a_token(string missing)
     {
         Telemetry.Start(Host(new Uri("http://ingest.test/v1/batches"), token: missing == "no-token" ? "" : "tok",
             handler: Answer(() => new HttpResponseMessage(HttpStatusCode.OK)), sendEnabled: missing != "no-sending"));
+        if (missing == "sending-turned-off") Telemetry.SetSendEnabled(false);
         Telemetry.SetIdentity(missing == "no-user" ? null! : "user-1", "device-1");
         EmitEnded("rec-a");
         Telemetry.Drain(TimeSpan.FromSeconds(10));
