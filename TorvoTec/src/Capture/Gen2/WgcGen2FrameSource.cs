@@ -254,7 +254,6 @@ internal sealed class WgcGen2FrameSource : IGen2FrameSource, IDisposable
         // sink.
         if (content.Width != _currentContentSize.Width || content.Height != _currentContentSize.Height)
         {
-            _currentContentSize = content;
             var width = content.Width & ~1;
             var height = content.Height & ~1;
             if (width != _outputWidth || height != _outputHeight)
@@ -265,6 +264,7 @@ internal sealed class WgcGen2FrameSource : IGen2FrameSource, IDisposable
                         $"gpu_v2 content size changed to {content.Width}x{content.Height}; segment restart required."));
                 return;
             }
+            _currentContentSize = content;
             try
             {
                 _framePool?.Recreate(
